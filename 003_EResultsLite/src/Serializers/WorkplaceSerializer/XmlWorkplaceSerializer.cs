@@ -1,0 +1,86 @@
+/*
+ * Reads and writes workplace files as XML through DataContractSerializer. Loading tries a whole
+ * WorkplaceModel first and falls back to reading the same file as a plain course list when no
+ * courses come back.
+ */
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+using System.Threading.Tasks;
+using EResultsLite.Common.Logger;
+using EResultsLite.Common.Model;
+using EResultsLite.Common.Utilities;
+using IO = System.IO;
+
+namespace EResultsLite.Serializers.WorkplaceSerializer
+{
+	public class XmlWorkplaceSerializer : WorkplaceSerializerBase
+	{
+		public XmlWorkplaceSerializer(string filePath, ILogger logger) : base(filePath, logger)
+		{
+		}
+
+		public override async Task<(Competition,List<Course>)> LoadWorkplaceAsync()
+		{
+			List<Course> courses = null;
+			WorkplaceModel workplaceModel = null;
+
+			// Opening and parsing happen on a worker thread; each read applies
+			// ImmutableSurrogateSerializer.
+			await Task.Run(() =>
+			{
+				using (var fileStream = new IO.FileStream(FilePath, IO.FileMode.Open))
+				{
+					var dataContractSerializer = new DataContractSerializer(typeof(WorkplaceModel), new DataContractSerializerSettings
+					{
+						DataContractSurrogate = new ImmutableSurrogateSerializer()
+					});
+					
+					workplaceModel = dataContractSerializer.ReadObject(fileStream) as WorkplaceModel;
+
+					Logger.Info($"{FilePath} loaded.");
+				}
+
+				// A null model or missing Courses triggers a second pass that reopens the file and
+				// reads it as List<Course>.
+				if (workplaceModel == null || workplaceModel.Courses == null)
+				{
+					using (var fileStream = new IO.FileStream(FilePath, IO.FileMode.Open))
+					{
+						var dataContractSerializer = new DataContractSerializer(typeof(List<Course>), new DataContractSerializerSettings
+						{
+							DataContractSurrogate = new ImmutableSurrogateSerializer()
+						});
+						courses = dataContractSerializer.ReadObject(fileStream) as List<Course>;
+					}
+				}
+
+				Logger.Info($"{FilePath} loaded.");
+
+			});
+
+			// Courses from the fallback read come with a freshly constructed Competition.
+			if (courses != null)
+			{
+				return (new Competition(), courses);
+			}
+
+			return (workplaceModel.CompetitionData, workplaceModel.Courses);
+		}
+
+		public override void SaveWorkplace(List<Course> workplaceData, Competition competitionData)
+		{
+			// FileMode.Create replaces any existing file content.
+			using (var fileStream = new IO.FileStream(FilePath, IO.FileMode.Create))
+			{
+				var dataContractSerializer = new DataContractSerializer(typeof(WorkplaceModel));
+				dataContractSerializer.WriteObject(fileStream, new WorkplaceModel
+				{
+					Courses = workplaceData,
+					CompetitionData = competitionData
+				});
+
+				Logger.Info($"{FilePath} saved.");
+			}
+		}
+	}
+}

@@ -1,0 +1,12 @@
+/*
+ * Names the two import sources a person register import can come from.
+ */
+namespace EResultsLite.PersonRegister
+{
+
+    public enum PersonRegisterImportTypes
+    {
+        EResultsLiteCsv,
+        Irma
+    }
+}
