@@ -139,7 +139,7 @@ namespace EResultsLite.PersonRegister.Repository.LiteDB
             return await FindPersonsAsync(x => x.Identifier == identifier);
         }
 
-        public async Task<SearchResult> FindAsync(int card, string name, string club, Competitor.Type type)
+        public async Task<SearchResult> FindAsync(int card, string name, string club, Common.Model.Competitor.Type type)
         {
             return await FindPersonsAsync(x => x.Card == card && x.Name == name.ToLowerInvariant() && x.ClubName == club.ToLowerInvariant() && x.Type == (int)type);
         }
@@ -267,7 +267,7 @@ namespace EResultsLite.PersonRegister.Repository.LiteDB
             {
                 using (var db = new LiteDatabase(_connectionString))
                 {
-                    var version = db.Engine.UserVersion; //this line checks whether database is ok...
+                    var version = db.UserVersion; //this line checks whether database is ok...
                 }
             }
             catch (Exception e)
@@ -315,8 +315,8 @@ namespace EResultsLite.PersonRegister.Repository.LiteDB
 
                     // Documents that carry no _id get an ObjectId from the engine; documents that
                     // have one keep it.
-                    db.Engine.Insert(PersonsCollection, JsonSerializer.Deserialize(oldPersonsText).AsArray.ToArray().Select(x => x.AsDocument), BsonAutoId.ObjectId);
-                    db.Engine.Insert(ClubsCollection, JsonSerializer.Deserialize(oldClubsText).AsArray.ToArray().Select(x => x.AsDocument), BsonAutoId.ObjectId);
+                    db.GetCollection(PersonsCollection, BsonAutoId.ObjectId).Insert(JsonSerializer.Deserialize(oldPersonsText).AsArray.ToArray().Select(x => x.AsDocument));
+                    db.GetCollection(ClubsCollection, BsonAutoId.ObjectId).Insert(JsonSerializer.Deserialize(oldClubsText).AsArray.ToArray().Select(x => x.AsDocument));
                 }
 
                 // The original has to be moved aside first because File.Move throws when the
@@ -348,13 +348,13 @@ namespace EResultsLite.PersonRegister.Repository.LiteDB
         {
             // The Name, ClubName and Acronym indexes are built on lowercased values, in line with
             // the lowercased arguments that the queries compare against.
-            db.Engine.EnsureIndex(PersonsCollection, "Name", "LOWER($.Name)");
-            db.Engine.EnsureIndex(PersonsCollection, "ClubName", "LOWER($.ClubName)");
-            db.Engine.EnsureIndex(PersonsCollection, "Card");
-            db.Engine.EnsureIndex(PersonsCollection, "LoanCard");
-            db.Engine.EnsureIndex(PersonsCollection, "Identifier");
+            db.GetCollection(PersonsCollection).EnsureIndex("Name", "LOWER($.Name)");
+            db.GetCollection(PersonsCollection).EnsureIndex("ClubName", "LOWER($.ClubName)");
+            db.GetCollection(PersonsCollection).EnsureIndex("Card");
+            db.GetCollection(PersonsCollection).EnsureIndex("LoanCard");
+            db.GetCollection(PersonsCollection).EnsureIndex("Identifier");
 
-            db.Engine.EnsureIndex(ClubsCollection, "Acronym", "LOWER($.Acronym)");
+            db.GetCollection(ClubsCollection).EnsureIndex("Acronym", "LOWER($.Acronym)");
         }
 
 

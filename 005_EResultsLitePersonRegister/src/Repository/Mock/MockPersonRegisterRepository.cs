@@ -134,7 +134,7 @@ namespace EResultsLite.PersonRegister.Repository.Mock
             throw new NotImplementedException();
         }
 
-        public Task<SearchResult> FindAsync(int card, string name, string club, Competitor.Type type)
+        public Task<SearchResult> FindAsync(int card, string name, string club, Common.Model.Competitor.Type type)
         {
             throw new NotImplementedException();
         }
