@@ -1,14 +1,73 @@
 /*
- * Competitor classification; the numbering matches the person register's stored person type.
+ * A competitor of the competition as stored in the workplace file. Instances are not changed once
+ * made: an edit builds a new Competitor with every field given. The Type numbering matches the
+ * person register's stored person type; its other names are the same "no type" value.
  */
-namespace EResultsLite.Common.Model.Competitor
+using System;
+using System.Runtime.Serialization;
+
+namespace EResultsLite.Common.Model
 {
-    public enum Type
+    [DataContract]
+    public class Competitor
     {
-        Unknown,
-        Boy,
-        Girl,
-        Man,
-        Woman
+        public enum Type
+        {
+            Unknown,
+            Boy,
+            Girl,
+            Man,
+            Woman,
+            NotSelected = Unknown,
+            Unidentified = Unknown,
+            Unspecified = Unknown
+        }
+
+        [DataMember] public Guid Id { get; private set; }
+        [DataMember] public string Name { get; private set; }
+        [DataMember] public string Club { get; private set; }
+        [DataMember] public int Card { get; private set; }
+        [DataMember] public bool NoTime { get; private set; }
+        [DataMember] public bool LoanCard { get; private set; }
+        [DataMember] public bool NoNameInResults { get; private set; }
+        [DataMember] public string PhoneNumber { get; private set; }
+        [DataMember] public string Identifier { get; private set; }
+        [DataMember] public string PaidAmount { get; private set; }
+        [DataMember] public string RegistrationTime { get; private set; }
+        [DataMember] public TimeSpan? StartTime { get; private set; }
+        [DataMember] public TimeSpan? AddTime { get; private set; }
+        [DataMember] public Type CompetitorType { get; private set; }
+        [DataMember] public DateTime? SetAsStarted { get; private set; }
+        [DataMember] public DateTime Created { get; private set; }
+
+        public Competitor(Guid id, string name, string club, int card, bool noTime, bool loanCard, bool noNameInResults,
+            string phoneNumber, string identifier, string paidAmount, string registrationTime, TimeSpan? startTime,
+            TimeSpan? addTime, Type competitorType, DateTime? setAsStarted, DateTime created)
+        {
+            Id = id;
+            Name = name;
+            Club = club;
+            Card = card;
+            NoTime = noTime;
+            LoanCard = loanCard;
+            NoNameInResults = noNameInResults;
+            PhoneNumber = phoneNumber;
+            Identifier = identifier;
+            PaidAmount = paidAmount;
+            RegistrationTime = registrationTime;
+            StartTime = startTime;
+            AddTime = addTime;
+            CompetitorType = competitorType;
+            SetAsStarted = setAsStarted;
+            Created = created;
+        }
+
+        /// <summary>
+        /// True when name, club and card number (as text) are all the same as the given ones.
+        /// </summary>
+        public bool IsEqual(string name, string club, string card)
+        {
+            return Name == name && Club == club && Card.ToString() == card;
+        }
     }
 }

@@ -13,7 +13,7 @@ using System;
 using System.Collections.Generic;
 using EResultsLite.Common.Model;
 using EResultsLite.DTO;
-using EResultsLite.Common.Model.Result;
+using static EResultsLite.Common.Model.Result;
 using System.Xml;
 using EResultsLite.Properties;
 using System.Linq;

@@ -15,7 +15,7 @@ using System.Net;
 using EResultsLite.Common.Logger;
 using CredentialManagement;
 using EResultsLite.Common.Model;
-using EResultsLite.Common.Model.Result;
+using static EResultsLite.Common.Model.Result;
 using EResultsLite.Events;
 using EResults.UtilityClasses;
 using EResultsLite.Mobile;

@@ -2,7 +2,7 @@
  * Pairs a total count with a sequence of matching persons, as returned by the repository's search
  * and find methods.
  */
-using EResultsLite.Common.Model.Competitor;
+using static EResultsLite.Common.Model.Competitor;
 using System.Collections.Generic;
 
 namespace EResultsLite.PersonRegister.Model

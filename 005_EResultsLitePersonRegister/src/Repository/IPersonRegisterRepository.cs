@@ -3,7 +3,7 @@
  * search and lookups that return a SearchResult, as well as existence checks, add, update and
  * delete by Id, and clearing. The bulk import of clubs and persons is the only synchronous member.
  */
-using EResultsLite.Common.Model.Competitor;
+using static EResultsLite.Common.Model.Competitor;
 using EResultsLite.PersonRegister.Model;
 using System;
 using System.Collections.Generic;

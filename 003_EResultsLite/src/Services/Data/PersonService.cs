@@ -19,7 +19,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
-using EResultsLite.Common.Model.Result;
+using static EResultsLite.Common.Model.Result;
 using Course = EResultsLite.Common.Model.Course;
 
 namespace EResultsLite.Services.Data

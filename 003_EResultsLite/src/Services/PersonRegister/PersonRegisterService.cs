@@ -7,7 +7,7 @@
  * original value plus the other current values, and it writes back only when exactly one entry
  * matches. Exceptions in that handler are logged and not passed on to the caller.
  */
-using EResultsLite.Common.Model.Competitor;
+using static EResultsLite.Common.Model.Competitor;
 using EResultsLite.DTO;
 using EResultsLite.PersonRegister.Model;
 using SearchResult = EResultsLite.PersonRegister.Model.SearchResult;

@@ -28,7 +28,7 @@ using Prism.Events;
 using EResultsLite.Common;
 using EResultsLite.Common.Logger;
 using EResultsLite.Common.Model;
-using EResultsLite.Common.Model.Result;
+using static EResultsLite.Common.Model.Result;
 
 namespace EResultsLite.Views.StartView.GridView
 {

@@ -1,0 +1,64 @@
+/*
+ * The read result of a competitor: status, card read time, time in seconds, the punches, the raw
+ * card content and the kind of reader it came from. Several status names are other names of the
+ * same value, as different parts of the program spell them.
+ */
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.Serialization;
+
+namespace EResultsLite.Common.Model
+{
+    [DataContract]
+    public class Result
+    {
+        public enum ResultStatus
+        {
+            Valid,
+            MissingPunch,
+            DidNotFinish,
+            DidNotStart,
+            Disqualified,
+            NoTime,
+            NotCompeting,
+            NoResult,
+            Mispunch,
+            Ok = Valid,
+            OK = Valid,
+            Dnf = DidNotFinish,
+            DNF = DidNotFinish,
+            Dns = DidNotStart,
+            Disq = Disqualified,
+            NotStarted = NoTime
+        }
+
+        public enum ResultType
+        {
+            None,
+            Manual,
+            Pcard,
+            Pcard64,
+            ManualSport,
+            ManualEmit,
+            SportIdent
+        }
+
+        [DataMember] public ResultStatus Status { get; private set; }
+        [DataMember] public DateTime CardReadTime { get; private set; }
+        [DataMember] public int Time { get; private set; }
+        [DataMember] public List<Punch> Punches { get; private set; }
+        [DataMember] public string CardContent { get; private set; }
+        [DataMember] public ResultType Type { get; private set; }
+
+        public Result(ResultStatus status, DateTime cardReadTime, int time, IEnumerable<Punch> punches, string cardContent, ResultType type)
+        {
+            Status = status;
+            CardReadTime = cardReadTime;
+            Time = time;
+            Punches = punches?.ToList() ?? new List<Punch>();
+            CardContent = cardContent;
+            Type = type;
+        }
+    }
+}
