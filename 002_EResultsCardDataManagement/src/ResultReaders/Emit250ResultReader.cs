@@ -10,6 +10,7 @@ using System.Linq;
 using EResults.CardDataManagement.Model;
 using EResults.UtilityClasses;
 using EResultsLite.Common.Model;
+using Punch = EResults.CardDataManagement.Model.Punch;
 
 namespace EResults.CardDataManagement.ResultReaders
 {
