@@ -18,6 +18,7 @@ using System.Windows.Forms;
 using EResultsLite.Views.ProgressDialog;
 using Course = EResultsLite.Common.Model.Course;
 using Person = EResultsLite.DTO.Person;
+using Control = System.Windows.Forms.Control;
 
 namespace EResultsLite.Events
 {

@@ -141,7 +141,7 @@ namespace EResultsLite.Rastilippu
 		/// exception, including a parse failure inside MapToSPSeriesList, is logged and returned as
 		/// ConnectionError.
 		/// </summary>
-		public async Task<(List<SPSeries> Events, SPErrors Error)> GetEvents()
+		public async Task<(List<SPSeries>, SPErrors)> GetEvents()
 		{
 			List<SPSeries> eventsData = null;
 			try
@@ -171,7 +171,7 @@ namespace EResultsLite.Rastilippu
 		/// list only on success, null with the status otherwise, and ConnectionError on any
 		/// exception.
 		/// </summary>
-		public async Task<(List<SPRegistration> Registrations, SPErrors Error)> GetRegistrations(string eventId)
+		public async Task<(List<SPRegistration>, SPErrors)> GetRegistrations(string eventId)
 		{
 			List<SPRegistration> registrations = null;
 			try

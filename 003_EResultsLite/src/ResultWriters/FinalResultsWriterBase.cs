@@ -10,6 +10,7 @@ using EResultsLite.Common.Utilities;
 using EResultsLite.DTO;
 using EResultsLite.Properties;
 using EResultsLite.Services.Interfaces;
+using Course = EResultsLite.Common.Model.Course;
 
 namespace EResultsLite.ResultWriters
 {

@@ -4,6 +4,7 @@
 using System.Collections.Generic;
 using EResultsLite.Common.Model;
 using EResultsLite.DTO;
+using Course = EResultsLite.Common.Model.Course;
 
 namespace EResultsLite.ResultWriters;
 

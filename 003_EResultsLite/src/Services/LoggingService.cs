@@ -6,6 +6,7 @@
 using System.Reflection;
 using EResultsLite.Common.Logger;
 using NLog;
+using ILogger = EResultsLite.Common.Logger.ILogger;
 
 namespace EResultsLite.Services
 {

@@ -14,6 +14,7 @@ using EResultsLite.Properties;
 using EResultsLite.ResultWriters.Common;
 using EResultsLite.Services.Common;
 using IResultsCalculator = EResultsLite.Services.Interfaces.IResultsCalculator;
+using Course = EResultsLite.Common.Model.Course;
 
 namespace EResultsLite.ResultWriters.FinalResults
 {

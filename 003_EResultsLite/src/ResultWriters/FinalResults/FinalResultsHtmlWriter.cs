@@ -15,6 +15,7 @@ using EResultsLite.DTO;
 using EResultsLite.ResultWriters.Common;
 using EResultsLite.Services.Common;
 using IResultsCalculator = EResultsLite.Services.Interfaces.IResultsCalculator;
+using Course = EResultsLite.Common.Model.Course;
 
 namespace EResultsLite.ResultWriters.FinalResults
 {

@@ -13,6 +13,7 @@ using EResultsLite.ResultWriters.Common;
 using EResultsLite.Services.Common;
 using IResultsCalculator = EResultsLite.Services.Interfaces.IResultsCalculator;
 using Result = EResultsLite.Common.Model.Result;
+using Course = EResultsLite.Common.Model.Course;
 
 namespace EResultsLite.ResultWriters.FinalResults
 {

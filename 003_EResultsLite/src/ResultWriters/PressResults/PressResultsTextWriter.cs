@@ -16,6 +16,7 @@ using EResultsLite.ResultWriters.Common;
 using EResultsLite.Services.Common;
 using IResultsCalculator = EResultsLite.Services.Interfaces.IResultsCalculator;
 using ResultStatus = EResultsLite.Common.Model.Result.ResultStatus;
+using Course = EResultsLite.Common.Model.Course;
 
 namespace EResultsLite.ResultWriters.PressResults
 {

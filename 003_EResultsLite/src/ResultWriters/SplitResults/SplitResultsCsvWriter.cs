@@ -3,6 +3,7 @@ using EResultsLite.DTO;
 using EResultsLite.Services.Interfaces;
 using System.Collections.Generic;
 using System.Text;
+using Course = EResultsLite.Common.Model.Course;
 
 namespace EResultsLite.ResultWriters.SplitResults
 {

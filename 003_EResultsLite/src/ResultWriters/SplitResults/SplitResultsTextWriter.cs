@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using EResultsLite.Services.Interfaces;
+using Course = EResultsLite.Common.Model.Course;
 
 namespace EResultsLite.ResultWriters.SplitResults
 {

@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
+using Course = EResultsLite.Common.Model.Course;
 
 namespace EResultsLite.ResultWriters.SplitResults
 {

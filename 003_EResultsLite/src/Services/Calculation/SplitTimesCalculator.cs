@@ -13,6 +13,7 @@ using EResultsLite.Comparers;
 using EResultsLite.DTO;
 using EResultsLite.Services.Interfaces;
 using EResults.UtilityClasses;
+using Course = EResultsLite.Common.Model.Course;
 
 namespace EResultsLite.Services.Calculation
 {

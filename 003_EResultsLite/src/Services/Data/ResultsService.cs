@@ -28,6 +28,7 @@ using EResultsLite.Services.Interfaces;
 
 using Course = EResultsLite.Common.Model.Course;
 using Punch = EResultsLite.Common.Model.Punch;
+using CardData = EResults.CardDataManagement.Model.CardData;
 
 namespace EResultsLite.Services.Data
 {
@@ -603,7 +604,7 @@ namespace EResultsLite.Services.Data
             return course.Results.Single(r => r.Competitor.Id == personId);
         }
 
-        public Results GetResult(Guid personId)
+        public PluginInterfaces.Results GetResult(Guid personId)
         {
             Course course = _workplaceService.GetCourses().SingleOrDefault(c => c.Results.Any(r => r.Competitor.Id == personId));
             if (course == null)
@@ -621,7 +622,7 @@ namespace EResultsLite.Services.Data
             // For example, punches at 120 and 300 seconds give splits of 120 and 180 with totals
             // of 120 and 300.
             int previousTime = 0;
-            Results results = new Results
+            PluginInterfaces.Results results = new PluginInterfaces.Results
             {
                 Card = result.Competitor.Card,
                 Club = result.Competitor.Club,

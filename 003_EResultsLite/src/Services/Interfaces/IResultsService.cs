@@ -12,6 +12,7 @@ using EResults.CardDataManagement.Model;
 using EResultsLite.Common.Model;
 using EResultsLite.DTO;
 using EResultsLite.PluginInterfaces;
+using CardData = EResults.CardDataManagement.Model.CardData;
 
 namespace EResultsLite.Services.Interfaces
 {
@@ -70,6 +71,7 @@ namespace EResultsLite.Services.Interfaces
         /// flag.
         /// </summary>
         void UpdateStatus(Guid personId, Result.ResultStatus status);
+        void UpdateResultTime(Guid id, string resultTime);
 
         SplitTimeData GetSplitTimeData(Guid personId);
 
@@ -81,7 +83,7 @@ namespace EResultsLite.Services.Interfaces
 
         CourseResult GetPersonResult(Guid personId);
 
-        Results GetResult(Guid personId);
+        PluginInterfaces.Results GetResult(Guid personId);
     }
 
     /// <summary>

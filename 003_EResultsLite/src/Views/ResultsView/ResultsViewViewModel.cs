@@ -34,6 +34,7 @@ using System.Threading.Tasks;
 using System.Windows.Controls;
 
 using Microsoft.Practices.Prism.Mvvm;
+using Course = EResultsLite.DTO.Course;
 
 namespace EResultsLite.Views.ResultsView
 {

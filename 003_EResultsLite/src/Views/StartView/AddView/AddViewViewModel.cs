@@ -32,6 +32,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using Course = EResultsLite.DTO.Course;
 
 namespace EResultsLite.Views.StartView.AddView
 {

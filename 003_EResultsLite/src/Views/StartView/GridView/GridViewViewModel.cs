@@ -29,6 +29,7 @@ using EResultsLite.Common;
 using EResultsLite.Common.Logger;
 using EResultsLite.Common.Model;
 using static EResultsLite.Common.Model.Result;
+using Course = EResultsLite.DTO.Course;
 
 namespace EResultsLite.Views.StartView.GridView
 {
