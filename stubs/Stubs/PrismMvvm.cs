@@ -1,4 +1,4 @@
-// Stand-in for Prism's MVVM base class (Microsoft.Practices.Prism.Mvvm.BindableBase).
+// Stand-in for Prism's MVVM types (Microsoft.Practices.Prism.Mvvm.BindableBase and IView).
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
@@ -23,5 +23,11 @@ namespace Microsoft.Practices.Prism.Mvvm
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
+    }
+
+    /// <summary>A view whose data context a view model can be handed through.</summary>
+    public interface IView
+    {
+        object DataContext { get; set; }
     }
 }

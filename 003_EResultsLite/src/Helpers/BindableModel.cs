@@ -23,7 +23,7 @@ namespace EResultsLite.Helpers
             _enableEvents = enable;
         }
 
-        public void ObserveChanges(IEventAggregator eventAggregator, string identifier)
+        public void ObserveChanges(IEventAggregator eventAggregator, string identifier = null)
         {
             _eventAggregator = eventAggregator;
             Identifier = identifier;

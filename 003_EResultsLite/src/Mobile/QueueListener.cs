@@ -13,7 +13,6 @@ using EResultsLite.Common.Model;
 using EResultsLite.Events;
 using EResultsLite.Rastilippu;
 using EResultsLite.Services.Interfaces;
-using EResultsLite.Workplace.WorkplaceViewModels;
 using Microsoft.WindowsAzure.Storage;
 using Microsoft.WindowsAzure.Storage.Blob;
 using Microsoft.WindowsAzure.Storage.Queue;

@@ -11,8 +11,6 @@ using System.Text;
 using EResultsLite.Common.Model;
 using EResultsLite.DTO;
 using EResultsLite.Properties;
-using EResultsLite.ResultWriters.Common;
-using EResultsLite.Services.Common;
 using IResultsCalculator = EResultsLite.Services.Interfaces.IResultsCalculator;
 using Course = EResultsLite.Common.Model.Course;
 

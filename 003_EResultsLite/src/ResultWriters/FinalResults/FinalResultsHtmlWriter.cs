@@ -12,8 +12,6 @@ using System.Text;
 using System.Xml.XPath;
 using EResultsLite.Common.Model;
 using EResultsLite.DTO;
-using EResultsLite.ResultWriters.Common;
-using EResultsLite.Services.Common;
 using IResultsCalculator = EResultsLite.Services.Interfaces.IResultsCalculator;
 using Course = EResultsLite.Common.Model.Course;
 

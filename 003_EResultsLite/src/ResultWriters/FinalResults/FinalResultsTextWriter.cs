@@ -9,8 +9,6 @@ using System.Linq;
 using System.Text;
 using EResultsLite.Common.Model;
 using EResultsLite.DTO;
-using EResultsLite.ResultWriters.Common;
-using EResultsLite.Services.Common;
 using IResultsCalculator = EResultsLite.Services.Interfaces.IResultsCalculator;
 using Result = EResultsLite.Common.Model.Result;
 using Course = EResultsLite.Common.Model.Course;

@@ -18,7 +18,6 @@ using System.Windows.Controls;
 using EResultsLite.Common;
 using EResultsLite.Common.Logger;
 using EResultsLite.DTO;
-using EResultsLite.ExtensionMethods;
 using EResultsLite.Services.Interfaces;
 using Microsoft.Practices.Prism.Commands;
 using Microsoft.Practices.Prism.Mvvm;

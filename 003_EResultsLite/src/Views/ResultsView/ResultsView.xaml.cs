@@ -16,12 +16,9 @@ using System.Windows.Media;
 using EResultsLite.Common.Model;
 using EResultsLite.Services;
 using EResultsLite.Properties;
-using EResultsLite.ImportExport;
 using Microsoft.Win32;
-using EResultsLite.ImportExport.IOF;
 using EResultsLite.DTO;
 using EResultsLite.Events;
-using EResultsLite.ListWithControlPoints;
 using DataGridCell = Microsoft.Windows.Controls.DataGridCell;
 using DataGridRow = Microsoft.Windows.Controls.DataGridRow;
 

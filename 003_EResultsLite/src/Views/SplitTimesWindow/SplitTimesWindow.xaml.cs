@@ -7,7 +7,6 @@
 using EResultsLite.Common.Model;
 using EResultsLite.DTO;
 using EResultsLite.Helpers;
-using EResultsLite.ImportExport.SPORTident;
 using EResultsLite.Properties;
 using EResultsLite.Services.Interfaces;
 using EResults.UtilityClasses;

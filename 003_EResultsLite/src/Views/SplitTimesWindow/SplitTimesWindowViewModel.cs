@@ -9,7 +9,6 @@
 using EResultsLite.Common.Model;
 using EResultsLite.DTO;
 using EResultsLite.Helpers;
-using EResultsLite.ImportExport.SPORTident;
 using EResultsLite.Properties;
 using EResultsLite.Services;
 using EResultsLite.Services.Interfaces;

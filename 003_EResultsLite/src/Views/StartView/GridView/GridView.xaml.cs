@@ -13,7 +13,6 @@ using System.Collections;
 using EResultsLite.DTO;
 using System.Windows;
 using System.Windows.Data;
-using EResultsLite.Services.Localization;
 using EResultsLite.Common.Logger;
 using Prism.Events;
 using EResultsLite.Events;
@@ -22,12 +21,8 @@ using Microsoft.Practices.Prism.Mvvm;
 using System.Windows.Media;
 using System.Windows.Input;
 using System.Collections.Generic;
-using EResultsLite.Common.DTO;
 using Prism.Services.Dialogs;
-using EResultsLite.Common.Services.Export;
 using EResults.UtilityClasses;
-using EResults.UtilityClasses.TimeZone;
-using EResultsLite.CloudConnection;
 
 namespace EResultsLite.Views.StartView.GridView
 {

@@ -1,0 +1,13 @@
+/*
+ * The main tabs of the window whose selection is published to the views.
+ */
+namespace EResultsLite.DTO
+{
+    public enum ActiveTab
+    {
+        Result,
+        Start,
+        Course,
+        PersonRegister
+    }
+}
