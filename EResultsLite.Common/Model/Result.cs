@@ -5,6 +5,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Collections.Immutable;
 using System.Linq;
 using System.Runtime.Serialization;
 
@@ -47,7 +48,7 @@ namespace EResultsLite.Common.Model
         [DataMember] public ResultStatus Status { get; private set; }
         [DataMember] public DateTime CardReadTime { get; private set; }
         [DataMember] public int Time { get; private set; }
-        [DataMember] public List<Punch> Punches { get; private set; }
+        [DataMember] public ImmutableList<Punch> Punches { get; private set; }
         [DataMember] public string CardContent { get; private set; }
         [DataMember] public ResultType Type { get; private set; }
 
@@ -56,7 +57,7 @@ namespace EResultsLite.Common.Model
             Status = status;
             CardReadTime = cardReadTime;
             Time = time;
-            Punches = punches?.ToList() ?? new List<Punch>();
+            Punches = punches?.ToImmutableList() ?? ImmutableList<Punch>.Empty;
             CardContent = cardContent;
             Type = type;
         }

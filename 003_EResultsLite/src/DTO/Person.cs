@@ -126,5 +126,13 @@ namespace EResultsLite.DTO
             _created = person.Created;
             _personRegisterGuid = person.PersonRegisterGuid;
         }
+
+        /// <summary>
+        /// Brings the no-time flag in line with the result status.
+        /// </summary>
+        public void ResolveStatus()
+        {
+            NoTime = ResultStatus == Common.Model.Result.ResultStatus.NoTime;
+        }
     }
 }

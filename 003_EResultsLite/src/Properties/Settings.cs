@@ -48,6 +48,7 @@ namespace EResultsLite.Properties
 		public string ResultsFolder { get; set; } = string.Empty;
 		public bool SaveAutomaticallyToRegister { get; set; }
 		public bool SaveLoanCardsToRegister { get; set; }
+		public bool ShowRastilippuInfoTip { get; set; } = true;
 		public string SuunnistajanPalveluServiceBaseUrl { get; set; } = "http://localhost:5080/";
 		public int SuunnistajanPalveluUpdateIntervalInSeconds { get; set; } = 60;
 

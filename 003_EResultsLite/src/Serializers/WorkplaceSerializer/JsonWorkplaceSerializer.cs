@@ -30,10 +30,8 @@ namespace EResultsLite.Serializers.WorkplaceSerializer
 			{
 				using (var fileStream = new IO.FileStream(FilePath, IO.FileMode.Open))
 				{
-					var dataContractJsonSerializer = new DataContractJsonSerializer(typeof(WorkplaceModel), new DataContractJsonSerializerSettings()
-					{
-						DataContractSurrogate = new ImmutableSurrogateSerializer()
-					});
+					var dataContractJsonSerializer = new DataContractJsonSerializer(typeof(WorkplaceModel));
+					dataContractJsonSerializer.SetSerializationSurrogateProvider(new ImmutableSurrogateSerializer());
 						
 					workplaceModel = dataContractJsonSerializer.ReadObject(fileStream) as WorkplaceModel;
 				}
@@ -44,10 +42,8 @@ namespace EResultsLite.Serializers.WorkplaceSerializer
 				{
 					using (var fileStream = new IO.FileStream(FilePath, IO.FileMode.Open))
 					{
-						var dataContractJsonSerializer = new DataContractJsonSerializer(typeof(List<Course>), new DataContractJsonSerializerSettings()
-						{
-							DataContractSurrogate = new ImmutableSurrogateSerializer()
-						});
+						var dataContractJsonSerializer = new DataContractJsonSerializer(typeof(List<Course>));
+						dataContractJsonSerializer.SetSerializationSurrogateProvider(new ImmutableSurrogateSerializer());
 						courses = dataContractJsonSerializer.ReadObject(fileStream) as List<Course>;
 					}
 				}

@@ -30,10 +30,8 @@ namespace EResultsLite.Serializers.WorkplaceSerializer
 			{
 				using (var fileStream = new IO.FileStream(FilePath, IO.FileMode.Open))
 				{
-					var dataContractSerializer = new DataContractSerializer(typeof(WorkplaceModel), new DataContractSerializerSettings
-					{
-						DataContractSurrogate = new ImmutableSurrogateSerializer()
-					});
+					var dataContractSerializer = new DataContractSerializer(typeof(WorkplaceModel));
+					dataContractSerializer.SetSerializationSurrogateProvider(new ImmutableSurrogateSerializer());
 					
 					workplaceModel = dataContractSerializer.ReadObject(fileStream) as WorkplaceModel;
 
@@ -46,10 +44,8 @@ namespace EResultsLite.Serializers.WorkplaceSerializer
 				{
 					using (var fileStream = new IO.FileStream(FilePath, IO.FileMode.Open))
 					{
-						var dataContractSerializer = new DataContractSerializer(typeof(List<Course>), new DataContractSerializerSettings
-						{
-							DataContractSurrogate = new ImmutableSurrogateSerializer()
-						});
+						var dataContractSerializer = new DataContractSerializer(typeof(List<Course>));
+						dataContractSerializer.SetSerializationSurrogateProvider(new ImmutableSurrogateSerializer());
 						courses = dataContractSerializer.ReadObject(fileStream) as List<Course>;
 					}
 				}

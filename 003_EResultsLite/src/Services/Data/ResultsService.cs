@@ -700,11 +700,11 @@ namespace EResultsLite.Services.Data
                 case Result.ResultStatus.Valid:
                     return Status.Ok;
                 case Result.ResultStatus.MissingPunch:
-                    return Status.MissingPunch;
+                    return Status.Disq;
                 case Result.ResultStatus.DidNotFinish:
-                    return Status.DidNotFinish;
+                    return Status.Dnf;
                 case Result.ResultStatus.DidNotStart:
-                    return Status.DidNotStart;
+                    return Status.Dns;
                 case Result.ResultStatus.NoTime:
                     return Status.NoTime;
                 default:

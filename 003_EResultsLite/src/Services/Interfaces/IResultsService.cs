@@ -64,7 +64,7 @@ namespace EResultsLite.Services.Interfaces
         /// <param name="status">The status.</param>
         /// <returns></returns>
         Task<string> NewResultAsync(CardData cardData, Person competitor, DTO.Course course,
-            Result.ResultStatus status, string startTime, bool useCompetitorResultTime, Guid? copyResultsFromPersonId);
+            Result.ResultStatus status, string startTime, bool useCompetitorResultTime, Guid? copyResultsFromPersonId = null);
 
         /// <summary>
         /// In ResultsService, switching to or from NoTime also updates the competitor's NoTime

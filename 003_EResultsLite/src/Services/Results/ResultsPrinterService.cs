@@ -94,9 +94,9 @@ namespace EResultsLite.Services.Results
             {
                 return;
             }
-            // Only the AtResult trigger prints on a new result; punches are printed from
+            // Only the AfterResults trigger prints on a new result; punches are printed from
             // OnCardRead under AtPunch.
-            if (_settingsService.GetPrintTrigger() != SettingsService.PrintTrigger.AtResult)
+            if (_settingsService.GetPrintTrigger() != SettingsService.PrintTrigger.AfterResults)
             {
                 return;
             }

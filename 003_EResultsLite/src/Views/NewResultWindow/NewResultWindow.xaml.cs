@@ -90,7 +90,7 @@ namespace EResultsLite.Views.NewResultWindow
             // reports success.
             if (vm.ConfirmSave())
             {
-                _queryDialogService.YesNoConfirm(Resources.ConfirmNewResult, async () =>
+                _queryDialogService.YesNoConfirm(Properties.Resources.ConfirmNewResult, async () =>
                 {
                     var saveOk = await vm.SaveAsync();
 
@@ -110,7 +110,7 @@ namespace EResultsLite.Views.NewResultWindow
         private void Cancel_Button_Click(object sender, RoutedEventArgs e)
         {
             // Closes only after the operator confirms.
-            _queryDialogService.YesNoConfirm(Resources.ConfirmNewResultCancel, () => Close());
+            _queryDialogService.YesNoConfirm(Properties.Resources.ConfirmNewResultCancel, () => Close());
         }
     }
 }

@@ -105,7 +105,7 @@ namespace EResultsLite.Views.StartView
                         _eventAggregator.GetEvent<RegistrationsFetchStartedEvent>().Publish(string.Empty);
                         var ret = await _spService.GetRegistrations(_eventId);
 
-                        if (ret.Item2 == SPErrors.Success)
+                        if (ret.Item2 == SPErrors.None)
                         {
                             LogDuplicates(ret.Item1);
                             // Duplicates are logged first, then removed with

@@ -553,10 +553,10 @@ namespace EResultsLite.Views.StartView.AddView
                 sb.AppendLine();
                 sb.AppendLine(Resources.AddToRegisterGdprText);
 
-                // Otherwise the save is passed as the withConfirm callback of a yes/no dialog, so
+                // Otherwise the save is passed as the yes callback of a yes/no dialog, so
                 // it runs from the dialog rather than being awaited here.
                 _queryDialogService.YesNoConfirm(sb.ToString(),
-                    withConfirm: async () => { await _personRegisterService.AddPersonAsync(person, saveCardNo); });
+                    yesCallback: async () => { await _personRegisterService.AddPersonAsync(person, saveCardNo); });
             }
         }
 
