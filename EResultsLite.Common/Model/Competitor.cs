@@ -1,7 +1,10 @@
 /*
  * A competitor of the competition as stored in the workplace file. Instances are not changed once
- * made: an edit builds a new Competitor with every field given. The Type numbering matches the
- * person register's stored person type; its other names are the same "no type" value.
+ * made: an edit builds a new Competitor with every field given, and Updated is stamped with the
+ * local time at which that instance was made. SportId is not a constructor argument, so only a
+ * loaded workplace file can give it a value. The Type numbering matches the person register's
+ * stored person type; its other names are other spellings of those five values, several of them
+ * of the same "no type" value.
  */
 using System;
 using System.Runtime.Serialization;
@@ -20,7 +23,15 @@ namespace EResultsLite.Common.Model
             Woman,
             NotSelected = Unknown,
             Unidentified = Unknown,
-            Unspecified = Unknown
+            Unspecified = Unknown,
+            Unset = Unknown,
+            Normal = Unknown,
+            Competitor = Unknown,
+            InsertedBySPsarjat = Unknown,
+            WrongPunch = Boy,
+            Punch = Girl,
+            Rental = Man,
+            PreliminaryRank = Woman
         }
 
         [DataMember] public Guid Id { get; private set; }
@@ -39,6 +50,8 @@ namespace EResultsLite.Common.Model
         [DataMember] public Type CompetitorType { get; private set; }
         [DataMember] public DateTime? SetAsStarted { get; private set; }
         [DataMember] public DateTime Created { get; private set; }
+        [DataMember] public DateTime Updated { get; private set; }
+        [DataMember] public string SportId { get; private set; }
 
         public Competitor(Guid id, string name, string club, int card, bool noTime, bool loanCard, bool noNameInResults,
             string phoneNumber, string identifier, string paidAmount, string registrationTime, TimeSpan? startTime,
@@ -60,6 +73,7 @@ namespace EResultsLite.Common.Model
             CompetitorType = competitorType;
             SetAsStarted = setAsStarted;
             Created = created;
+            Updated = DateTime.Now;
         }
 
         /// <summary>

@@ -56,7 +56,8 @@ namespace EResultsLite.PersonRegister.Model
 
         /// <summary>
         /// The order of these members fixes the stored int values of Type. Reordering them would
-        /// change the meaning of stored records.
+        /// change the meaning of stored records. The last five are other names of the first five,
+        /// as the application spells them.
         /// </summary>
         public enum PersonType
         {
@@ -64,7 +65,12 @@ namespace EResultsLite.PersonRegister.Model
             Boy,
             Girl,
             Man,
-            Woman
+            Woman,
+            Normal = Unknown,
+            WrongPunch = Boy,
+            Punch = Girl,
+            Rental = Man,
+            PreliminaryRank = Woman
         }
     }
 }

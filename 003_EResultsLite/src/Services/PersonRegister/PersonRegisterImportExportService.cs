@@ -128,8 +128,8 @@ namespace EResultsLite.Services.PersonRegister
         /// <summary>
         /// Each import reads from its source, then hands the clubs and persons to the repository,
         /// and Wait(_token) blocks this thread-pool thread until that step ends or the token is
-        /// cancelled. IRMA imports set the loan-card flag while CSV imports do not, and the file
-        /// path is used only for CSV.
+        /// cancelled. IRMA imports also update clubs already in the register while CSV imports do
+        /// not, and the file path is used only for CSV.
         /// </summary>
         private void DoImport(PersonRegisterImportTypes type, string filePath)
         {
@@ -142,7 +142,7 @@ namespace EResultsLite.Services.PersonRegister
                             task.Result.Clubs, 
                             task.Result.Persons, 
                             _token, 
-                            setLoanCard: true), 
+                            updateClubs: true), 
                         _token)
                     .Wait(_token);
             }
@@ -155,7 +155,7 @@ namespace EResultsLite.Services.PersonRegister
                             task.Result.Clubs, 
                             task.Result.Persons, 
                             _token,
-                            setLoanCard: false), 
+                            updateClubs: false), 
                         _token)
                     .Wait(_token);
             }
