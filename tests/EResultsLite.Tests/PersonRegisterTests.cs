@@ -15,25 +15,6 @@ namespace EResultsLite.Tests
 {
     public class PersonRegisterTests
     {
-        private class NullLogger : ILogger
-        {
-            public void Debug(string message) { }
-            public void Error(string message) { }
-            public void Error(MethodBase method, Exception ex) { }
-            public void Error(MethodBase method, string message) { }
-            public void Error(string message, Exception ex) { }
-            public void Error(MethodBase method, string message, Exception ex) { }
-            public void Info(string message) { }
-        }
-
-        private class NullNotifier : INotifierService
-        {
-            public void Critical(string message) { }
-            public void Error(string message) { }
-            public void Info(string message) { }
-            public void Warning(string message) { }
-        }
-
         [Fact]
         public async Task CsvImportIsStoredAndSearchable()
         {
