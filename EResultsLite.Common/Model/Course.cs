@@ -6,6 +6,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
+using System.Linq;
 using System.Runtime.Serialization;
 
 namespace EResultsLite.Common.Model
@@ -31,10 +32,23 @@ namespace EResultsLite.Common.Model
         [DataMember]
         public List<Control> Controls { get; set; }
 
-        [DataMember]
         public ImmutableList<Competitor> Competitors { get; private set; } = ImmutableList<Competitor>.Empty;
-        [DataMember]
         public ImmutableList<CourseResult> Results { get; private set; } = ImmutableList<CourseResult>.Empty;
+
+        // The files hold the two immutable lists as plain lists.
+        [DataMember(Name = "Competitors")]
+        private List<Competitor> CompetitorList
+        {
+            get => Competitors.ToList();
+            set => Competitors = value?.ToImmutableList() ?? ImmutableList<Competitor>.Empty;
+        }
+
+        [DataMember(Name = "Results")]
+        private List<CourseResult> ResultList
+        {
+            get => Results.ToList();
+            set => Results = value?.ToImmutableList() ?? ImmutableList<CourseResult>.Empty;
+        }
 
         public Course()
         {

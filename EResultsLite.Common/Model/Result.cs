@@ -42,13 +42,19 @@ namespace EResultsLite.Common.Model
             Pcard64,
             ManualSport,
             ManualEmit,
-            SportIdent
+            SportIdent = Pcard64
         }
 
         [DataMember] public ResultStatus Status { get; private set; }
         [DataMember] public DateTime CardReadTime { get; private set; }
         [DataMember] public int Time { get; private set; }
-        [DataMember] public ImmutableList<Punch> Punches { get; private set; }
+        public ImmutableList<Punch> Punches { get; private set; }
+        [DataMember(Name = "Punches")]
+        private List<Punch> PunchList
+        {
+            get => Punches.ToList();
+            set => Punches = value?.ToImmutableList() ?? ImmutableList<Punch>.Empty;
+        }
         [DataMember] public string CardContent { get; private set; }
         [DataMember] public ResultType Type { get; private set; }
 
