@@ -20,9 +20,10 @@ namespace EResultsLite.Tests
     internal class NullNotifier : INotifierService
     {
         public List<string> Errors { get; } = new List<string>();
+        public List<string> Infos { get; } = new List<string>();
         public void Critical(string message) => Errors.Add(message);
         public void Error(string message) => Errors.Add(message);
-        public void Info(string message) { }
+        public void Info(string message) => Infos.Add(message);
         public void Warning(string message) { }
     }
 }

@@ -1,0 +1,80 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using EResults.CardDataManagement.DataParser;
+using EResults.CardDataManagement.Model;
+using EResultsLite.Common;
+using EResultsLite.Common.Model;
+using EResultsLite.DTO;
+using EResultsLite.Events;
+using EResultsLite.Services.CardReading;
+using EResultsLite.Services.Interfaces;
+using EResultsLite.Views.CardReaderSimulatorWindow;
+using Microsoft.Practices.Unity;
+using Prism.Events;
+using Xunit;
+
+namespace EResultsLite.Tests
+{
+    /// <summary>The program's container with a new competition file of one course and one runner.</summary>
+    internal class TestProgram
+    {
+        public IUnityContainer Container { get; } = new UnityContainer();
+        public NullNotifier Notifier { get; } = new NullNotifier();
+        public DTO.Course Course { get; private set; }
+        public Person Runner { get; } = new Person { Name = "Aino Rastas", Club = "OK Testi", Card = 12345 };
+
+        public T Get<T>() => Container.Resolve<T>();
+
+        public static async Task<TestProgram> StartAsync(string extension = ".json")
+        {
+            var program = new TestProgram();
+            program.Container.RegisterInstance<INotifierService>(program.Notifier);
+            program.Container.RegisterType<ICardReaderService, CardReaderService>(new ContainerControlledLifetimeManager());
+            ContainerSetup.RegisterServices(program.Container);
+            var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + extension);
+            Assert.True(await program.Get<IWorkplaceService>().NewCompetitionAsync(path, new Competition { Name = "Cup" }));
+            program.Course = program.Get<ICoursesService>().CreateNewCourse(new[] { new EResults.CardDataManagement.Model.Punch { Code = "31" }, new EResults.CardDataManagement.Model.Punch { Code = "32" } });
+            Assert.True(await program.Get<IPersonService>().AddPersonToCourseAsync(program.Runner, program.Course));
+            return program;
+        }
+    }
+
+    public class CardReadingTests
+    {
+        [Theory]
+        [InlineData("31,100,45,150,32,200,250,300", Result.ResultStatus.Valid, 200)]
+        [InlineData("31,100,250,300", Result.ResultStatus.MissingPunch, 0)]
+        public async Task SimulatedCardGivesTheRunnerAResultOnTheirCourse(string punches, Result.ResultStatus status, int time)
+        {
+            var program = await TestProgram.StartAsync();
+            CardData read = null;
+            program.Get<IEventAggregator>().GetEvent<CardReadEvent>().Subscribe(d => read = d);
+            var simulator = new CardReaderSimulatorWindowViewModel(program.Get<IEventAggregator>()) { CardNo = 12345, Punches = punches };
+
+            simulator.PunchCommand.Execute();
+
+            Assert.Equal(CardReaderType.SportIdentAir, read.CardType);
+            var person = Assert.Single(program.Get<IPersonService>().Find(read.CardNo));
+            Assert.True(await program.Get<IResultsService>().NewResultAsync(read, person, program.Course));
+            var result = program.Get<IResultsService>().GetPersonResult(person.Id).Result;
+            Assert.Equal(status, result.Status);
+            Assert.Equal(time, result.Time);
+        }
+
+        [Fact]
+        public async Task ReaderWithoutDeviceIsReportedAsNotStarted()
+        {
+            var program = await TestProgram.StartAsync();
+            var status = new TaskCompletionSource<CardReaderStatusChangedEventArgs>();
+            program.Get<IEventAggregator>().GetEvent<CardReaderStatusChangedEvent>().Subscribe(s => status.TrySetResult(s));
+            program.Get<ICardReaderService>();
+
+            program.Get<ICardReaderSettingsService>().SetCardReaderType(CardReaderTypeUi.Sport9600Com);
+
+            Assert.False((await status.Task.WaitAsync(TimeSpan.FromSeconds(10))).Connected);
+            Assert.Contains(Properties.Resources.CardReaderStartFailed, program.Notifier.Infos);
+        }
+    }
+}
