@@ -14,10 +14,6 @@ namespace EResultsLite.Tests
         [Fact]
         public async Task ResultPrintersAreLoadedFromThePluginsFolder()
         {
-            var folder = Path.Combine(AppContext.BaseDirectory, "plugins", "ResultsPrinter");
-            Directory.CreateDirectory(folder);
-            File.Copy(Path.Combine(AppContext.BaseDirectory, "EResultsLite.Plugins.dll"), Path.Combine(folder, "EResultsLite.Plugins.dll"), true);
-
             var printers = (await new PluginsService().ResolvePluginsAsync<IResultsPrinter>()).ToList();
 
             Assert.Contains("Brother", Assert.Single(printers).PrinterName);

@@ -4,6 +4,9 @@ using System.Reflection;
 using EResultsLite.Common;
 using EResultsLite.Common.Logger;
 
+// The tests share the program's settings file and the user's settings, so they run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace EResultsLite.Tests
 {
     internal class NullLogger : ILogger
