@@ -8,6 +8,7 @@ using EResultsLite.Common;
 using EResultsLite.Common.Model;
 using EResultsLite.DTO;
 using EResultsLite.Events;
+using EResultsLite.Services;
 using EResultsLite.Services.CardReading;
 using EResultsLite.Services.Interfaces;
 using EResultsLite.Views.CardReaderSimulatorWindow;
@@ -32,7 +33,9 @@ namespace EResultsLite.Tests
             var program = new TestProgram();
             program.Container.RegisterInstance<INotifierService>(program.Notifier);
             program.Container.RegisterType<ICardReaderService, CardReaderService>(new ContainerControlledLifetimeManager());
+            program.Container.RegisterType<IQueryDialogService, QueryDialogService>(new ContainerControlledLifetimeManager());
             ContainerSetup.RegisterServices(program.Container);
+            ContainerSetup.StartBackgroundServices(program.Container);
             var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + extension);
             Assert.True(await program.Get<IWorkplaceService>().NewCompetitionAsync(path, new Competition { Name = "Cup" }));
             program.Course = program.Get<ICoursesService>().CreateNewCourse(new[] { new EResults.CardDataManagement.Model.Punch { Code = "31" }, new EResults.CardDataManagement.Model.Punch { Code = "32" } });
