@@ -187,7 +187,7 @@ namespace EResultsLite.Mobile
                 else
                 {
                     string exeDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                    string zipDownloadPath = exeDir + "\\tmpblob.zip";
+                    string zipDownloadPath = Path.Combine(exeDir, "tmpblob.zip");
                     await blob.DownloadToFileAsync(zipDownloadPath, FileMode.Create, cancelToken);
                     // Extraction problems other than the final copy throw and end as UnknownError
                     // through the general catch; a failed copy returns false and gives
@@ -225,7 +225,7 @@ namespace EResultsLite.Mobile
             {
                 string exeDir =
                     Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
-                string personRegisterFile = exeDir + "\\PersonRegister.db";
+                string personRegisterFile = Path.Combine(exeDir, "PersonRegister.db");
                 if (!File.Exists(personRegisterFile))
                 {
                     return BlobErrors.FileNotFound;
@@ -248,7 +248,7 @@ namespace EResultsLite.Mobile
                 {
                     // Any exception in this block, cancellation included, is caught below and only
                     // logged, so it never changes the returned result.
-                    string sqlitePath = exeDir + "\\register.sqlite";
+                    string sqlitePath = Path.Combine(exeDir, "register.sqlite");
                     // The export is written next to the executable, then zipped to a temp file;
                     // both local files are removed after the upload.
                     SqliteExporter.ExportRegister(personRegisterFile, sqlitePath);
@@ -468,7 +468,7 @@ namespace EResultsLite.Mobile
 
             // create temporary folder for archive
             string exeDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            string extractToDirPath = exeDir + "\\tempdir";
+            string extractToDirPath = Path.Combine(exeDir, "tempdir");
             if (Directory.Exists(extractToDirPath))
             {
                 Directory.Delete(extractToDirPath, true);
