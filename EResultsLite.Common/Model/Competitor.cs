@@ -1,8 +1,8 @@
 /*
  * A competitor of the competition as stored in the workplace file. Instances are not changed once
  * made: an edit builds a new Competitor with every field given, and Updated is stamped with the
- * local time at which that instance was made. SportId is not a constructor argument, so only a
- * loaded workplace file can give it a value. The Type numbering matches the person register's
+ * local time at which that instance was made. SportId, the registration service's id of the
+ * person, is the one optional constructor argument. The Type numbering matches the person register's
  * stored person type; its other names are other spellings of those five values, several of them
  * of the same "no type" value.
  */
@@ -55,7 +55,7 @@ namespace EResultsLite.Common.Model
 
         public Competitor(Guid id, string name, string club, int card, bool noTime, bool loanCard, bool noNameInResults,
             string phoneNumber, string identifier, string paidAmount, string registrationTime, TimeSpan? startTime,
-            TimeSpan? addTime, Type competitorType, DateTime? setAsStarted, DateTime created)
+            TimeSpan? addTime, Type competitorType, DateTime? setAsStarted, DateTime created, string sportId = null)
         {
             Id = id;
             Name = name;
@@ -74,6 +74,7 @@ namespace EResultsLite.Common.Model
             SetAsStarted = setAsStarted;
             Created = created;
             Updated = DateTime.Now;
+            SportId = sportId;
         }
 
         /// <summary>

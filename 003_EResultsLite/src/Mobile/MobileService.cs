@@ -118,7 +118,7 @@ namespace EResultsLite.Mobile
                                 }
 
                                 // The update keeps the competitor's Id, name, phone, identifier,
-                                // paid amount, times and creation stamp. It takes the club, card
+                                // paid amount, times, creation stamp and SportId. It takes the club, card
                                 // number and the NoTime, RentalCard and NoNameToResults flags from
                                 // the sign-up. The type also comes from the sign-up unless it is
                                 // NotSelected, and an existing non-default start mark wins over
@@ -141,7 +141,8 @@ namespace EResultsLite.Mobile
                                         existing.AddTime,
                                         registration.GetCompetitorType() == Competitor.Type.NotSelected ? existing.CompetitorType : registration.GetCompetitorType(),
                                         existing.SetAsStarted.HasValue && existing.SetAsStarted.Value != default ? existing.SetAsStarted : SetAsStarted,
-                                        existing.Created),
+                                        existing.Created,
+                                        existing.SportId),
                                     courseName));
                             }
                             // This flag is set only when neither a competitor nor a result matched
@@ -161,7 +162,7 @@ namespace EResultsLite.Mobile
                                 }
 
                                 // A new Rastilippu competitor gets a fresh Guid, the formatted
-                                // paid amount and the sign-up's registration time. Its start time
+                                // paid amount and the sign-up's registration time and SportId. Its start time
                                 // and add time are left null, and Created is the current local
                                 // time.
                                 competitorsToAdd.Add(
@@ -181,7 +182,8 @@ namespace EResultsLite.Mobile
                                         null,
                                         registration.GetCompetitorType(),
                                         SetAsStarted,
-                                        DateTime.Now),
+                                        DateTime.Now,
+                                        registration.SportId),
                                     courseRegistered));
                             }
                         }
@@ -228,7 +230,8 @@ namespace EResultsLite.Mobile
                                         null,
                                         registration.GetCompetitorType(),
                                         registration.SetAsStarted == default ? null : (DateTime?)registration.SetAsStarted,
-                                        DateTime.Now),
+                                        DateTime.Now,
+                                        registration.SportId),
                                     courseRegistered));
                             }
                             else
