@@ -1,5 +1,6 @@
 /*
- * Code-behind that only loads the view's XAML; the view holds no behavior of its own here.
+ * Code-behind that loads the view's XAML and hands the password box's text to the view model,
+ * since a password box offers no binding.
  */
 using System.Windows.Controls;
 using Microsoft.Practices.Prism.Mvvm;
@@ -15,6 +16,11 @@ namespace EResultsLite.Views.MobileView
         public MobileView()
         {
             InitializeComponent();
+        }
+
+        private void PasswordBox_PasswordChanged(object sender, System.Windows.RoutedEventArgs e)
+        {
+            ((MobileViewViewModel)DataContext).Password = passwordBox.Password;
         }
     }
 }
