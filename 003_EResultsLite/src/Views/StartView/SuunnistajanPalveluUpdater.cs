@@ -81,7 +81,7 @@ namespace EResultsLite.Views.StartView
             
         }
 
-        private async void UpdaterLoop()
+        private async Task UpdaterLoop()
         {
             while (true)
             {
