@@ -17,6 +17,7 @@ using EResultsLite.Services.Interfaces;
 using EResultsLite.Views.ProgressDialog;
 using EResultsLite.Views.StartView;
 using EResultsLite.Views.StartView.StatusView;
+using EResultsLite.Views.SuunnistajanPalveluView;
 using Microsoft.Practices.Unity;
 using Prism.Events;
 using Xunit;
@@ -138,6 +139,24 @@ namespace EResultsLite.Tests
             Assert.Equal(("Virta Aino", 123456, "1.5.2025 9.05.00"), (competitor.Name, competitor.Card, competitor.RegistrationTime));
             Assert.Contains(_logger.Messages, m => m.Contains("duplikaatteja"));
             GC.KeepAlive(status);
+        }
+
+        [Fact]
+        public async Task EventChosenInTheTabBecomesANewCompetition()
+        {
+            _server.Store.EventSeries[1] = new Stub.EventSeries { Id = 1, Name = "Iltarastit 2025", OpeningDate = "2025-05-01", ClosingDate = "2025-09-30" };
+            var (_, key) = await OpenCompetition();
+            _server.Start(_url, key);
+            var tab = _container.Resolve<SuunnistajanPalveluViewViewModel>();
+            Competition requested = null;
+            Event<NewSPCompetitionFileRequestEvent>().Subscribe(c => requested = c, ThreadOption.PublisherThread, true);
+
+            Event<ProgramOpenedEvent>().Publish(string.Empty);
+            await Until(() => tab.Events.Any());
+            tab.SelectedEvent = tab.Events.Single();
+            tab.NewCompetitionCommand.Execute();
+
+            Assert.Equal((EventUuid.ToString(), "Iltarastit", "1.6.2025"), (requested.Id, requested.Name, requested.Date));
         }
 
         [Fact]
