@@ -24,9 +24,10 @@ namespace EResultsLite.Tests
     {
         public List<string> Errors { get; } = new List<string>();
         public List<string> Infos { get; } = new List<string>();
+        public List<string> Warnings { get; } = new List<string>();
         public void Critical(string message) => Errors.Add(message);
         public void Error(string message) => Errors.Add(message);
         public void Info(string message) => Infos.Add(message);
-        public void Warning(string message) { }
+        public void Warning(string message) => Warnings.Add(message);
     }
 }

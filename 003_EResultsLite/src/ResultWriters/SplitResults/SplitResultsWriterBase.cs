@@ -93,7 +93,7 @@ namespace EResultsLite.ResultWriters.SplitResults
             }
         }
 
-        private static bool ShowPersonInResults(SplitResultLine result)
+        protected static bool ShowPersonInResults(SplitResultLine result)
         {
             if (result.Person.ResultStatus.HasValue)
             {
@@ -136,7 +136,7 @@ namespace EResultsLite.ResultWriters.SplitResults
             };
         }
 
-        private string GetName(Person person)
+        protected string GetName(Person person)
         {
             if (person.NoNameInResults)
             {

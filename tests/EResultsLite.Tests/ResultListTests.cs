@@ -1,0 +1,124 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Xml.Linq;
+using EResults.CardDataManagement.DataParser;
+using EResultsLite.Common.Model;
+using EResultsLite.DTO;
+using EResultsLite.ResultWriters;
+using EResultsLite.Services.Interfaces;
+using EResultsLite.Views.MenuView;
+using EResultsLite.Views.NewResultWindow;
+using Xunit;
+using CardData = EResults.CardDataManagement.Model.CardData;
+
+namespace EResultsLite.Tests
+{
+    public class ResultListTests
+    {
+        /// <summary>The runner on 12345 finishes in 3:20, a second runner from Club B in 2:30.</summary>
+        private static async Task<TestProgram> ProgramWithTwoResultsAsync()
+        {
+            var program = await TestProgram.StartAsync();
+            var persons = program.Get<IPersonService>();
+            await persons.AddPersonToCourseAsync(new Person { Name = "Bertta Nopea", Club = "Club B", Card = 222 }, program.Course);
+            foreach (var (card, time) in new[] { (12345, 200), (222, 150) })
+            {
+                var data = new CardData { CardNo = card, CardType = CardReaderType.SportIdent, CardReadTime = DateTime.Now,
+                    Punches = new[] { ("31", time / 2), ("32", time), ("250", time + 10) }.Select(p => new EResults.CardDataManagement.Model.Punch { Code = p.Item1, Time = p.Item2 }).ToList() };
+                Assert.True(await program.Get<IResultsService>().NewResultAsync(data, persons.Find(card).Single(), program.Course));
+            }
+            return program;
+        }
+
+        [Theory]
+        [InlineData("Final", "Csv")]
+        [InlineData("Final", "Html")]
+        [InlineData("Final", "Text")]
+        [InlineData("Split", "Csv")]
+        [InlineData("Split", "Html")]
+        [InlineData("Split", "Text")]
+        [InlineData("Press", "Text")]
+        public async Task MenuWritesEachResultListIntoTheResultsFolder(string list, string fileType)
+        {
+            var program = await ProgramWithTwoResultsAsync();
+            var menu = program.Get<MenuViewViewModel>();
+            menu.ResultSettings.FilePath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(menu.ResultSettings.FilePath);
+            menu.ResultSettings.IncludeClubInformation = true;
+
+            if (list == "Final") menu.CreateFinalResultsCommand.Execute(fileType);
+            if (list == "Split") menu.CreateSplitResultsCommand.Execute(fileType);
+            if (list == "Press") menu.CreatePressResultsCommand.Execute();
+            for (var i = 0; i < 50 && !program.Notifier.Infos.Contains(Properties.Resources.CreateResultsDone); i++) await Task.Delay(100);
+
+            var name = list == "Split" ? menu.ResultSettings.SplitResultsFileName : menu.ResultSettings.FinalResultsFileName;
+            var text = File.ReadAllText(menu.ResultSettings.FilePath + "\\" + name + (fileType == "Text" ? ".txt" : "." + fileType.ToLowerInvariant()));
+            Assert.True(text.IndexOf("Nopea") < text.IndexOf("Rastas"), text);
+            Assert.Equal(list != "Split", text.Contains("Club B"));
+            Assert.Contains(list == "Press" ? "02.30" : "2:30", text);
+            Assert.Contains(list == "Press" ? "03.20" : "3:20", text);
+        }
+
+        [Fact]
+        public async Task ResultListsHonourTheirOptions()
+        {
+            var program = await ProgramWithTwoResultsAsync();
+            program.Get<IResultsService>().UpdateStatus(program.Get<IPersonService>().Find(222).Single().Id, Result.ResultStatus.NoTime);
+            var settings = new ResultWriteSettings { Type = ResultWriteSettings.ResultType.Final, File = ResultWriteSettings.FileType.Text };
+            string Write() => program.Get<ICreateResultsWriters>().Create(settings).WriteResults(
+                program.Get<IWorkplaceService>().GetCourses().Where(c => c.Editable), new Competition(), settings);
+
+            var plain = Write();
+            settings.IncludeNoTime = true;
+            settings.FirstNameFirst = true;
+            var withOptions = Write();
+            settings.File = ResultWriteSettings.FileType.Csv;
+            settings.CsvDelimiter = "|";
+            var csv = Write();
+
+            Assert.Contains("Aino Rastas", plain);
+            Assert.DoesNotContain("Nopea", plain);
+            Assert.Contains("Rastas Aino", withOptions);
+            Assert.Contains("Nopea", withOptions);
+            Assert.Contains("Course A|0|Rastas Aino|12345|1|0:03:20|", csv);
+        }
+
+        [Fact]
+        public async Task IofXmlAndOGraphExportsHoldEachResult()
+        {
+            var program = await ProgramWithTwoResultsAsync();
+            var (xml, applet) = (Path.GetTempFileName(), Path.GetTempFileName());
+
+            Assert.True(await program.Get<IExportService>().ExportAsIofXmlAsync(xml));
+            Assert.True(await program.Get<IExportService>().ExportAsOGraphAppletAsync(applet));
+
+            var results = XDocument.Load(xml).Descendants().Where(e => e.Name.LocalName == "PersonResult").ToList();
+            Assert.Equal(2, results.Count);
+            Assert.Contains(results, r => r.Value.Contains("Nopea") && r.Value.Contains("150"));
+            Assert.Contains("Rastas", File.ReadAllText(applet));
+            Assert.False(await program.Get<IExportService>().ExportAsIofXmlAsync(Path.Combine(xml, "no", "such")));
+        }
+
+        [Fact]
+        public async Task ManualResultIsStoredAndListed()
+        {
+            var program = await TestProgram.StartAsync();
+            var window = program.Get<NewResultWindowViewModel>();
+            Assert.True(await window.ShowAsync(null, null, program.Course.Name));
+            window.SelectedCompetitor.Name = "Manu Aali";
+            window.SelectedCompetitor.LoanCard = true;
+            window.ResultTime = "45:07";
+            window.SelectedStatus = Result.ResultStatus.Valid;
+
+            Assert.True(await window.SaveAsync());
+
+            var listed = (await program.Get<IResultsService>().LoadResultsAsync()).Single(p => p.Name == "Manu Aali");
+            Assert.Equal((Result.ResultStatus?)Result.ResultStatus.Valid, listed.ResultStatus);
+            Assert.Equal(2707, listed.Result);
+            program.Get<IResultNotifierService>().NotifyNewResult(program.Get<IResultsService>().GetPersonResult(listed.Id));
+            Assert.Equal(Properties.Resources.LoanCard.ToUpper(), Assert.Single(program.Notifier.Warnings));
+        }
+    }
+}
