@@ -1,11 +1,19 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using EResultsLite.Common;
 using EResultsLite.Common.Logger;
+using EResultsLite.Common.Model;
+using EResultsLite.Common.ServerEnvironment;
+using EResultsLite.DTO;
+using EResultsLite.PersonRegister;
+using EResultsLite.Services.Interfaces;
 using EResultsLite.PersonRegister.ImportHandlers;
 using EResultsLite.PersonRegister.Model;
 using EResultsLite.PersonRegister.Repository.LiteDB;
@@ -38,6 +46,78 @@ namespace EResultsLite.Tests
             var byCard = await repository.FindAsync(23456);
             Assert.Equal("Korhonen Liisa", Assert.Single(byCard.FoundPersons).Name);
             Assert.Single((await repository.FindLoanCardsAsync()).FoundPersons);
+        }
+
+        private static async Task<(IPersonRegisterImportExportService, IPersonRegisterService)> EmptyRegisterAsync()
+        {
+            var program = await TestProgram.StartAsync();
+            await program.Get<IPersonRegisterService>().ClearRegisterAsync();
+            return (program.Get<IPersonRegisterImportExportService>(), program.Get<IPersonRegisterService>());
+        }
+
+        private static async Task<string[]> SearchAsync(IPersonRegisterService register, params string[] terms) =>
+            (await Task.WhenAll(terms.Select(t => register.SearchPeopleAsync(t, CancellationToken.None)))).SelectMany(r => r.FoundPersons)
+                .Select(p => $"{p.Name}/{p.Club}/{p.Card}/{p.LoanCard}").OrderBy(p => p).ToArray();
+
+        [Fact]
+        public async Task RegisterDownloadedFromTheServerIsSearchableAndAFailedDownloadImportsNothing()
+        {
+            var folder = Directory.CreateTempSubdirectory().FullName;
+            File.WriteAllLines(Path.Combine(folder, "seurat.csv"), new[] { "name;short;area", "Orienteering Club;OK;Area", "broken" });
+            File.WriteAllLines(Path.Combine(folder, "valiranki.csv"), new[] { "Ranking;2026;S",
+                "L1;Matti;Virtanen;H;1980;OK;100;x;12345", "L2;Liisa;Korhonen;D;2015;OK;90", "malformed line" });
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            var (importExport, register) = await EmptyRegisterAsync();
+
+            using (new IrmaStub.IrmaServer($"http://localhost:{port}/", folder))
+            {
+                ServerAddresses.IrmaBaseUrl = $"http://localhost:{port}";
+                Assert.Equal(string.Empty, await importExport.ImportAsync(PersonRegisterImportTypes.IRMA, null));
+            }
+
+            Assert.Equal(new[] { "Korhonen Liisa/OK/0/False", "Virtanen Matti/OK/12345/False" }, await SearchAsync(register, "OK"));
+            Assert.Equal("Virtanen Matti", Assert.Single((await register.FindAsync(12345)).FoundPersons).Name);
+            Assert.Single(await SearchAsync(register, "Korhonen"));
+
+            Assert.NotEqual(string.Empty, await importExport.ImportAsync(PersonRegisterImportTypes.IRMA, null));
+            Assert.Equal(2, (await register.SearchPeopleAsync("OK", CancellationToken.None)).TotalCount);
+        }
+
+        [Fact]
+        public async Task RegisterExportedAndImportedBackHoldsTheSamePersons()
+        {
+            var (importExport, register) = await EmptyRegisterAsync();
+            var file = Path.GetTempFileName();
+            File.WriteAllLines(file, new[] { "ID1;12345;Virtanen;Matti;OK Test;;;3;0", "ID2;23456;Korhonen;Liisa;Club B;;;1;1", "ID3;x;Bad;Card;Club;;;1;1" });
+            Assert.Equal(string.Empty, await importExport.ImportAsync(PersonRegisterImportTypes.LITE_CSV, file));
+            var imported = await SearchAsync(register, "Korhonen", "Virtanen", "Bad");
+
+            Assert.Equal(string.Empty, await importExport.ExportAsync(file));
+            await register.ClearRegisterAsync();
+            Assert.Equal(string.Empty, await importExport.ImportAsync(PersonRegisterImportTypes.LITE_CSV, file));
+
+            Assert.Equal(new[] { "Korhonen Liisa/Club B/23456/True", "Virtanen Matti/OK Test/12345/False" }, imported);
+            Assert.Equal(imported, await SearchAsync(register, "Korhonen", "Virtanen", "Bad"));
+            Assert.Equal(Competitor.Type.Woman, Assert.Single((await register.FindAsync(23456)).FoundPersons).Type);
+        }
+
+        [Fact]
+        public async Task PersonEditedAndRemovedInManagementIsSoInSearch()
+        {
+            var (_, register) = await EmptyRegisterAsync();
+            var person = new Person { Name = "Nieminen Pekka", Club = "Other", Type = Competitor.Type.Man };
+            await register.AddPersonAsync(person, 777);
+
+            person.Club = "New Club";
+            person.Card = 778;
+            await register.UpdatePersonAsync(person);
+            Assert.Equal(new[] { "Nieminen Pekka/New Club/778/False" }, await SearchAsync(register, "Nieminen"));
+
+            await register.DeletePersonAsync(person);
+            Assert.Empty(await SearchAsync(register, "Nieminen"));
         }
     }
 }

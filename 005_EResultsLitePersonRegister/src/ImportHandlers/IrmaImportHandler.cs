@@ -28,8 +28,8 @@ namespace EResultsLite.PersonRegister.ImportHandlers
         /// <summary>
         /// Import appends the query "?laji=S" to rankiUrl, while clubsUrl is used as it stands.
         /// </summary>
-        private const string rankiUrl = @"https://irma.suunnistusliitto.fi/haku/valiranki";
-        private const string clubsUrl = @"https://irma.suunnistusliitto.fi/haku/seurat";
+        private static string rankiUrl => ServerAddresses.IrmaBaseUrl + "/haku/valiranki";
+        private static string clubsUrl => ServerAddresses.IrmaBaseUrl + "/haku/seurat";
 
         /// <summary>
         /// This nationality is given to every club read from the club list.

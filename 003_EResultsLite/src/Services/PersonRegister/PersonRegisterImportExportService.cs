@@ -15,6 +15,7 @@ using EResults.UtilityClasses;
 using EResultsLite.Common.Logger;
 using EResultsLite.PersonRegister;
 using EResultsLite.PersonRegister.ImportHandlers;
+using EResultsLite.PersonRegister.Model;
 using EResultsLite.PersonRegister.Repository;
 using EResultsLite.Properties;
 using EResultsLite.Services.Interfaces;
@@ -107,7 +108,7 @@ namespace EResultsLite.Services.PersonRegister
                                        $"{person.ClubName};" +
                                        $";" +
                                        $";" +
-                                       $"{person.Type};";
+                                       $"{ToFileTypeCode((RegisterPerson.PersonType)person.Type)};";
                             line += person.LoanCard ? "1;" : "0;";
                             await file.WriteLineAsync(line);
                         }
@@ -131,6 +132,22 @@ namespace EResultsLite.Services.PersonRegister
         /// cancelled. IRMA imports also update clubs already in the register while CSV imports do
         /// not, and the file path is used only for CSV.
         /// </summary>
+        /// <summary>
+        /// The stored person type written as the Lite CSV import reads it back: 1 woman, 2 girl, 3 man,
+        /// 4 boy and 0 for any other; the stored numbers differ from these codes.
+        /// </summary>
+        private static int ToFileTypeCode(RegisterPerson.PersonType type)
+        {
+            switch (type)
+            {
+                case RegisterPerson.PersonType.Woman: return 1;
+                case RegisterPerson.PersonType.Girl: return 2;
+                case RegisterPerson.PersonType.Man: return 3;
+                case RegisterPerson.PersonType.Boy: return 4;
+                default: return 0;
+            }
+        }
+
         private void DoImport(PersonRegisterImportTypes type, string filePath)
         {
             if (type == PersonRegisterImportTypes.IRMA)
