@@ -102,6 +102,27 @@ namespace EResultsLite.Tests
         }
 
         [Fact]
+        public async Task ResultsAreEditedShownWithSplitsAndDeleted()
+        {
+            var program = await ProgramWithTwoResultsAsync();
+            var results = program.Get<IResultsService>();
+            var id = program.Get<IPersonService>().Find(12345).Single().Id;
+
+            results.UpdateResultTime(id, "1:40");
+            results.UpdateStatus(program.Get<IPersonService>().Find(222).Single().Id, Result.ResultStatus.Disqualified);
+            var listed = (await results.LoadResultsAsync()).ToList();
+            var splits = results.GetSplitTimeData(id);
+
+            Assert.Equal((1, "0:01:40"), (listed.Single(p => p.Id == id).Position, listed.Single(p => p.Id == id).ResultTime));
+            Assert.Equal(Result.ResultStatus.Disqualified, listed.Single(p => p.Card == 222).ResultStatus);
+            Assert.Equal("31,32", splits.CourseControls);
+            Assert.Equal(new[] { "31", "32" }, splits.Punches.Select(p => p.PunchCode));
+            Assert.Throws<ArgumentException>(() => results.UpdateResultTime(id, "soon"));
+            await results.DeleteResultAsync(listed.Single(p => p.Id == id));
+            Assert.Single(await results.LoadResultsAsync());
+        }
+
+        [Fact]
         public async Task ManualResultIsStoredAndListed()
         {
             var program = await TestProgram.StartAsync();
