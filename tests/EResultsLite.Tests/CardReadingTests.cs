@@ -1,49 +1,18 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using EResults.CardDataManagement.DataParser;
 using EResults.CardDataManagement.Model;
-using EResultsLite.Common;
 using EResultsLite.Common.Model;
 using EResultsLite.DTO;
 using EResultsLite.Events;
-using EResultsLite.Services;
-using EResultsLite.Services.CardReading;
 using EResultsLite.Services.Interfaces;
 using EResultsLite.Views.CardReaderSimulatorWindow;
-using Microsoft.Practices.Unity;
 using Prism.Events;
 using Xunit;
 
 namespace EResultsLite.Tests
 {
-    /// <summary>The program's container with a new competition file of one course and one runner.</summary>
-    internal class TestProgram
-    {
-        public IUnityContainer Container { get; } = new UnityContainer();
-        public NullNotifier Notifier { get; } = new NullNotifier();
-        public DTO.Course Course { get; private set; }
-        public Person Runner { get; } = new Person { Name = "Aino Rastas", Club = "OK Testi", Card = 12345 };
-
-        public T Get<T>() => Container.Resolve<T>();
-
-        public static async Task<TestProgram> StartAsync(string extension = ".json")
-        {
-            var program = new TestProgram();
-            program.Container.RegisterInstance<INotifierService>(program.Notifier);
-            program.Container.RegisterType<ICardReaderService, CardReaderService>(new ContainerControlledLifetimeManager());
-            program.Container.RegisterType<IQueryDialogService, QueryDialogService>(new ContainerControlledLifetimeManager());
-            ContainerSetup.RegisterServices(program.Container);
-            ContainerSetup.StartBackgroundServices(program.Container);
-            var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + extension);
-            Assert.True(await program.Get<IWorkplaceService>().NewCompetitionAsync(path, new Competition { Name = "Cup" }));
-            program.Course = program.Get<ICoursesService>().CreateNewCourse(new[] { new EResults.CardDataManagement.Model.Punch { Code = "31" }, new EResults.CardDataManagement.Model.Punch { Code = "32" } });
-            Assert.True(await program.Get<IPersonService>().AddPersonToCourseAsync(program.Runner, program.Course));
-            return program;
-        }
-    }
-
     public class CardReadingTests
     {
         [Theory]

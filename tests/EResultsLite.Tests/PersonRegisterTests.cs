@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
@@ -66,10 +64,7 @@ namespace EResultsLite.Tests
             File.WriteAllLines(Path.Combine(folder, "seurat.csv"), new[] { "name;short;area", "Orienteering Club;OK;Area", "broken" });
             File.WriteAllLines(Path.Combine(folder, "valiranki.csv"), new[] { "Ranking;2026;S",
                 "L1;Matti;Virtanen;H;1980;OK;100;x;12345", "L2;Liisa;Korhonen;D;2015;OK;90", "malformed line" });
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            var port = TestWait.FreePort();
             var (importExport, register) = await EmptyRegisterAsync();
 
             using (new IrmaStub.IrmaServer($"http://localhost:{port}/", folder))

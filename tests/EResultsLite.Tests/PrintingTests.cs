@@ -74,14 +74,14 @@ namespace EResultsLite.Tests
             service.SelectPrinter(receiptPrinter);
 
             program.Get<IEventAggregator>().GetEvent<ManualResultsPrintEvent>().Publish(personId);
-            for (var i = 0; i < 50 && program.Notifier.Errors.Count == 0; i++) await Task.Delay(100);
+            await TestWait.UntilAsync(() => program.Notifier.Errors.Count > 0);
 
             Assert.Equal(Properties.Resources.PrintingFailed, Assert.Single(program.Notifier.Errors));
 
             var printer = new RecordingPrinter();
             service.SelectPrinter(printer);
             program.Get<IEventAggregator>().GetEvent<ManualResultsPrintEvent>().Publish(personId);
-            for (var i = 0; i < 50 && printer.Printed.Count == 0; i++) await Task.Delay(100);
+            await TestWait.UntilAsync(() => printer.Printed.Count > 0);
 
             var results = Assert.IsType<Results>(Assert.Single(printer.Printed));
             Assert.Equal(("Aino Rastas", "OK Testi", 1, TimeSpan.FromSeconds(200), Status.Ok), (results.Name, results.Club, results.Position, results.ResultTime.Value, results.Status));

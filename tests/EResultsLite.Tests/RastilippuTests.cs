@@ -3,8 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
@@ -49,10 +47,7 @@ namespace EResultsLite.Tests
 
         public RastilippuTests()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            _url = $"http://localhost:{((IPEndPoint)listener.LocalEndpoint).Port}/";
-            listener.Stop();
+            _url = $"http://localhost:{TestWait.FreePort()}/";
             Settings.Default.SuunnistajanPalveluServiceBaseUrl = _url;
             Settings.Default.AutoSendRastilippuResults = true;
         }

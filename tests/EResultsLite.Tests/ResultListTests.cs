@@ -51,7 +51,7 @@ namespace EResultsLite.Tests
             if (list == "Final") menu.CreateFinalResultsCommand.Execute(fileType);
             if (list == "Split") menu.CreateSplitResultsCommand.Execute(fileType);
             if (list == "Press") menu.CreatePressResultsCommand.Execute();
-            for (var i = 0; i < 50 && !program.Notifier.Infos.Contains(Properties.Resources.CreateResultsDone); i++) await Task.Delay(100);
+            await TestWait.UntilAsync(() => program.Notifier.Infos.Contains(Properties.Resources.CreateResultsDone));
 
             var name = list == "Split" ? menu.ResultSettings.SplitResultsFileName : menu.ResultSettings.FinalResultsFileName;
             var text = File.ReadAllText(menu.ResultSettings.FilePath + "\\" + name + (fileType == "Text" ? ".txt" : "." + fileType.ToLowerInvariant()));

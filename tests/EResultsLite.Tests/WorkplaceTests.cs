@@ -29,13 +29,13 @@ namespace EResultsLite.Tests
             events.GetEvent<CompetitionLoadedEvent>().Subscribe(loaded.Add);
 
             menu.NewCompetitionCommand.Execute();
-            for (var i = 0; i < 50 && loaded.Count < 1; i++) await Task.Delay(100);
+            await TestWait.UntilAsync(() => loaded.Count >= 1);
             var course = program.Get<ICoursesService>().CreateNewCourse("A");
             await program.Get<IPersonService>().AddPersonToCourseAsync(new Person { Name = "Eero", Card = 77 }, course);
             program.Get<IWorkplaceService>().EnableAutoSave(true, true);
-            for (var i = 0; i < 50 && !File.ReadAllText(first).Contains("Eero"); i++) await Task.Delay(100);
+            await TestWait.UntilAsync(() => File.ReadAllText(first).Contains("Eero"));
             menu.SaveCompetitionAsCommand.Execute();
-            for (var i = 0; i < 50 && loaded.Count < 2; i++) await Task.Delay(100);
+            await TestWait.UntilAsync(() => loaded.Count >= 2);
 
             Assert.Equal(new[] { first, copy }, loaded);
             Assert.Equal(new[] { copy, first }, program.Get<IRecentFileService>().GetFiles().Take(2).Select(f => f.FilePath));
