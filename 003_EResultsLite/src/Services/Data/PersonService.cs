@@ -274,7 +274,8 @@ namespace EResultsLite.Services.Data
                                                 existingCompetitor.AddTime,
                                                 existingCompetitor.CompetitorType,
                                                 existingCompetitor.SetAsStarted,
-                                                existingCompetitor.Created),
+                                                existingCompetitor.Created,
+                                                existingCompetitor.SportId),
                                             string.Empty));
                         }
 

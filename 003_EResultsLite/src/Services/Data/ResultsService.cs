@@ -496,7 +496,8 @@ namespace EResultsLite.Services.Data
                     result.Competitor.AddTime,
                     result.Competitor.CompetitorType,
                     result.Competitor.SetAsStarted,
-                    result.Competitor.Created),
+                    result.Competitor.Created,
+                    result.Competitor.SportId),
                     updatedResult);
                 _workplaceService.UpdateResult(cr);
             }
