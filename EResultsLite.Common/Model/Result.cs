@@ -20,8 +20,7 @@ namespace EResultsLite.Common.Model
             MissingPunch,
             DidNotFinish,
             DidNotStart,
-            Disqualified,
-            NoTime,
+            NoTime = 5,
             NotCompeting,
             NoResult,
             Mispunch,
@@ -30,6 +29,7 @@ namespace EResultsLite.Common.Model
             Dnf = DidNotFinish,
             DNF = DidNotFinish,
             Dns = DidNotStart,
+            Disqualified = MissingPunch,
             Disq = Disqualified,
             NotStarted = NoTime
         }
@@ -66,6 +66,17 @@ namespace EResultsLite.Common.Model
             Punches = punches?.ToImmutableList() ?? ImmutableList<Punch>.Empty;
             CardContent = cardContent;
             Type = type;
+        }
+
+        /// <summary>
+        /// Files written while a disqualified result had a value of its own (4) read it as the
+        /// one value that a mispunched and a disqualified result now share.
+        /// </summary>
+        [OnDeserialized]
+        private void OnDeserialized(StreamingContext context)
+        {
+            if ((int)Status == 4)
+                Status = ResultStatus.Disqualified;
         }
     }
 }

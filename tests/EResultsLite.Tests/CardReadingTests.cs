@@ -8,6 +8,7 @@ using EResultsLite.DTO;
 using EResultsLite.Events;
 using EResultsLite.Services.Interfaces;
 using EResultsLite.Views.CardReaderSimulatorWindow;
+using EResultsLite.Views.MenuView;
 using Prism.Events;
 using Xunit;
 
@@ -48,5 +49,34 @@ namespace EResultsLite.Tests
             Assert.False((await status.Task.WaitAsync(TimeSpan.FromSeconds(10))).Connected);
             Assert.Contains(Properties.Resources.CardReaderStartFailed, program.Notifier.Infos);
         }
-    }
+    
+        [Fact]
+        public void SimulatedCardKeepsItsPunchesAndAMistypedTimeIsNotPublished()
+        {
+            var events = new EventAggregator();
+            var read = new System.Collections.Generic.List<CardData>();
+            events.GetEvent<CardReadEvent>().Subscribe(read.Add);
+            var simulator = new CardReaderSimulatorWindowViewModel(events) { CardNo = 1, Punches = "31,100,250,300" };
+
+            simulator.PunchCommand.Execute();
+            simulator.Punches = "31,1x0";
+            simulator.PunchCommand.Execute();
+
+            Assert.Equal(new[] { 100, 300 }, Assert.Single(read).Punches.Select(p => p.Time));
+        }
+
+        [Fact]
+        public async Task MenuLoadsItsSettingsWhenTheSavedPortIsAbsent()
+        {
+            var program = await TestProgram.StartAsync();
+            var menu = program.Get<MenuViewViewModel>();
+            Properties.Settings.Default.CardReaderComPort = 250;
+
+            program.Get<IEventAggregator>().GetEvent<CompetitionLoadedEvent>().Publish(string.Empty);
+            await TestWait.UntilAsync(() => menu.AllowEdit);
+
+            Assert.Equal(250, menu.SelectedComPort.Port);
+            Assert.DoesNotContain(Properties.Resources.UnexpectedError, program.Notifier.Errors);
+        }
+}
 }

@@ -164,6 +164,7 @@ namespace EResultsLite.Tests
             var signUp = SignUp("Rasti Riikka", competition);
             signUp.IsRastilippuPerson = true;
             signUp.SportId = "SP-1";
+            signUp.PriceInCents = 1500;
 
             await mobile.UpsertMobileRegistrations(new[] { signUp }, None);
             signUp.Course = "B";
@@ -171,6 +172,7 @@ namespace EResultsLite.Tests
 
             var competitor = Assert.Single(workplace.GetCourses().SelectMany(c => c.Competitors));
             Assert.Equal(("B", "SP-1"), (workplace.GetCourses().Single(c => c.Competitors.Contains(competitor)).Name, competitor.SportId));
+            Assert.Equal($"{15.0:0.00} €", competitor.PaidAmount);
         }
 
         [Fact]

@@ -114,5 +114,19 @@ namespace EResultsLite.Tests
             await register.DeletePersonAsync(person);
             Assert.Empty(await SearchAsync(register, "Nieminen"));
         }
-    }
+    
+        [Fact]
+        public async Task StoredPersonIsFoundByNameClubCardAndType()
+        {
+            var (_, register) = await EmptyRegisterAsync();
+            await register.AddPersonAsync(new Person { Name = "Nieminen Pekka", Club = "OK Testi", Type = Competitor.Type.Man }, 777);
+            await register.AddPersonAsync(new Person { Name = "Lahti Aino", Type = Competitor.Type.Woman }, 0);
+
+            Assert.True(await register.Exists("Nieminen Pekka", "OK Testi", Competitor.Type.Man));
+            Assert.True(await register.Exists(777, "nieminen pekka", "ok testi", Competitor.Type.Man));
+            Assert.True(await register.Exists("Lahti Aino", null, Competitor.Type.Woman));
+            Assert.False(await register.Exists("Nieminen Pekka", "OK Testi", Competitor.Type.Woman));
+            Assert.Equal("Nieminen Pekka", Assert.Single(await register.FindAsync(777, "Nieminen Pekka", "OK Testi", Competitor.Type.Man)).Name);
+        }
+}
 }

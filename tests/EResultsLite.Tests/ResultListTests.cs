@@ -24,12 +24,39 @@ namespace EResultsLite.Tests
             var persons = program.Get<IPersonService>();
             await persons.AddPersonToCourseAsync(new Person { Name = "Bertta Nopea", Club = "Club B", Card = 222 }, program.Course);
             foreach (var (card, time) in new[] { (12345, 200), (222, 150) })
-            {
-                var data = new CardData { CardNo = card, CardType = CardReaderType.SportIdent, CardReadTime = DateTime.Now,
-                    Punches = new[] { ("31", time / 2), ("32", time), ("250", time + 10) }.Select(p => new EResults.CardDataManagement.Model.Punch { Code = p.Item1, Time = p.Item2 }).ToList() };
-                Assert.True(await program.Get<IResultsService>().NewResultAsync(data, persons.Find(card).Single(), program.Course));
-            }
+                await ReadCardAsync(program, card, ("31", time / 2), ("32", time), ("250", time + 10));
             return program;
+        }
+
+        private static async Task ReadCardAsync(TestProgram program, int card, params (string, int)[] punches)
+        {
+            var data = new CardData { CardNo = card, CardType = CardReaderType.SportIdent, CardReadTime = DateTime.Now,
+                Punches = punches.Select(p => new EResults.CardDataManagement.Model.Punch { Code = p.Item1, Time = p.Item2 }).ToList() };
+            Assert.True(await program.Get<IResultsService>().NewResultAsync(data, program.Get<IPersonService>().Find(card).Single(), program.Course));
+        }
+
+        [Fact]
+        public async Task MispunchedRunnerIsListedExportedAndPrintedAsDisqualified()
+        {
+            var program = await ProgramWithTwoResultsAsync();
+            await program.Get<IPersonService>().AddPersonToCourseAsync(new Person { Name = "Hukka Harri", Card = 333 }, program.Course);
+            await ReadCardAsync(program, 333, ("32", 90), ("250", 100));
+            program.Get<IResultsService>().UpdateStatus(program.Get<IPersonService>().Find(222).Single().Id, Result.ResultStatus.Disqualified);
+            var settings = new ResultWriteSettings { Type = ResultWriteSettings.ResultType.Final, File = ResultWriteSettings.FileType.Text };
+            string Write(ResultWriteSettings.FileType type)
+            {
+                settings.File = type;
+                return program.Get<ICreateResultsWriters>().Create(settings).WriteResults(
+                    program.Get<IWorkplaceService>().GetCourses().Where(c => c.Editable), new Competition(), settings);
+            }
+            var xml = Path.GetTempFileName();
+
+            Assert.Contains($"{Properties.Resources.ResultStatusDisqualified}: 2", Write(ResultWriteSettings.FileType.Text));
+            Assert.Contains("Hukka Harri", Write(ResultWriteSettings.FileType.Html));
+            Assert.Contains("Hukka Harri", Write(ResultWriteSettings.FileType.Csv));
+            Assert.True(await program.Get<IExportService>().ExportAsIofXmlAsync(xml));
+            Assert.Equal(2, XDocument.Load(xml).Descendants().Count(e => e.Name.LocalName == "Status" && e.Value == "Disqualified"));
+            Assert.Equal(PluginInterfaces.Status.Disq, program.Get<IResultsService>().GetResult(program.Get<IPersonService>().Find(222).Single().Id).Status);
         }
 
         [Theory]

@@ -103,18 +103,22 @@ namespace EResultsLite.Tests
         {
             var path = Path.GetTempFileName();
             var course = NewCourse("31", "32").AddCompetitor(NewCompetitor("Waiting"))
-                .AddResult(NewResult(NewCompetitor("Done"), ResultStatus.Ok, 300, ("31", 100), ("32", 200)));
+                .AddResult(NewResult(NewCompetitor("Done"), ResultStatus.Ok, 300, ("31", 100), ("32", 200)))
+                .AddResult(NewResult(NewCompetitor("Out"), ResultStatus.Disqualified, 0));
             WorkplaceSerializerBase serializer = xml
                 ? new XmlWorkplaceSerializer(path, new NullLogger())
                 : new JsonWorkplaceSerializer(path, new NullLogger());
 
             serializer.SaveWorkplace(new List<Course> { course }, new Competition { Name = "Cup" });
+            // A file written while a disqualified result had a value of its own still reads.
+            File.WriteAllText(path, File.ReadAllText(path).Replace(">MissingPunch<", ">Disqualified<").Replace("\"Status\":1", "\"Status\":4"));
             var (competition, courses) = await serializer.LoadWorkplaceAsync();
 
             Assert.Equal("Cup", competition.Name);
             var loaded = Assert.Single(courses);
             Assert.Equal("Waiting", Assert.Single(loaded.Competitors).Name);
-            var result = Assert.Single(loaded.Results);
+            Assert.Equal(ResultStatus.Disqualified, loaded.Results.Single(r => r.Competitor.Name == "Out").Result.Status);
+            var result = loaded.Results.Single(r => r.Competitor.Name == "Done");
             Assert.Equal(new[] { "31", "32" }, result.Result.Punches.Select(p => p.PunchCode));
             Assert.Equal(2, loaded.Controls.Count);
         }

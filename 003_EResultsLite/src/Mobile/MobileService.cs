@@ -73,7 +73,7 @@ namespace EResultsLite.Mobile
                             // row1 and row2 become the name and the paid-amount text of a new
                             // competitor; row2 fills the slot that an update takes from the
                             // existing PaidAmount.
-                            string row2 = RastilippuUtils.FormatPaidAmount(registration.PriceInCents, registration.PaymentState, registration.AdditionalDetails);
+                            string row2 = RastilippuUtils.FormatPaidAmount(registration.PriceInCents / 100.0, registration.PaymentState, registration.AdditionalDetails);
                             // A default DateTime is turned into null, so only a real value marks
                             // the person as started.
                             DateTime? SetAsStarted = registration.SetAsStarted == default ? null : (DateTime?)registration.SetAsStarted;

@@ -12,6 +12,7 @@ using EResultsLite.Services.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using EResultsLite.Events;
@@ -31,8 +32,12 @@ namespace EResultsLite.Services.CardReading
         }
         public async Task<IEnumerable<ComPort>> GetAllComPortsAsync()
         {
-            // Port enumeration runs on the thread pool so the caller is not blocked.
-            return await Task.Run(ComPortHandler.LoadComPorts);
+            // Port enumeration runs on the thread pool so the caller is not blocked. The saved
+            // port is listed too when the machine lacks it now, so it can still be shown and changed.
+            var ports = (await Task.Run(ComPortHandler.LoadComPorts)).ToList();
+            if (ports.All(p => p.Port != GetSelectedComPort()))
+                ports.Add(new ComPort { Port = GetSelectedComPort() });
+            return ports.OrderBy(p => p.Port);
         }
 
         public string GetCardLogFilePath()

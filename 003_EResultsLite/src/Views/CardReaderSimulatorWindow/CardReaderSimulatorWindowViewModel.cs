@@ -83,7 +83,7 @@ namespace EResultsLite.Views.CardReaderSimulatorWindow
 
         /// <summary>
         /// The card type is always SportIdentAir and the read time is the current local time;
-        /// ControlInfo is turned into a list here.
+        /// Punches and ControlInfo are turned into lists here.
         /// </summary>
         private CardData ResolveCardData()
         {
@@ -92,7 +92,7 @@ namespace EResultsLite.Views.CardReaderSimulatorWindow
                 CardType = CardReaderType.SportIdentAir,
                 CardReadTime = DateTime.Now,
                 CardNo = CardNo,
-                Punches = ResolvePunches(),
+                Punches = ResolvePunches().ToList(),
                 ControlInfo = ResolveControlInfo().ToList()
             };
         }

@@ -44,6 +44,10 @@ namespace EResultsLite.PersonRegister.Repository.LiteDB
         {
             _logger = logger;
             _notifier = notifier;
+            // The queries compare the type as an int and a missing club as an empty string; by
+            // default the mapper would turn the enum into its name and store an empty string as null.
+            BsonMapper.Global.EnumAsInteger = true;
+            BsonMapper.Global.EmptyStringToNull = false;
             _connectionString = string.Format("filename={0};upgrade=true", AppDomain.CurrentDomain.BaseDirectory + "PersonRegister.db");
             // This runs before any other method can touch the file, so every later call sees the
             // converted database.
