@@ -5,7 +5,6 @@
  * focuses the grid. Focus and selection-changed events whose payload is "ResultsTab" focus the
  * grid or scroll the selected item into view.
  */
-using Microsoft.Windows.Controls;
 using Prism.Events;
 using Microsoft.Practices.Prism.Mvvm;
 using System;
@@ -19,8 +18,6 @@ using EResultsLite.Properties;
 using Microsoft.Win32;
 using EResultsLite.DTO;
 using EResultsLite.Events;
-using DataGridCell = Microsoft.Windows.Controls.DataGridCell;
-using DataGridRow = Microsoft.Windows.Controls.DataGridRow;
 
 namespace EResultsLite.Views.ResultsView
 {
