@@ -1576,6 +1576,18 @@ namespace EResultsLite.Properties {
             }
         }
         
+        public static string Menu_CardReaderSimulator {
+            get {
+                return ResourceManager.GetString("Menu_CardReaderSimulator", resourceCulture);
+            }
+        }
+        
+        public static string Menu_SendResultsAutomatically {
+            get {
+                return ResourceManager.GetString("Menu_SendResultsAutomatically", resourceCulture);
+            }
+        }
+        
         public static string Shell_CompetitionInformationTab {
             get {
                 return ResourceManager.GetString("Shell_CompetitionInformationTab", resourceCulture);
