@@ -15,6 +15,8 @@ using EResultsLite.Services.Interfaces;
 using EResultsLite.PersonRegister.ImportHandlers;
 using EResultsLite.PersonRegister.Model;
 using EResultsLite.PersonRegister.Repository.LiteDB;
+using EResultsLite.Views.PersonRegisterView;
+using Prism.Events;
 using Xunit;
 
 namespace EResultsLite.Tests
@@ -44,6 +46,10 @@ namespace EResultsLite.Tests
             var byCard = await repository.FindAsync(23456);
             Assert.Equal("Korhonen Liisa", Assert.Single(byCard.FoundPersons).Name);
             Assert.Single((await repository.FindLoanCardsAsync()).FoundPersons);
+
+            var noClub = new RegisterPerson("Lahti Aino", null, 0, false, RegisterPerson.PersonType.Woman, "");
+            repository.ImportClubsAndPersons(new List<RegisterClub>(), new List<RegisterPerson> { noClub }, CancellationToken.None, true);
+            Assert.True(await repository.Exists("Lahti Aino", null, RegisterPerson.PersonType.Woman));
         }
 
         private static async Task<(IPersonRegisterImportExportService, IPersonRegisterService)> EmptyRegisterAsync()
@@ -127,6 +133,25 @@ namespace EResultsLite.Tests
             Assert.True(await register.Exists("Lahti Aino", null, Competitor.Type.Woman));
             Assert.False(await register.Exists("Nieminen Pekka", "OK Testi", Competitor.Type.Woman));
             Assert.Equal("Nieminen Pekka", Assert.Single(await register.FindAsync(777, "Nieminen Pekka", "OK Testi", Competitor.Type.Man)).Name);
+            Assert.Equal("Lahti Aino", Assert.Single(await register.FindAsync(0, "Lahti Aino", null, Competitor.Type.Woman)).Name);
+        }
+
+        private class FailingRegister : DispatchProxy
+        {
+            protected override object Invoke(MethodInfo targetMethod, object[] args) => throw new IOException("The register file is in use.");
+        }
+
+        [Fact]
+        public async Task FailedLoanCardListingEndsTheSearch()
+        {
+            var notifier = new NullNotifier();
+            var view = new PersonRegisterViewViewModel(DispatchProxy.Create<IPersonRegisterService, FailingRegister>(), new EventAggregator(), notifier, new NullLogger());
+
+            view.SearchLoanCardsCommand.Execute();
+            await TestWait.UntilAsync(() => notifier.Errors.Any());
+
+            Assert.Single(notifier.Errors);
+            Assert.False(view.Searching);
         }
 }
 }

@@ -291,6 +291,7 @@ namespace EResultsLite.Views.PersonRegisterView
             }
             catch (Exception e)
             {
+                Searching = false;
                 _logger.Error(MethodInfo.GetCurrentMethod(), e);
                 _notifierService.Error(Properties.Resources.UnexpectedError);
             }

@@ -145,6 +145,11 @@ namespace EResultsLite.PersonRegister.Repository.LiteDB
 
         public async Task<SearchResult> FindAsync(int card, string name, string club, Common.Model.Competitor.Type type)
         {
+            if (club == null)
+            {
+                club = string.Empty;
+            }
+
             return await FindPersonsAsync(x => x.Card == card && x.Name == name.ToLowerInvariant() && x.ClubName == club.ToLowerInvariant() && x.Type == (int)type);
         }
 
@@ -235,6 +240,11 @@ namespace EResultsLite.PersonRegister.Repository.LiteDB
                     if (cancellationToken.IsCancellationRequested)
                         return;
 
+                    // A null club is stored and matched as an empty string, as AddNewAsync does.
+                    if (person.ClubName == null)
+                    {
+                        person.ClubName = string.Empty;
+                    }
                     // Unlike clubs, a found person is always updated, and the incoming object's
                     // card, type and other fields replace the stored ones.
                     var dbpersons = colPersons
