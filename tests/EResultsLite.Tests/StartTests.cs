@@ -1,5 +1,10 @@
 using System.Linq;
+using System.Threading.Tasks;
 using EResultsLite.Common;
+using EResultsLite.Events;
+using EResultsLite.Services.Interfaces;
+using EResultsLite.Views.MenuView;
+using Prism.Events;
 using Microsoft.Practices.Unity;
 using Xunit;
 
@@ -21,6 +26,21 @@ namespace EResultsLite.Tests
                 Assert.NotNull(container.Resolve(service.RegisteredType, service.Name));
             }
             ContainerSetup.StartBackgroundServices(container);
+        }
+
+        [Fact]
+        public async Task MenuListsEachPrinterOnceAfterASecondCompetitionIsLoaded()
+        {
+            var program = await TestProgram.StartAsync();
+            var menu = program.Get<MenuViewViewModel>();
+            for (var i = 0; i < 2; i++)
+            {
+                menu.AllowEdit = false;
+                program.Get<IEventAggregator>().GetEvent<CompetitionLoadedEvent>().Publish(string.Empty);
+                await TestWait.UntilAsync(() => menu.AllowEdit);
+            }
+
+            Assert.Equal(await program.Get<IResultsPrinterService>().GetPrintersAsync(), menu.ResultsPrinters);
         }
     }
 }

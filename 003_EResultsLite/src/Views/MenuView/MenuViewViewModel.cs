@@ -550,10 +550,14 @@ namespace EResultsLite.Views.MenuView
 				SelectedComPort = ComPorts.Single(c => c.Port == _cardReaderSettingsService.GetSelectedComPort());
 				CardReaderType = _cardReaderSettingsService.GetSelectedCardReaderType();
 
-				// Printers are appended without clearing ResultsPrinters first.
+				// The service returns the same printers on every load, so those listed by an earlier
+				// load are not added again; clearing the list would pass a null selection to it.
 				foreach (var printer in await _resultsPrinterService.GetPrintersAsync())
 				{
-					ResultsPrinters.Add(printer);
+					if (!ResultsPrinters.Contains(printer))
+					{
+						ResultsPrinters.Add(printer);
+					}
 				}
 
 				SelectedResultsPrinter = _resultsPrinterService.GetSelectedPrinter();
