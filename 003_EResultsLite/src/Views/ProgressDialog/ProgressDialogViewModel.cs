@@ -8,10 +8,12 @@
  * worker and callback.
  */
 using System;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using EResultsLite.Common;
+using EResultsLite.Common.Logger;
 using EResultsLite.Services.Interfaces;
 using Microsoft.Practices.Prism.Commands;
 using Microsoft.Practices.Prism.Mvvm;
@@ -23,6 +25,7 @@ namespace EResultsLite.Views.ProgressDialog
     {
         private readonly INotifierService _notifierService;
         private readonly IEventAggregator _eventAggregator;
+        private readonly ILogger _logger;
         /// <summary>
         /// Created once in the constructor and never reset, so after a cancel the token stays
         /// cancelled for this instance.
@@ -51,11 +54,13 @@ namespace EResultsLite.Views.ProgressDialog
 
         public ProgressDialogViewModel(
             IEventAggregator eventAggregator,
-            INotifierService notifierService
+            INotifierService notifierService,
+            ILogger logger
              )
         {
             _eventAggregator = eventAggregator;
             _notifierService = notifierService;
+            _logger = logger;
 
             CancelCommand = new DelegateCommand(OnCancelPressed);
             _cancelTokenSource = new CancellationTokenSource();
@@ -69,10 +74,21 @@ namespace EResultsLite.Views.ProgressDialog
             _closeWindowCallback = closeWindowCallback;
             _worker = worker;
 
-            // The same token goes to Task.Run and to DoWork. If it is already cancelled before the
-            // task starts, DoWork never runs; otherwise the worker has to watch the token itself
-            // to stop early.
-            Task.Run(() => worker.DoWork(this, _cancelTokenSource.Token), _cancelTokenSource.Token);
+            // Only DoWork gets the token, so it runs even after an early cancel and the worker has
+            // to watch the token itself to stop and call Finished. A worker that throws instead is
+            // logged and finished here with the generic error.
+            Task.Run(() =>
+            {
+                try
+                {
+                    worker.DoWork(this, _cancelTokenSource.Token);
+                }
+                catch (Exception e)
+                {
+                    _logger.Error(MethodBase.GetCurrentMethod(), e);
+                    Finished(string.Empty, Properties.Resources.UnexpectedError);
+                }
+            });
         }
 
         public void UpdateStatus(string status)
