@@ -2,8 +2,8 @@
  * Reads a local semicolon-separated person file line by line into register persons, with one club
  * built for each person. Lines starting with # are skipped. Every other line is split on ';' and
  * passed to the private Get helpers, and each helper reads one fixed column. A line is dropped
- * silently if any helper throws, for example because it has too few fields or a non-numeric card,
- * loan card or type. Cancellation stops the reading, and the lists gathered so far are still
+ * and logged if any helper throws, for example because it has too few fields or a non-numeric
+ * card, loan card or type. Cancellation stops the reading, and the lists gathered so far are still
  * returned.
  */
 using System;
@@ -77,7 +77,10 @@ namespace EResultsLite.PersonRegister.ImportHandlers
                         clubs.Add(club);
 
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        _logger.Error("Skipped a person register line that could not be read", ex);
+                    }
                 }
             }
 

@@ -77,6 +77,8 @@ namespace EResultsLite.Services.PersonRegister
         {
             _tokenSource = new CancellationTokenSource();
             _token = _tokenSource.Token;
+            // The export keeps its own token, so an import started later does not stop it.
+            var token = _token;
             var error = string.Empty;
             // The lambda's bool result is ignored; the error string is the only outcome. A cancel
             // stops before the file is opened or before the next line, leaving any lines already
@@ -86,7 +88,7 @@ namespace EResultsLite.Services.PersonRegister
                 try
                 {
                     var persons = await _repository.FindAllAsync();
-                    if (_token.IsCancellationRequested)
+                    if (token.IsCancellationRequested)
                     {
                         return false;
                     }
@@ -94,7 +96,7 @@ namespace EResultsLite.Services.PersonRegister
                     {
                         foreach (var person in persons)
                         {
-                            if (_token.IsCancellationRequested)
+                            if (token.IsCancellationRequested)
                             {
                                 return false;
                             }

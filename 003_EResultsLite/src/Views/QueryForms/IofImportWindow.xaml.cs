@@ -33,7 +33,7 @@ namespace EResultsLite.Views.QueryForms
 
         private void BrowseButton_Click(object sender, RoutedEventArgs e)
         {
-            var fd = new System.Windows.Forms.OpenFileDialog
+            using var fd = new System.Windows.Forms.OpenFileDialog
             {
                 Filter = "IOF (*.xml)|*.xml",
                 Multiselect = false

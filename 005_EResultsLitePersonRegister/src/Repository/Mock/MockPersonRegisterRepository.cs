@@ -60,7 +60,7 @@ namespace EResultsLite.PersonRegister.Repository.Mock
             return new SearchResult()
             {
                 FoundPersons = found,
-                TotalCount = 1
+                TotalCount = found.Count
             };
         }
 
