@@ -157,6 +157,22 @@ namespace EResultsLite.Tests
         }
 
         [Fact]
+        public async Task CompetitionSentWithoutNameDateOrLocationIsListedWithPlaceholders()
+        {
+            var (workplace, competition) = await LoadCompetition("A");
+            var blobs = _container.Resolve<IMobileBlobService>();
+            var (_, sas) = await NewBlobContainer(SharedAccessBlobPermissions.Read | SharedAccessBlobPermissions.Write | SharedAccessBlobPermissions.List);
+            var blank = new Competition { CompetitionId = competition.CompetitionId, Name = "", Date = " ", Location = null };
+
+            Assert.Equal(BlobErrors.None, await blobs.SendCompetitionToBlob(sas, workplace.GetCurrentFilePath(), blank, workplace.GetCourses(), None));
+            var (files, error) = await blobs.ListBlobCompetitions(sas, None);
+
+            Assert.Equal(BlobErrors.None, error);
+            var file = Assert.Single(files);
+            Assert.Equal(("???", "?.?.????", "???"), (file.Name, file.Date, file.Location));
+        }
+
+        [Fact]
         public async Task RastilippuSignUpSentAgainMovesTheCompetitorFoundByItsSportId()
         {
             var (workplace, competition) = await LoadCompetition("A", "B");

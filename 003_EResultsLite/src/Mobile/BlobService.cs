@@ -373,12 +373,12 @@ namespace EResultsLite.Mobile
                     i++;
                 }
                 blob.Metadata["competitionId"] = competition.CompetitionId.Value.ToString();
-                // A blank name, date or location is stored as the literal placeholder instead of
-                // Base64 text.
-                blob.Metadata["competitionName"] = string.IsNullOrWhiteSpace(competition.Name) ? "???" : competition.Name.ToBase64();
-                blob.Metadata["competitionDate"] = string.IsNullOrWhiteSpace(competition.Date) ? "?.?.????" : competition.Date.ToBase64();
+                // A blank name, date or location is stored as a placeholder, Base64 encoded like
+                // the real values so that the listing can read it back.
+                blob.Metadata["competitionName"] = (string.IsNullOrWhiteSpace(competition.Name) ? "???" : competition.Name).ToBase64();
+                blob.Metadata["competitionDate"] = (string.IsNullOrWhiteSpace(competition.Date) ? "?.?.????" : competition.Date).ToBase64();
                 blob.Metadata["competitionLocation"] =
-                    string.IsNullOrWhiteSpace(competition.Location) ? "???" : competition.Location.ToBase64();
+                    (string.IsNullOrWhiteSpace(competition.Location) ? "???" : competition.Location).ToBase64();
                 blob.Metadata["rastilippuEventId"] = rastilippuEventId;
                 // The stored service key goes into the blob metadata together with the base URL
                 // from settings.
