@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using EResultsLite.Common;
@@ -170,6 +171,131 @@ namespace EResultsLite.Tests
             Assert.Equal(BlobErrors.None, error);
             var file = Assert.Single(files);
             Assert.Equal(("???", "?.?.????", "???"), (file.Name, file.Date, file.Location));
+        }
+
+        [Fact]
+        public async Task ReceivingStoppedAfterAFailedPollAndStartedAgainPollsOnceAnInterval()
+        {
+            var (_, competition) = await LoadCompetition("A");
+            // The queue is made only after the first start, so that start's poll fails.
+            var queue = Account.CreateCloudQueueClient().GetQueueReference("q" + Guid.NewGuid().ToString("N"));
+            var events = await StartListener(QueueSas(queue));
+            var received = new TaskCompletionSource<bool>();
+            events.GetEvent<MobileRegistrationsReceived>().Subscribe(_ => received.TrySetResult(true), ThreadOption.PublisherThread, true);
+            await Task.Delay(1000);
+            await SetReceiving(events, false);
+            await queue.CreateAsync();
+            await Task.Delay(5000);
+
+            await SetReceiving(events, true);
+            var restarted = DateTime.UtcNow;
+            await Task.Delay(1000);
+            await queue.AddMessageAsync(new CloudQueueMessage(JsonConvert.SerializeObject(SignUp("Mobiili Matti", competition))));
+            Assert.True(await Task.WhenAny(received.Task, Task.Delay(30000)) == received.Task);
+            await SetReceiving(events, false);
+
+            // Only the restarted loop polls, so a sign-up queued just after its first poll waits for the next one.
+            Assert.True(DateTime.UtcNow - restarted > TimeSpan.FromSeconds(12));
+        }
+
+        [Fact]
+        public async Task SignUpStaysInTheQueueWhenReceivingStopsWhileItIsBeingAdded()
+        {
+            var (_, competition) = await LoadCompetition("A");
+            var adding = new TaskCompletionSource<bool>();
+            _container.RegisterInstance<IMobileService>(new WaitingMobileService(adding));
+            var queue = await NewQueue(SignUp("Mobiili Matti", competition));
+            var events = await StartListener(QueueSas(queue));
+
+            Assert.True(await Task.WhenAny(adding.Task, Task.Delay(30000)) == adding.Task);
+            await SetReceiving(events, false);
+
+            await queue.FetchAttributesAsync();
+            Assert.Equal(1, queue.ApproximateMessageCount);
+        }
+
+        [Fact]
+        public async Task SignUpStaysInTheQueueWhenThePersonRegisterFails()
+        {
+            var (_, competition) = await LoadCompetition("A");
+            var register = DispatchProxy.Create<IPersonRegisterService, UnavailableRegister>();
+            var called = ((UnavailableRegister)(object)register).Called.Task;
+            _container.RegisterInstance(register);
+            var signUp = SignUp("Mobiili Matti", competition);
+            signUp.AddToRegister = true;
+            var queue = await NewQueue(signUp);
+            var events = await StartListener(QueueSas(queue));
+
+            Assert.True(await Task.WhenAny(called, Task.Delay(30000)) == called);
+            await SetReceiving(events, false);
+
+            await queue.FetchAttributesAsync();
+            Assert.Equal(1, queue.ApproximateMessageCount);
+        }
+
+        private static async Task<CloudQueue> NewQueue(params MobileQueueContent[] signUps)
+        {
+            var queue = Account.CreateCloudQueueClient().GetQueueReference("q" + Guid.NewGuid().ToString("N"));
+            await queue.CreateAsync();
+            foreach (var signUp in signUps)
+                await queue.AddMessageAsync(new CloudQueueMessage(JsonConvert.SerializeObject(signUp)));
+            return queue;
+        }
+
+        private static string QueueSas(CloudQueue queue) => queue.Uri + queue.GetSharedAccessSignature(new SharedAccessQueuePolicy
+        {
+            Permissions = SharedAccessQueuePermissions.Read | SharedAccessQueuePermissions.ProcessMessages,
+            SharedAccessExpiryTime = DateTimeOffset.UtcNow.AddHours(1)
+        });
+
+        /// <summary>Gives the listener the loaded competition and the queue and starts receiving.</summary>
+        private async Task<IEventAggregator> StartListener(string queueSas)
+        {
+            var events = _container.Resolve<IEventAggregator>();
+            _container.Resolve<IMobileQueueListener>();
+            events.GetEvent<CompetitionLoadedEvent>().Publish(string.Empty);
+            events.GetEvent<LoggedInEvent>().Publish(queueSas);
+            await SetReceiving(events, true);
+            return events;
+        }
+
+        /// <summary>Asks for the receive state until the listener reports it, as the events reach it on threads of their own.</summary>
+        private static async Task SetReceiving(IEventAggregator events, bool on)
+        {
+            var changed = new TaskCompletionSource<bool>();
+            var token = events.GetEvent<MobileReceiveStateChanged>().Subscribe(state => { if (state == on) changed.TrySetResult(true); }, ThreadOption.PublisherThread, true);
+            for (int i = 0; i < 50 && !changed.Task.IsCompleted; i++)
+            {
+                events.GetEvent<ChangeMobileReceiveState>().Publish(on);
+                await Task.WhenAny(changed.Task, Task.Delay(200));
+            }
+            events.GetEvent<MobileReceiveStateChanged>().Unsubscribe(token);
+            Assert.True(changed.Task.IsCompleted);
+        }
+
+        /// <summary>Adds nothing until receiving is stopped, then returns as a cancelled add does.</summary>
+        private class WaitingMobileService : IMobileService
+        {
+            private readonly TaskCompletionSource<bool> _adding;
+            public WaitingMobileService(TaskCompletionSource<bool> adding) => _adding = adding;
+
+            public async Task UpsertMobileRegistrations(IEnumerable<MobileQueueContent> registrations, CancellationToken cancelToken)
+            {
+                _adding.TrySetResult(true);
+                await Task.Delay(Timeout.Infinite, cancelToken).ContinueWith(t => { });
+            }
+        }
+
+        /// <summary>A person register whose file cannot be opened.</summary>
+        public class UnavailableRegister : DispatchProxy
+        {
+            public TaskCompletionSource<bool> Called { get; } = new TaskCompletionSource<bool>();
+
+            protected override object Invoke(MethodInfo targetMethod, object[] args)
+            {
+                Called.TrySetResult(true);
+                throw new IOException("PersonRegister.db is in use by another process.");
+            }
         }
 
         [Fact]

@@ -197,10 +197,10 @@ namespace EResultsLite.Mobile
         /// </summary>
         private async void ReadQueue(string na)
         {
+            CancellationToken cancelToken = CancellationToken.None;
             try
             {
                 Competition currentCompetition;
-                CancellationToken cancelToken;
                 string queueSas;
                 // The address, the token and a clone of the competition are copied under the lock,
                 // so the rest of the pass works on stable values even if events change the fields
@@ -223,6 +223,7 @@ namespace EResultsLite.Mobile
                 var queue = new CloudQueue(new Uri(queueSas));
 
                 var messages = new List<MobileQueueContent>();
+                var queueMessages = new List<CloudQueueMessage>();
                 // The queue is drained one message at a time until GetMessageAsync returns null,
                 // and all matching sign-ups are collected before any of them is processed.
                 CloudQueueMessage message = await queue.GetMessageAsync(cancelToken);
@@ -232,15 +233,12 @@ namespace EResultsLite.Mobile
                     {
                         return;
                     }
-                    // Each message is deleted before it is parsed. Messages for other
-                    // competitions, with the wrong version or with unreadable content are
-                    // therefore removed from the queue and only logged. A cancel between getting
-                    // and deleting a message leaves that message in the queue.
-                    await queue.DeleteMessageAsync(message, cancelToken);
-                    if (cancelToken.IsCancellationRequested)
-                    {
-                        return;
-                    }
+                    // Each message is deleted only after the pass has handled it; messages for
+                    // other competitions, with the wrong version or with unreadable content are
+                    // then removed from the queue and only logged. A pass that is cancelled or
+                    // fails before that leaves its messages in the queue, which shows them again
+                    // once their visibility timeout has passed.
+                    queueMessages.Add(message);
 
                     try
                     {
@@ -288,6 +286,10 @@ namespace EResultsLite.Mobile
                     // AddToRegister is added to the person register, unless a person with the same
                     // name, club and type already exists.
                     await _mobileService.UpsertMobileRegistrations(messages, cancelToken);
+                    if (cancelToken.IsCancellationRequested)
+                    {
+                        return;
+                    }
 
                     foreach (var msg in messages.Where(m => m.AddToRegister))
                     {
@@ -313,6 +315,13 @@ namespace EResultsLite.Mobile
                     _eventAggregator.GetEvent<MobileRegistrationsReceived>().Publish(string.Empty);
                 }
 
+                // Handled messages are deleted even if Stop comes meanwhile, so that none is
+                // handled twice.
+                foreach (var handled in queueMessages)
+                {
+                    await queue.DeleteMessageAsync(handled, CancellationToken.None);
+                }
+
                 // ContinueWith swallows the cancellation of the delay, so a Stop during the wait
                 // ends the loop through the check below rather than through an exception.
                 await Task.Delay(PollingIntervalSeconds * 1000, cancelToken).ContinueWith(tsk => { });
@@ -333,10 +342,13 @@ namespace EResultsLite.Mobile
             catch (Exception e)
             {
                 _logger.Error(MethodBase.GetCurrentMethod(), e);
-                // Other errors are retried after the same interval. This delay ignores the token,
-                // but the next pass returns at once if Stop was called in the meantime.
+                // Other errors are retried after the same interval, unless Stop was called in the
+                // meantime; a later Start schedules its own pass.
                 await Task.Delay(PollingIntervalSeconds * 1000);
-                _eventAggregator.GetEvent<ReadQueueEvent>().Publish(string.Empty);
+                if (!cancelToken.IsCancellationRequested)
+                {
+                    _eventAggregator.GetEvent<ReadQueueEvent>().Publish(string.Empty);
+                }
             }
         }
     }
