@@ -137,6 +137,22 @@ namespace EResultsLite.Tests
         }
 
         [Fact]
+        public async Task UpdaterStartedAgainAtOnceStillFetches()
+        {
+            var (_, key) = await OpenCompetition();
+            _server.Start(_url, key);
+            var updater = _container.Resolve<ISuunnistajanPalveluUpdater>();
+            var fetched = new TaskCompletionSource<bool>();
+            Event<RegistrationsFetchedEvent>().Subscribe(r => fetched.TrySetResult(true), ThreadOption.PublisherThread, true);
+
+            // As when the competition loads and the service is activated right after it.
+            updater.Start(EventUuid.ToString(), 60);
+            updater.Start(EventUuid.ToString(), 60);
+            await fetched.Task.WaitAsync(TimeSpan.FromSeconds(20));
+            updater.Stop();
+        }
+
+        [Fact]
         public async Task EventChosenInTheTabBecomesANewCompetition()
         {
             _server.Store.EventSeries[1] = new Stub.EventSeries { Id = 1, Name = "Iltarastit 2025", OpeningDate = "2025-05-01", ClosingDate = "2025-09-30" };

@@ -64,7 +64,7 @@ namespace EResultsLite.Views.StartView
             _tokenSource = new CancellationTokenSource();
             _token = _tokenSource.Token;
 
-            _updaterTask = Task.Run(() => UpdaterLoop(), _token);
+            _updaterTask = Task.Run(() => UpdaterLoop());
         }
 
         /// <summary>
