@@ -78,9 +78,9 @@ namespace EResultsLite.Rastilippu
 				{
 					return;
 				}
-			}
 
-			_results.Enqueue(result);
+				_results.Enqueue(result);
+			}
 		}
 
 		private void OnAutoSendSettingChanged(String na)
@@ -148,7 +148,7 @@ namespace EResultsLite.Rastilippu
 					_results = new ConcurrentQueue<NewCourseResultEventData>();
 					_connection = new Connection(_settings.GetSuunnistajanPalveluBaseUrl());
 					_running = true;
-					_senderTask = Task.Run(async () => await Sender(_cancelTokenSource.Token), _cancelTokenSource.Token);
+					_senderTask = Task.Run(async () => await Sender(_cancelTokenSource.Token));
 				}
 			}
 		}
