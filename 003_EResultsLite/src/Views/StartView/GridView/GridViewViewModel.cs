@@ -740,6 +740,7 @@ namespace EResultsLite.Views.StartView.GridView
                 var c = Competitors.SingleOrDefault(p => p.Id == person.Id);
                 if (c == null)
                 {
+                    person.ObserveChanges(_eventAggregator, "GridView");
                     Competitors.Add(person);
                     SelectedPerson = person;
                     return;
