@@ -489,8 +489,8 @@ namespace EResultsLite.Views.StartView.AddView
                         _eventAggregator.GetEvent<PersonUpdatedEvent>().Publish(AddPerson);
                         AddPerson = new Person();
                     }
-                    // The busy and edit flags are reset only on this success path; an invalid form
-                    // leaves them untouched because they were never changed.
+                    // The busy and edit flags are reset here and, after an error, in the catch; an
+                    // invalid form leaves them untouched because they were never changed.
                     IsBusy = false;
                     AllowEdit = true;
                 }
@@ -501,6 +501,7 @@ namespace EResultsLite.Views.StartView.AddView
             }
             catch (Exception e)
             {
+                IsBusy = false;
                 AllowEdit = true;
                 _logger.Error(System.Reflection.MethodBase.GetCurrentMethod(), e);
                 _notifierService.Error(Resources.UnexpectedError);
