@@ -35,6 +35,8 @@ namespace EResultsLite.Views.StartView.GridView
 
         private ILogger _logger;
 
+        private SubscriptionToken _selectedChangedToken;
+
         public GridView()
         {
             InitializeComponent();
@@ -113,12 +115,14 @@ namespace EResultsLite.Views.StartView.GridView
             {
                 return;
             }
+            // The subscription of an earlier load is removed, so each load leaves only one.
+            _eventAggregator?.GetEvent<SelectedChangedEvent>().Unsubscribe(_selectedChangedToken);
             _logger = context.GetLogger();
             _eventAggregator = context.GetEventAggregator();
             // Only a payload equal to "StartTab" passes the filter, and delivery on the UI thread
             // lets ScrollIntoView touch the grid. The false argument means the aggregator does not
             // keep the delegate alive.
-            _eventAggregator.GetEvent<SelectedChangedEvent>().Subscribe(delegate(string na)
+            _selectedChangedToken = _eventAggregator.GetEvent<SelectedChangedEvent>().Subscribe(delegate(string na)
             {
                 OnSelectedChanged(na);
             }, ThreadOption.UIThread, false, (string tab) => tab == "StartTab");
