@@ -125,7 +125,60 @@ namespace EResultsLite.Tests
             Assert.Equal(2, results.Count);
             Assert.Contains(results, r => r.Value.Contains("Nopea") && r.Value.Contains("150"));
             Assert.Contains("Rastas", File.ReadAllText(applet));
+            Assert.Contains("1|Bertta Nopea|", File.ReadAllText(applet));
             Assert.False(await program.Get<IExportService>().ExportAsIofXmlAsync(Path.Combine(xml, "no", "such")));
+        }
+
+        [Fact]
+        public async Task PressResultsSeparateNamesAndEndEachCourseWithAFullStop()
+        {
+            var program = await ProgramWithTwoResultsAsync();
+            var settings = new ResultWriteSettings { Type = ResultWriteSettings.ResultType.Press, File = ResultWriteSettings.FileType.Text };
+            string WriteWith(Result.ResultStatus status)
+            {
+                foreach (var card in new[] { 12345, 222 })
+                    program.Get<IResultsService>().UpdateStatus(program.Get<IPersonService>().Find(card).Single().Id, status);
+                return program.Get<ICreateResultsWriters>().Create(settings).WriteResults(
+                    program.Get<IWorkplaceService>().GetCourses().Where(c => c.Editable), new Competition(), settings).Trim();
+            }
+
+            var disqualified = WriteWith(Result.ResultStatus.Disqualified);
+            Assert.Matches(@"\(\w+ 2, \w+ 0, \w+ 2\) \w+: (Aino Rastas, Bertta Nopea|Bertta Nopea, Aino Rastas)\.$", disqualified);
+            Assert.EndsWith("0, DSQ 0)", WriteWith(Result.ResultStatus.DidNotStart));
+        }
+
+        [Fact]
+        public async Task HtmlListsShowMarkupCharactersOfNamesAsText()
+        {
+            var program = await ProgramWithTwoResultsAsync();
+            await program.Get<IPersonService>().AddPersonToCourseAsync(new Person { Name = "Kallio & Kivi", Club = "Club B", Card = 333 }, program.Course);
+            await ReadCardAsync(program, 333, ("31", 80), ("32", 170), ("250", 180));
+            var settings = new ResultWriteSettings { File = ResultWriteSettings.FileType.Html };
+            string Write(ResultWriteSettings.ResultType type)
+            {
+                settings.Type = type;
+                return program.Get<ICreateResultsWriters>().Create(settings).WriteResults(
+                    program.Get<IWorkplaceService>().GetCourses().Where(c => c.Editable), new Competition(), settings);
+            }
+
+            foreach (var html in new[] { Write(ResultWriteSettings.ResultType.Split), Write(ResultWriteSettings.ResultType.Final) })
+                Assert.Contains("Kallio &amp; Kivi", html);
+        }
+
+        [Fact]
+        public async Task SplitTimesOfARunnerWithAStartTimeAndNoReaderPunchAreCalculated()
+        {
+            var program = await TestProgram.StartAsync();
+            await ReadCardAsync(program, 12345, ("31", 100), ("32", 200), ("33", 250));
+            var results = program.Get<IResultsService>();
+            var runner = (await results.LoadResultsAsync()).Single();
+            runner.StartTime = "10:00:00";
+            results.UpdateResult(runner);
+            var course = program.Get<IWorkplaceService>().GetCourses().Single(c => c.Results.Any());
+
+            var line = program.Get<ISplitTimesCalculator>().CalculateSplitTimesForCourse(course).Single();
+
+            Assert.Equal(new[] { 100, 200 }, line.SplitResults.Select(r => r.TotalTime));
         }
 
         [Fact]

@@ -1,6 +1,6 @@
 /*
  * Builds a plain-text split-time listing: each course gets a "#Sarja" header line followed by one
- * line per remaining competitor holding position, name and pipe-separated leg times. Split lines
+ * line per remaining competitor holding position, name and leg times, separated by pipes. Split lines
  * come from the split-time calculator, with one calculation per course.
  */
 using EResultsLite.Services.Interfaces;
@@ -39,7 +39,7 @@ namespace EResultsLite.Export
                 foreach (var splitTime in okTimes)
                 {
                     result.Append(splitTime.Person.Position)
-                            .Append(splitTime.Person.Name);
+                            .Append("|" + splitTime.Person.Name);
 
                     foreach (var splitResult in splitTime.SplitResults)
                     {

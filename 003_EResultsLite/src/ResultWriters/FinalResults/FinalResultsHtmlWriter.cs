@@ -8,6 +8,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Text;
 using System.Xml.XPath;
 using EResultsLite.Common.Model;
@@ -53,7 +54,7 @@ namespace EResultsLite.ResultWriters.FinalResults
 		protected override void AppendCourseName(StringBuilder builder, Course course)
 		{
 			builder
-				.Append("<H3>" + course.Name);
+				.Append("<H3>" + WebUtility.HtmlEncode(course.Name));
 
 			// Length is shown only when positive: "<H3>A 5.2km</H3>" for a length of 5.2, but
 			// "<H3>A</H3>" for a zero length.
@@ -63,6 +64,14 @@ namespace EResultsLite.ResultWriters.FinalResults
 			}
 
 			builder.AppendLine("</H3>").AppendLine();
+		}
+
+		protected override void AppendResults(StringBuilder resultText, List<Person> courseResults, ResultWriteSettings settings)
+		{
+			// The results are plain text padded into columns, so they are encoded after the padding.
+			var results = new StringBuilder();
+			base.AppendResults(results, courseResults, settings);
+			resultText.Append(WebUtility.HtmlEncode(results.ToString()));
 		}
 	}
 }

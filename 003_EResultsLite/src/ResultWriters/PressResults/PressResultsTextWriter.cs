@@ -1,9 +1,9 @@
 /*
  * Builds one press-style paragraph per course, headed by the competition name and date. Courses
  * are written in OrderNumber order. Each paragraph holds the course name, the competitor counts,
- * the finishers as "position) name club, time," and then the not-started, disqualified and DNF
- * groups by name. Every entry ends in a comma, so after each course the last comma in the text is
- * turned into a full stop.
+ * the finishers as "position) name club, time," and then the no-time, disqualified and DNF
+ * groups as "name club,". Every entry ends in a comma, so after each course that ends in one, the
+ * last comma in the text is turned into a full stop.
  */
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -44,7 +44,8 @@ namespace EResultsLite.ResultWriters.PressResults
 				AppendResults(resultText, courseResults, settings);
 
 				// Ei haluta pilkkua ennen pistettä
-				resultText = new StringBuilder(ReplaceLastOccurrence(resultText.ToString().Trim(), ",", "."));
+				var text = resultText.ToString().Trim();
+				resultText = new StringBuilder(text.EndsWith(",") ? ReplaceLastOccurrence(text, ",", ".") : text);
 
 				resultText.AppendLine().AppendLine();
 			}
@@ -94,7 +95,7 @@ namespace EResultsLite.ResultWriters.PressResults
 
 				foreach (var result in courseResults.Where(r => r.ResultStatus.Value == status))
 				{
-					resultText.Append(GetName(result, settings) + " ").AppendIf(settings.IncludeClubInformation, ResolveClub(result) + ", ");
+					resultText.Append(GetName(result, settings)).AppendIf(settings.IncludeClubInformation, " " + ResolveClub(result)).Append(", ");
 				}
 			}
 		}

@@ -6,6 +6,7 @@ using EResultsLite.Services.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Text;
 using Course = EResultsLite.Common.Model.Course;
 
@@ -47,7 +48,7 @@ namespace EResultsLite.ResultWriters.SplitResults
 
         protected override void AppendCourseName(StringBuilder builder, Course course)
         {
-            builder.Append("<H3>" + course.Name);
+            builder.Append("<H3>" + WebUtility.HtmlEncode(course.Name));
 
             if (course.Length > 0)
             {
@@ -55,6 +56,13 @@ namespace EResultsLite.ResultWriters.SplitResults
             }
 
             builder.AppendLine(", " + Resources.SplitResultsHtmlFileHeader + "</H3>").AppendLine();
+        }
+
+        protected override string GetName(Person person)
+        {
+            // The name is padded to its column before it is encoded, so the column keeps the width
+            // that the page shows.
+            return WebUtility.HtmlEncode($"{base.GetName(person),-PersonNameColumnWidth}");
         }
 
         protected override string PositionEnd(int position)

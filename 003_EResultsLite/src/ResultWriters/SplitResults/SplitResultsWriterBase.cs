@@ -136,7 +136,7 @@ namespace EResultsLite.ResultWriters.SplitResults
             };
         }
 
-        protected string GetName(Person person)
+        protected virtual string GetName(Person person)
         {
             if (person.NoNameInResults)
             {

@@ -197,9 +197,9 @@ namespace EResultsLite.Services.Calculation
 					if (isLastPunch && found)
 					{
 						var lastPunchBeforeReader = result.Result.Punches[indexOfPunch - 1].Time;
-						// First throws InvalidOperationException when no punch has the reader
-						// code.
-						var cardReader = result.Result.Punches.First(p => p.PunchCode.ToString() == CardReaderCode).Time;
+						// The reader time cancels out below, so without a reader punch the last
+						// control punch stands in for it.
+						var cardReader = result.Result.Punches.FirstOrDefault(p => p.PunchCode.ToString() == CardReaderCode)?.Time ?? lastPunchBeforeReader;
 
 						var cardReaderPunch = cardReader - lastPunchBeforeReader;
 
