@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -79,6 +80,28 @@ namespace EResultsLite.Tests
             Assert.Equal(4.5, courses.GetCourse("Long").Length);
             Assert.Equal(finishControl == null ? "42" : "42,100", courses.GetCourses().Single(c => c.Name == "Short").Codes);
             Assert.False(await program.Get<IImportService>().ImportCoursesAsync(TempFile(".xml"), null));
+        }
+
+        [Fact]
+        public async Task CourseLengthWithADecimalCommaKeepsItsValueUnderACultureOfDotGrouping()
+        {
+            var program = await TestProgram.StartAsync();
+            var courses = program.Get<ICoursesService>();
+            var culture = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                var course = courses.GetCourses().Single(c => c.Name == program.Course.Name);
+                course.Length = "5,2";
+                courses.UpdateCourse(course.Name, course);
+
+                Assert.Equal(5.2, courses.GetCourse(course.Name).Length);
+                Assert.Equal("5,2", courses.GetCourses().Single(c => c.Name == course.Name).Length);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]

@@ -6,6 +6,7 @@
 using EResultsLite.Common;
 using EResultsLite.Helpers;
 using System;
+using System.Globalization;
 
 namespace EResultsLite.DTO
 {
@@ -94,21 +95,21 @@ namespace EResultsLite.DTO
 
         /// <summary>
         /// Tries the text with commas turned to dots, then with dots turned to commas, and returns
-        /// the first form that double.TryParse accepts under the current culture, so which form
-        /// wins depends on that culture; for example "5,2" is returned as "5.2" if that form
-        /// parses.
+        /// the first form that double.TryParse accepts under the current culture without group
+        /// separators, so only the culture's decimal separator wins; for example "5,2" is returned
+        /// as "5.2" where the dot is that separator and as "5,2" where the comma is.
         /// </summary>
         private string GetLength(string value)
         {
             var stringVersion = value.Replace(',', '.');
 
-            if (double.TryParse(stringVersion, out var _))
+            if (double.TryParse(stringVersion, NumberStyles.Float, CultureInfo.CurrentCulture, out var _))
             {
                 return stringVersion;
             }
 
             stringVersion = value.Replace('.', ',');
-            if (double.TryParse(stringVersion, out var _))
+            if (double.TryParse(stringVersion, NumberStyles.Float, CultureInfo.CurrentCulture, out var _))
             {
                 return stringVersion;
             }
