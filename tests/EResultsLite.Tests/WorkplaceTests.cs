@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Threading.Tasks;
 using EResultsLite.Common.Model;
 using EResultsLite.DTO;
@@ -80,6 +81,21 @@ namespace EResultsLite.Tests
             Assert.Equal(4.5, courses.GetCourse("Long").Length);
             Assert.Equal(finishControl == null ? "42" : "42,100", courses.GetCourses().Single(c => c.Name == "Short").Codes);
             Assert.False(await program.Get<IImportService>().ImportCoursesAsync(TempFile(".xml"), null));
+        }
+
+        [Fact]
+        public async Task XmlFileOfOnlyACourseListOpens()
+        {
+            var program = await TestProgram.StartAsync();
+            var workplace = program.Get<IWorkplaceService>();
+            var file = TempFile(".xml");
+            using (var stream = File.Create(file))
+            {
+                new DataContractSerializer(typeof(System.Collections.Generic.List<Common.Model.Course>)).WriteObject(stream, workplace.GetCourses().ToList());
+            }
+
+            Assert.True(await workplace.OpenCompetitionAsync(file));
+            Assert.Equal(2, workplace.GetCourses().Single(c => c.Name == program.Course.Name).Controls.Count);
         }
 
         [Fact]

@@ -28,7 +28,7 @@ namespace EResultsLite.Serializers.WorkplaceSerializer
 			// both reads use ImmutableSurrogateSerializer.
 			await Task.Run(() =>
 			{
-				using (var fileStream = new IO.FileStream(FilePath, IO.FileMode.Open))
+				using (var fileStream = new IO.FileStream(FilePath, IO.FileMode.Open, IO.FileAccess.Read))
 				{
 					var dataContractJsonSerializer = new DataContractJsonSerializer(typeof(WorkplaceModel));
 					dataContractJsonSerializer.SetSerializationSurrogateProvider(new ImmutableSurrogateSerializer());
@@ -40,7 +40,7 @@ namespace EResultsLite.Serializers.WorkplaceSerializer
 				// start and read as List<Course>.
 				if (workplaceModel == null || workplaceModel.Courses == null)
 				{
-					using (var fileStream = new IO.FileStream(FilePath, IO.FileMode.Open))
+					using (var fileStream = new IO.FileStream(FilePath, IO.FileMode.Open, IO.FileAccess.Read))
 					{
 						var dataContractJsonSerializer = new DataContractJsonSerializer(typeof(List<Course>));
 						dataContractJsonSerializer.SetSerializationSurrogateProvider(new ImmutableSurrogateSerializer());

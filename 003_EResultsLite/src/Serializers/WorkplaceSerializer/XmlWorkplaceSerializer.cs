@@ -6,6 +6,7 @@
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using System.Threading.Tasks;
+using System.Xml;
 using EResultsLite.Common.Logger;
 using EResultsLite.Common.Model;
 using EResultsLite.Common.Utilities;
@@ -28,12 +29,18 @@ namespace EResultsLite.Serializers.WorkplaceSerializer
 			// ImmutableSurrogateSerializer.
 			await Task.Run(() =>
 			{
-				using (var fileStream = new IO.FileStream(FilePath, IO.FileMode.Open))
+				using (var fileStream = new IO.FileStream(FilePath, IO.FileMode.Open, IO.FileAccess.Read))
+				using (var reader = XmlDictionaryReader.CreateTextReader(fileStream, XmlDictionaryReaderQuotas.Max))
 				{
 					var dataContractSerializer = new DataContractSerializer(typeof(WorkplaceModel));
 					dataContractSerializer.SetSerializationSurrogateProvider(new ImmutableSurrogateSerializer());
 					
-					workplaceModel = dataContractSerializer.ReadObject(fileStream) as WorkplaceModel;
+					// A file whose root is not a WorkplaceModel, such as a bare course list, is
+					// left to the second pass below.
+					if (dataContractSerializer.IsStartObject(reader))
+					{
+						workplaceModel = dataContractSerializer.ReadObject(reader) as WorkplaceModel;
+					}
 
 					Logger.Info($"{FilePath} loaded.");
 				}
@@ -42,7 +49,7 @@ namespace EResultsLite.Serializers.WorkplaceSerializer
 				// reads it as List<Course>.
 				if (workplaceModel == null || workplaceModel.Courses == null)
 				{
-					using (var fileStream = new IO.FileStream(FilePath, IO.FileMode.Open))
+					using (var fileStream = new IO.FileStream(FilePath, IO.FileMode.Open, IO.FileAccess.Read))
 					{
 						var dataContractSerializer = new DataContractSerializer(typeof(List<Course>));
 						dataContractSerializer.SetSerializationSurrogateProvider(new ImmutableSurrogateSerializer());
