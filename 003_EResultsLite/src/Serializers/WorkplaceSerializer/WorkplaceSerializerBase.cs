@@ -19,7 +19,8 @@ namespace EResultsLite.Serializers.WorkplaceSerializer
 		protected readonly ILogger Logger;
 		protected readonly string FilePath;
 		/// <summary>
-		/// Computed on the first backup attempt that gets this far and reused afterwards.
+		/// Computed on the first backup attempt whose directory exists or is created, and reused
+		/// afterwards.
 		/// </summary>
 		private string _backupFilePath;
 
@@ -52,23 +53,23 @@ namespace EResultsLite.Serializers.WorkplaceSerializer
 				if (string.IsNullOrWhiteSpace(_backupFilePath))
 				{
 					var fileName = IO.Path.GetFileName(FilePath);
-					_backupFilePath = AppDomain.CurrentDomain.BaseDirectory;
+					var backupDirectory = AppDomain.CurrentDomain.BaseDirectory;
 
-					if (!_backupFilePath.EndsWith("\\"))
+					if (!backupDirectory.EndsWith("\\"))
 					{
-						_backupFilePath += "\\";
+						backupDirectory += "\\";
 					}
 					
-					_backupFilePath += "backups\\autosaver\\";
+					backupDirectory += "backups\\autosaver\\";
 
-					if (!IO.Directory.Exists(_backupFilePath))
+					if (!IO.Directory.Exists(backupDirectory))
 					{
-						IO.Directory.CreateDirectory(_backupFilePath);
+						IO.Directory.CreateDirectory(backupDirectory);
 					}
 
 					// Result: base directory, then backups\autosaver\, then the file name plus
 					// .bak.
-					_backupFilePath = _backupFilePath + fileName + ".bak";
+					_backupFilePath = backupDirectory + fileName + ".bak";
 				}
 
 				// Overwrites the previous backup.
