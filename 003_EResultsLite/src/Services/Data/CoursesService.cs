@@ -156,13 +156,13 @@ namespace EResultsLite.Services.Data
 
 			var allChars = "ABCDEFGHIJKLMNOPQRSTUVWXYZ";
 			// Tries the resource prefix with the letters A to Z, then with 1, 2, 3 and so on,
-			// comparing names exactly. E.g. when A to Z and 1 are all taken, the new name ends in
-			// 2.
+			// comparing names case-insensitively, as GetCourse does. E.g. when A to Z and 1 are
+			// all taken, the new name ends in 2.
 			for (int i = 0; i < allChars.Length; i++)
 			{
 				char c = allChars[i];
 				var tryName = $"{Properties.Resources.Course} {c}";
-				if (!allNames.Contains(tryName))
+				if (!allNames.Contains(tryName, StringComparer.InvariantCultureIgnoreCase))
 				{
 					newName = tryName;
 					break;
@@ -173,7 +173,7 @@ namespace EResultsLite.Services.Data
 			{
 				var counter = 1;
 				newName = $"{Properties.Resources.Course} {counter}";
-				while (allNames.Contains(newName))
+				while (allNames.Contains(newName, StringComparer.InvariantCultureIgnoreCase))
 				{
 					counter++;
 					newName = $"{Properties.Resources.Course} {counter}";
