@@ -41,7 +41,7 @@ namespace EResultsLite.Views.CoursesView
         /// </summary>
         private bool _allowEdit;
         /// <summary>
-        /// The delete command and a refused rename both act on this course.
+        /// The delete command acts on this course.
         /// </summary>
         private Course _selectedCourse;
 
@@ -273,7 +273,7 @@ namespace EResultsLite.Views.CoursesView
 
         /// <summary>
         /// On a rename the new name must not already be found by the service; e.g. renaming A to B
-        /// while B exists puts A back on the selected course and shows an error instead of saving.
+        /// while B exists puts A back on the edited course and shows an error instead of saving.
         /// Other edits skip the lookup and always save.
         /// </summary>
         private void UpdateCourse(string updatedCourseName, Course course, bool sendUpdatedEvent, bool nameEdited)
@@ -286,11 +286,11 @@ namespace EResultsLite.Views.CoursesView
             }
             else
             {
-                // The old name is put back on SelectedCourse, not on the course parameter, with
-                // events off so the restore is not handled as a new rename.
-                SelectedCourse.EnableEvents(false);
-                SelectedCourse.Name = updatedCourseName;
-                SelectedCourse.EnableEvents(true);
+                // The old name is put back on the edited course, with events off so the restore
+                // is not handled as a new rename.
+                course.EnableEvents(false);
+                course.Name = updatedCourseName;
+                course.EnableEvents(true);
                 _notifierService.Error(Properties.Resources.CourseWithSameNameAlreadyExists);
             }
         }
