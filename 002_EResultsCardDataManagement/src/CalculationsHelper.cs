@@ -21,13 +21,13 @@ namespace EResults.CardDataManagement
             var ts = dt.TimeOfDay;
             var tmp = new TimeSpan(ts.Hours, ts.Minutes, ts.Seconds);
             // Milliseconds of 500 or more carry into the next second, so 10:00:00.600 becomes
-            // 10:00:01.
+            // 10:00:01, and 23:59:59.600 becomes midnight of the next day.
             if (ts.Milliseconds >= 500)
             {
                 tmp = tmp.Add(TimeSpan.FromSeconds(1));
             }
 
-            return new DateTime(dt.Year, dt.Month, dt.Day, tmp.Hours, tmp.Minutes, tmp.Seconds, tmp.Milliseconds);
+            return new DateTime(dt.Year, dt.Month, dt.Day).Add(tmp);
         }
     }
 }

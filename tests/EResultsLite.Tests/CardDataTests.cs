@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using EResults.CardDataManagement;
 using EResults.CardDataManagement.DataParser;
 using EResults.CardDataManagement.ResultReaders;
 using EResultsLite.Common.Model;
@@ -46,6 +47,14 @@ namespace EResultsLite.Tests
 
             course.Controls.Insert(1, new Control(2, "33", new List<string> { "33" }));
             Assert.False(reader.Read(card, course).CorrectPunches);
+        }
+
+        [Fact]
+        public void RoundingJustBeforeMidnightGivesTheNextDay()
+        {
+            var rounded = new CalculationsHelper().RoundTime(new DateTime(2024, 5, 31, 23, 59, 59, 600), 1000);
+
+            Assert.Equal(new DateTime(2024, 6, 1), rounded);
         }
     }
 }
