@@ -36,15 +36,17 @@ namespace EResultsLite.Tests
             Assert.Equal(time, result.Time);
         }
 
-        [Fact]
-        public async Task ReaderWithoutDeviceIsReportedAsNotStarted()
+        [Theory]
+        [InlineData(CardReaderTypeUi.Sport9600Com)]
+        [InlineData(CardReaderTypeUi.SI6EmitCom)]
+        public async Task ReaderWithoutDeviceIsReportedAsNotStarted(CardReaderTypeUi type)
         {
             var program = await TestProgram.StartAsync();
             var status = new TaskCompletionSource<CardReaderStatusChangedEventArgs>();
             program.Get<IEventAggregator>().GetEvent<CardReaderStatusChangedEvent>().Subscribe(s => status.TrySetResult(s));
             program.Get<ICardReaderService>();
 
-            program.Get<ICardReaderSettingsService>().SetCardReaderType(CardReaderTypeUi.Sport9600Com);
+            program.Get<ICardReaderSettingsService>().SetCardReaderType(type);
 
             Assert.False((await status.Task.WaitAsync(TimeSpan.FromSeconds(10))).Connected);
             Assert.Contains(Properties.Resources.CardReaderStartFailed, program.Notifier.Infos);

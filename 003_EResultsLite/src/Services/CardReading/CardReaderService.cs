@@ -46,7 +46,7 @@ namespace EResultsLite.Services.CardReading
         private bool _started;
         /// <summary>
         /// Set when a busy person register paused a running reader, so the reader is restarted when
-        /// the register is no longer busy.
+        /// the register is no longer busy; the restart clears it.
         /// </summary>
         private bool _wasStarted;
 
@@ -96,6 +96,7 @@ namespace EResultsLite.Services.CardReading
             }
             else if (_wasStarted)
             {
+                _wasStarted = false;
                 StartCardReader();
             }
 
@@ -173,7 +174,16 @@ namespace EResultsLite.Services.CardReading
                     StartSportIdentReader("4800");
                     break;
                 case CardReaderTypeUi.SI6EmitCom:
-                    _cardDataParser = CardDataParserFactory.CreateParser(CardReaderType.Si6);
+                    // The parser factory has no parser for this reader's cards, so no reader is
+                    // started and the start is reported as failed.
+                    try
+                    {
+                        _cardDataParser = CardDataParserFactory.CreateParser(CardReaderType.Si6);
+                    }
+                    catch (NotImplementedException)
+                    {
+                        PublishReaderStartStatus(CardReaderType.Si6, _settingsService.GetSelectedComPort(), false);
+                    }
                     break;
                 case CardReaderTypeUi.Sport9600Com:
                     {
