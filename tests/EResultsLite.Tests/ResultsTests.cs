@@ -2,13 +2,18 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
+using EResults.CardDataManagement.DataParser;
 using EResults.UtilityClasses;
 using EResultsLite.Common.Model;
 using EResultsLite.DTO;
 using EResultsLite.ResultWriters;
 using EResultsLite.Serializers.WorkplaceSerializer;
 using EResultsLite.Services.Calculation;
+using EResultsLite.Services.Interfaces;
+using EResultsLite.Views.NewResultWindow;
+using Prism.Events;
 using Xunit;
 using Course = EResultsLite.Common.Model.Course;
 using Person = EResultsLite.DTO.Person;
@@ -121,6 +126,42 @@ namespace EResultsLite.Tests
             var result = loaded.Results.Single(r => r.Competitor.Name == "Done");
             Assert.Equal(new[] { "31", "32" }, result.Result.Punches.Select(p => p.PunchCode));
             Assert.Equal(2, loaded.Controls.Count);
+        }
+
+        [Fact]
+        public async Task ChangingTheStartTimeTimesTheCardFromIt()
+        {
+            var program = await TestProgram.StartAsync();
+            var results = program.Get<IResultsService>();
+            var card = CardDataParserFactory.CreateParser(CardReaderType.SportIdent).Parse("E,0,0,\"12345\",0,10:30:30,0,0,0,31,600,32,1200,250,1230");
+            Assert.True(await results.NewResultAsync(card, program.Get<IPersonService>().Find(12345).Single(), program.Course));
+            var listed = Assert.Single(await results.LoadResultsAsync());
+            listed.StartTime = "10:00:00";
+
+            results.UpdateStartTime(listed);
+
+            Assert.Equal(1800, results.GetPersonResult(listed.Id).Result.Time);
+        }
+
+        [Fact]
+        public async Task NewResultWindowStaysOpenWhenTheSaveFails()
+        {
+            var program = await TestProgram.StartAsync();
+            var window = new NewResultWindowViewModel(program.Get<IPersonService>(), program.Get<IPersonRegisterService>(),
+                program.Get<ICoursesService>(), DispatchProxy.Create<IResultsService, FailingResults>(), program.Get<IResultNotifierService>(),
+                program.Notifier, program.Get<IEventAggregator>(), program.Get<ICourseMatchingService>(), new NullLogger());
+            Assert.True(await window.ShowAsync(null, null, program.Course.Name));
+            window.SelectedCompetitor.Name = "Manu Aali";
+            window.ResultTime = "45:07";
+
+            Assert.False(await window.SaveAsync());
+            Assert.Contains(Properties.Resources.UnexpectedError, program.Notifier.Errors);
+        }
+
+        /// <summary>A results store that fails every call.</summary>
+        public class FailingResults : DispatchProxy
+        {
+            protected override object Invoke(MethodInfo targetMethod, object[] args) => throw new IOException("store unavailable");
         }
 
         [Fact]

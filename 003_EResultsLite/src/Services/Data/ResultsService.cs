@@ -144,10 +144,15 @@ namespace EResultsLite.Services.Data
                 .SelectMany(c => c.Results)
                 .Single(r => r.Competitor.Id == person.Id);
 
-            // The stored punches are turned back into card-reader punches so that the time can be
-            // worked out again from the new start time; only Punches is filled in.
+            // The stored punches, read time and reader type are turned back into card data so that
+            // the time can be worked out again from the new start time. A result without a card
+            // (type None or Manual) has no reader type.
             CardData data = new CardData
             {
+                CardReadTime = result.Result.CardReadTime,
+                CardType = result.Result.Type == Result.ResultType.None || result.Result.Type == Result.ResultType.Manual
+                    ? (EResults.CardDataManagement.DataParser.CardReaderType?)null
+                    : CardTypeMapper.ResultTypeToReaderType(result.Result.Type),
                 Punches = result.Result.Punches.Select(p => new EResults.CardDataManagement.Model.Punch
                 {
                     Code = p.PunchCode,
@@ -157,8 +162,9 @@ namespace EResultsLite.Services.Data
             };
 
             // This passes the person's new start time text; when it is blank, GetResultTimeSeconds
-            // calls the reader overload that takes no start time.
-            int resultTime = GetResultTimeSeconds(data, new DTO.Course(course), person.StartTime);
+            // calls the reader overload that takes no start time. A result without a reader type
+            // keeps its stored time.
+            int resultTime = data.CardType.HasValue ? GetResultTimeSeconds(data, new DTO.Course(course), person.StartTime) : result.Result.Time;
             Competitor competitor = CreateCompetitor(person);
             Result updatedResult = new Result(result.Result.Status,
                 result.Result.CardReadTime,

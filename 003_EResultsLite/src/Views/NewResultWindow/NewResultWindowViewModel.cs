@@ -560,7 +560,7 @@ namespace EResultsLite.Views.NewResultWindow
                 AllowEdit = true;
                 _logger.Error(MethodBase.GetCurrentMethod(), ex);
                 _notifierService.Error(Resources.UnexpectedError);
-                return true;
+                return false;
             }
 
             return false;
