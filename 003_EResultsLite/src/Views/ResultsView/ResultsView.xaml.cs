@@ -1,9 +1,9 @@
 /*
  * Code-behind for the results grid. A right click selects the row under the pointer, and the
- * Delete key pressed on a cell asks the view model to delete the selected result. On load it gets
- * the event aggregator from the view model and subscribes on the UI thread. A new card result
- * focuses the grid. Focus and selection-changed events whose payload is "ResultsTab" focus the
- * grid or scroll the selected item into view.
+ * Delete key pressed on a cell asks the view model to delete the selected result. On its first
+ * load it gets the event aggregator from the view model and subscribes on the UI thread. A new
+ * card result focuses the grid. Focus and selection-changed events whose payload is "ResultsTab"
+ * focus the grid or scroll the selected item into view.
  */
 using Prism.Events;
 using Microsoft.Practices.Prism.Mvvm;
@@ -74,8 +74,10 @@ namespace EResultsLite.Views.ResultsView
 
         private void View_Loaded(object sender, RoutedEventArgs e)
         {
+            // Loaded fires again each time the view is shown, and the subscriptions made on the
+            // first load still hold, so they are made only once.
             var viewModel = DataContext as ResultsViewViewModel;
-            if (viewModel == null)
+            if (viewModel == null || _eventAggregator != null)
                 return;
 
             _eventAggregator = viewModel.GetEventAggregator();

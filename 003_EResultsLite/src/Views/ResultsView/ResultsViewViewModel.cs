@@ -216,6 +216,10 @@ namespace EResultsLite.Views.ResultsView
                 AllowEdit = true;
                 _eventAggregator.GetEvent<FocusEvent>().Publish("ResultsTab");
             }
+            else
+            {
+                AllowEdit = true;
+            }
         }
 
         public Person SelectedResult
