@@ -195,19 +195,19 @@ namespace EResultsLite
 		/// </summary>
 		private static void OnOpenFilePathRequested(FileRequestObject request)
 		{
-			var dlg = new System.Windows.Forms.OpenFileDialog { Filter = request.FileFilter };
+			using var dlg = new System.Windows.Forms.OpenFileDialog { Filter = request.FileFilter };
 			if (dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK) request.Callback(dlg.FileName);
 		}
 
 		private static void OnSaveFilePathRequested(FileRequestObject request)
 		{
-			var dlg = new System.Windows.Forms.SaveFileDialog { Filter = request.FileFilter };
+			using var dlg = new System.Windows.Forms.SaveFileDialog { Filter = request.FileFilter };
 			if (dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK) request.Callback(dlg.FileName);
 		}
 
 		private static void OnFolderSelectRequested(Action<string> callback)
 		{
-			var fbd = new System.Windows.Forms.FolderBrowserDialog();
+			using var fbd = new System.Windows.Forms.FolderBrowserDialog();
 			if (fbd.ShowDialog() == System.Windows.Forms.DialogResult.OK) callback(fbd.SelectedPath);
 		}
 
