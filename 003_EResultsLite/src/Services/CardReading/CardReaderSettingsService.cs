@@ -35,8 +35,9 @@ namespace EResultsLite.Services.CardReading
             // Port enumeration runs on the thread pool so the caller is not blocked. The saved
             // port is listed too when the machine lacks it now, so it can still be shown and changed.
             var ports = (await Task.Run(ComPortHandler.LoadComPorts)).ToList();
-            if (ports.All(p => p.Port != GetSelectedComPort()))
-                ports.Add(new ComPort { Port = GetSelectedComPort() });
+            var selectedPort = GetSelectedComPort();
+            if (ports.All(p => p.Port != selectedPort))
+                ports.Add(new ComPort { Port = selectedPort });
             return ports.OrderBy(p => p.Port);
         }
 

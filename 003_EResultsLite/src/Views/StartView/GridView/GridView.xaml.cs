@@ -35,8 +35,6 @@ namespace EResultsLite.Views.StartView.GridView
 
         private ILogger _logger;
 
-        private SubscriptionToken _selectedChangedToken;
-
         public GridView()
         {
             InitializeComponent();
@@ -110,19 +108,19 @@ namespace EResultsLite.Views.StartView.GridView
 
         private void GridViewControl_Loaded(object sender, RoutedEventArgs e)
         {
+            // Loaded fires again each time the view is shown, and the subscription made on the
+            // first load still holds, so it is made only once.
             GridViewViewModel context = DataContext as GridViewViewModel;
-            if (context == null)
+            if (context == null || _eventAggregator != null)
             {
                 return;
             }
-            // The subscription of an earlier load is removed, so each load leaves only one.
-            _eventAggregator?.GetEvent<SelectedChangedEvent>().Unsubscribe(_selectedChangedToken);
             _logger = context.GetLogger();
             _eventAggregator = context.GetEventAggregator();
             // Only a payload equal to "StartTab" passes the filter, and delivery on the UI thread
             // lets ScrollIntoView touch the grid. The false argument means the aggregator does not
             // keep the delegate alive.
-            _selectedChangedToken = _eventAggregator.GetEvent<SelectedChangedEvent>().Subscribe(delegate(string na)
+            _eventAggregator.GetEvent<SelectedChangedEvent>().Subscribe(delegate(string na)
             {
                 OnSelectedChanged(na);
             }, ThreadOption.UIThread, false, (string tab) => tab == "StartTab");
