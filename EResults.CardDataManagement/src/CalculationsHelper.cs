@@ -19,15 +19,15 @@ namespace EResults.CardDataManagement
         public DateTime RoundTime(DateTime dt, int timingAccuracy)
         {
             var ts = dt.TimeOfDay;
-            var tmp = new TimeSpan(ts.Hours, ts.Minutes, ts.Seconds);
+            var roundedTimeOfDay = new TimeSpan(ts.Hours, ts.Minutes, ts.Seconds);
             // Milliseconds of 500 or more carry into the next second, so 10:00:00.600 becomes
             // 10:00:01, and 23:59:59.600 becomes midnight of the next day.
             if (ts.Milliseconds >= 500)
             {
-                tmp = tmp.Add(TimeSpan.FromSeconds(1));
+                roundedTimeOfDay = roundedTimeOfDay.Add(TimeSpan.FromSeconds(1));
             }
 
-            return new DateTime(dt.Year, dt.Month, dt.Day).Add(tmp);
+            return new DateTime(dt.Year, dt.Month, dt.Day).Add(roundedTimeOfDay);
         }
     }
 }

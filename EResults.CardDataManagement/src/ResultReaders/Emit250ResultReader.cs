@@ -124,8 +124,7 @@ namespace EResults.CardDataManagement.ResultReaders
                         return punches[i-1].Time;
                     }
 
-                    var result = GetResultTime(cardData.CardReadTime, punches, i - 1, start.Value);
-                    return result;
+                    return GetResultTime(cardData.CardReadTime, punches, i - 1, start.Value);
                 }
             }
             return 0;
@@ -179,8 +178,7 @@ namespace EResults.CardDataManagement.ResultReaders
                         return punches[lastCheckedPunchIndex - 1].Time;
                     }
 
-                    var result = GetResultTime(cardData.CardReadTime, punches, lastCheckedPunchIndex - 1, start.Value);
-                    return result;
+                    return GetResultTime(cardData.CardReadTime, punches, lastCheckedPunchIndex - 1, start.Value);
                 }
             }
 
@@ -197,9 +195,9 @@ namespace EResults.CardDataManagement.ResultReaders
             TimeSpan start)
         {
             var lastPunchTime = punches[lastControlIndex].Time;
-            var cardReadTimeInSeconds = punches.First(p => p.Code.ToString() == CardReaderCode).Time - lastPunchTime;
+            var readDelayInSeconds = punches.First(p => p.Code.ToString() == CardReaderCode).Time - lastPunchTime;
 
-            var finishTimeSpan = cardReadTime.TimeOfDay.Subtract(TimeSpan.FromSeconds(cardReadTimeInSeconds));
+            var finishTimeSpan = cardReadTime.TimeOfDay.Subtract(TimeSpan.FromSeconds(readDelayInSeconds));
             var result = finishTimeSpan.Subtract(start);
             return (int)result.TotalSeconds;
         }
