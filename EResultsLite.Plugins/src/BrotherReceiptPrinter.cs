@@ -133,11 +133,11 @@ namespace EResultsLite.Plugins
                 // As with punches, the first and last split entries are left out.
                 for (int i = 1; i < results.SplitTimes.Count - 1; i++)
                 {
-                    var punch = results.SplitTimes[i];
+                    var split = results.SplitTimes[i];
                     var line = i.ToString().PadLeft(2) + ". " +
-                               punch.Punch.PadLeft(3) + " - " +
-                               punch.SplitTime.ToShortForm() + "/" +
-                               punch.TotalTime.ToShortForm();
+                               split.Punch.PadLeft(3) + " - " +
+                               split.SplitTime.ToShortForm() + "/" +
+                               split.TotalTime.ToShortForm();
                     printText.AppendLine(line);
                 }
                 DoPrint(printText.AppendFooter().ToString());
@@ -178,8 +178,8 @@ namespace EResultsLite.Plugins
             {
                 // Creates the COM object registered under this class id and casts it to the
                 // interop Document type; this fails if the component is not registered.
-                var bclsid = Marshal.GetTypeFromCLSID(new Guid("B940C105-7F01-46FE-BF41-E040B9BDA83D"));
-                doc = (Document)Activator.CreateInstance(bclsid);
+                var documentType = Marshal.GetTypeFromCLSID(new Guid("B940C105-7F01-46FE-BF41-E040B9BDA83D"));
+                doc = (Document)Activator.CreateInstance(documentType);
                 var templatePath = Path.Combine(TemplatePath, TemplateFilename);
                 if (doc.Open(templatePath))
                 {
