@@ -63,9 +63,9 @@ namespace EResultsLite.ResultWriters
 
             foreach (var person in resultsToShow)
             {
-                var splitLeg = person.Position == 99999 ? 0 : person.Position;
+                var position = person.Position == 99999 ? 0 : person.Position;
                 
-                resultText.Append($"{Utilities.FormatPosition(splitLeg),5}").Append(" ")
+                resultText.Append($"{Utilities.FormatPosition(position),5}").Append(" ")
                     .Append($"{GetName(person, settings),-personNameColumnWidth}")
                     .AppendIf(settings.IncludeClubInformation, $"{person.Club,-personNameColumnWidth}")
                     .Append($"{ResolveTime(person, false),10}")

@@ -87,18 +87,18 @@ namespace EResultsLite.ResultWriters.SplitResults
 
         protected override void RowEnd(StringBuilder resultText)
         {
-            resultText.Append("</span>");
+            resultText.Append(HtmlTemplates.RowSpanEnd);
         }
 
         protected override void RowStart(StringBuilder resultText, bool evenRow)
         {
             if (evenRow)
             {
-                resultText.Append("<span style=\"background:#f4f4f4;\">");
+                resultText.Append(HtmlTemplates.EvenRowSpanStart);
             }
             else
             {
-                resultText.Append("<span style=\"background:#ffffff;\">");
+                resultText.Append(HtmlTemplates.OddRowSpanStart);
             }
         }
     }

@@ -15,7 +15,7 @@ namespace EResultsLite.ResultWriters.SplitResults
 {
     public abstract class SplitResultsWriterBase
     {
-        protected const int PositionColumndWidth = 5;
+        protected const int PositionColumnWidth = 5;
         protected const int PersonNameColumnWidth = 25;
         protected const int ControlColumnWidth = 11;
 
@@ -216,7 +216,7 @@ namespace EResultsLite.ResultWriters.SplitResults
 
         protected static void AppendEmptyNameColumn(StringBuilder resultText)
         {
-            resultText.Append($"{string.Empty,PositionColumndWidth}").Append(" ").Append($"{string.Empty,PersonNameColumnWidth}");
+            resultText.Append($"{string.Empty,PositionColumnWidth}").Append(" ").Append($"{string.Empty,PersonNameColumnWidth}");
         }
 
         protected static void AppendNameColumn(StringBuilder resultText, int position, string name)
@@ -227,7 +227,7 @@ namespace EResultsLite.ResultWriters.SplitResults
                 positionText = string.Empty;
             }
 
-            resultText.Append($"{positionText,PositionColumndWidth}").Append(" ").Append($"{name,-PersonNameColumnWidth}");
+            resultText.Append($"{positionText,PositionColumnWidth}").Append(" ").Append($"{name,-PersonNameColumnWidth}");
         }
 
         protected string FormatControlCode(string controlCode)
