@@ -172,29 +172,29 @@ namespace EResultsLite.Services.Calculation
 
 				foreach (Control control in course.Controls.OrderBy(c => c.Order))
 				{
-					int prevPunchIndex;
-					bool isLastPunch = (control.Order == maxOrder);
+					int punchIndex;
+					bool isLastControl = (control.Order == maxOrder);
 					bool found = false;
 
 					var punches = result.Result.Punches.ToList();
 					// An unmatched control does not advance indexOfPunch, so the next control
 					// searches from the same place.
-					for (prevPunchIndex = indexOfPunch; prevPunchIndex < punches.Count; prevPunchIndex++)
+					for (punchIndex = indexOfPunch; punchIndex < punches.Count; punchIndex++)
 					{
-						string punchCode = punches[prevPunchIndex].PunchCode;
+						string punchCode = punches[punchIndex].PunchCode;
 						if (punchCode == CardReaderCode)
 							break;
 
 						if (control.PunchCodes.Contains(punchCode))
 						{
-							indexOfPunch = prevPunchIndex + 1;
+							indexOfPunch = punchIndex + 1;
 							found = true;
 
 							break;
 						}
 					}
 
-					if (isLastPunch && found)
+					if (isLastControl && found)
 					{
 						var lastPunchBeforeReader = result.Result.Punches[indexOfPunch - 1].Time;
 						// The reader time cancels out below, so without a reader punch the last
