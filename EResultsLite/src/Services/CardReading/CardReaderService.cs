@@ -297,7 +297,7 @@ namespace EResultsLite.Services.CardReading
 
                 var port = _settingsService.GetSelectedComPort();
                 // The port is kept as a short in settings and widened to int for the handler.
-                _siHandler.SetComport((int)port);
+                _siHandler.SetComport(port);
                 var started = _siHandler.Start();
                 PublishReaderStartStatus(CardReaderType.SportIdCard, port, started);
                 _started = started;
