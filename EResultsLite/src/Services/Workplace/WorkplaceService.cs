@@ -276,13 +276,11 @@ namespace EResultsLite.Services.Workplace
                 // find the "to" course
                 if (course.Editable)
                 {
-                    var workingCourse = _workplaceData.Single(c => c.Name.Equals(course.Name, StringComparison.InvariantCultureIgnoreCase));
-                    toCourse = workingCourse;
+                    toCourse = _workplaceData.Single(c => c.Name.Equals(course.Name, StringComparison.InvariantCultureIgnoreCase));
                 }
                 else
                 {
-                    var workingCourse = _workplaceData.Single(c => c.Editable == false);
-                    toCourse = workingCourse;
+                    toCourse = _workplaceData.Single(c => c.Editable == false);
                 }
 
 
