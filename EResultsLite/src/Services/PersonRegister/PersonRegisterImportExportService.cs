@@ -129,12 +129,6 @@ namespace EResultsLite.Services.PersonRegister
         }
 
         /// <summary>
-        /// Each import reads from its source, then hands the clubs and persons to the repository,
-        /// and Wait(_token) blocks this thread-pool thread until that step ends or the token is
-        /// cancelled. IRMA imports also update clubs already in the register while CSV imports do
-        /// not, and the file path is used only for CSV.
-        /// </summary>
-        /// <summary>
         /// The stored person type written as the Lite CSV import reads it back: 1 woman, 2 girl, 3 man,
         /// 4 boy and 0 for any other; the stored numbers differ from these codes.
         /// </summary>
@@ -150,6 +144,12 @@ namespace EResultsLite.Services.PersonRegister
             }
         }
 
+        /// <summary>
+        /// Each import reads from its source, then hands the clubs and persons to the repository,
+        /// and Wait(_token) blocks this thread-pool thread until that step ends or the token is
+        /// cancelled. IRMA imports also update clubs already in the register while CSV imports do
+        /// not, and the file path is used only for CSV.
+        /// </summary>
         private void DoImport(PersonRegisterImportTypes type, string filePath)
         {
             if (type == PersonRegisterImportTypes.IRMA)
