@@ -176,13 +176,13 @@ namespace EResultsLite.Export
                 // Without a registered start, the first punch whose code prints as "250" supplies
                 // a seconds value that is subtracted from the read time of day; if there is no
                 // such punch, no StartTime element is written.
-                var startingTime = result.Result.Punches.FirstOrDefault(p => p.PunchCode.ToString() == "250")?.Time;
-                if (startingTime.HasValue)
+                var elapsedAtRead = result.Result.Punches.FirstOrDefault(p => p.PunchCode.ToString() == "250")?.Time;
+                if (elapsedAtRead.HasValue)
                 {
                     // Example: a read at 10:30:00 (37800 s) with punch Time 600 gives 37200 s,
                     // which combined with the read date is 10:20:00.
-                    var readTime = TimeSpan.FromSeconds(result.Result.CardReadTime.TimeOfDay.TotalSeconds - startingTime.Value);
-                    var dateTime = result.Result.CardReadTime.Date.GetDateTime(readTime);
+                    var startTimeOfDay = TimeSpan.FromSeconds(result.Result.CardReadTime.TimeOfDay.TotalSeconds - elapsedAtRead.Value);
+                    var dateTime = result.Result.CardReadTime.Date.GetDateTime(startTimeOfDay);
                     xml.WriteStartElement("StartTime");
                     xml.WriteString(dateTime.ToString(ISO8601DateFormat));
                     xml.WriteEndElement();
@@ -214,8 +214,8 @@ namespace EResultsLite.Export
                 {
                     // The split is matched by Order, and its TotalTime, not the leg SplitTime, is
                     // the value written as Time.
-                    var eresSplit = splitTime.SplitResults.SingleOrDefault(r => r.Order == control.Order);
-                    WriteSplitTime(xml, control.ControlCode, eresSplit?.TotalTime);
+                    var controlSplit = splitTime.SplitResults.SingleOrDefault(r => r.Order == control.Order);
+                    WriteSplitTime(xml, control.ControlCode, controlSplit?.TotalTime);
                 }
             }
 

@@ -91,11 +91,11 @@ namespace EResultsLite.Services
                 var writer = new PersonListWriter();
                 // Same pattern as the applet export: all courses, built in memory, then written in
                 // UTF-8 over any existing file.
-                var value = writer.Write(_workplaceService.GetCourses());
+                var personList = writer.Write(_workplaceService.GetCourses());
 
                 using (var file = new StreamWriter(filePath, false, System.Text.Encoding.UTF8))
                 {
-                    await file.WriteAsync(value);
+                    await file.WriteAsync(personList);
                 }
             }
             catch (Exception exception)
