@@ -76,14 +76,14 @@ namespace EResultsLite.Tests
             using (new IrmaStub.IrmaServer($"http://localhost:{port}/", folder))
             {
                 ServerAddresses.IrmaBaseUrl = $"http://localhost:{port}";
-                Assert.Equal(string.Empty, await importExport.ImportAsync(PersonRegisterImportTypes.IRMA, null));
+                Assert.Equal(string.Empty, await importExport.ImportAsync(PersonRegisterImportTypes.Irma, null));
             }
 
             Assert.Equal(new[] { "Korhonen Liisa/OK/0/False", "Virtanen Matti/OK/12345/False" }, await SearchAsync(register, "OK"));
             Assert.Equal("Virtanen Matti", Assert.Single((await register.FindAsync(12345)).FoundPersons).Name);
             Assert.Single(await SearchAsync(register, "Korhonen"));
 
-            Assert.NotEqual(string.Empty, await importExport.ImportAsync(PersonRegisterImportTypes.IRMA, null));
+            Assert.NotEqual(string.Empty, await importExport.ImportAsync(PersonRegisterImportTypes.Irma, null));
             Assert.Equal(2, (await register.SearchPeopleAsync("OK", CancellationToken.None)).TotalCount);
         }
 
@@ -93,12 +93,12 @@ namespace EResultsLite.Tests
             var (importExport, register) = await EmptyRegisterAsync();
             var file = Path.GetTempFileName();
             File.WriteAllLines(file, new[] { "ID1;12345;Virtanen;Matti;OK Test;;;3;0", "ID2;23456;Korhonen;Liisa;Club B;;;1;1", "ID3;x;Bad;Card;Club;;;1;1" });
-            Assert.Equal(string.Empty, await importExport.ImportAsync(PersonRegisterImportTypes.LITE_CSV, file));
+            Assert.Equal(string.Empty, await importExport.ImportAsync(PersonRegisterImportTypes.EResultsLiteCsv, file));
             var imported = await SearchAsync(register, "Korhonen", "Virtanen", "Bad");
 
             Assert.Equal(string.Empty, await importExport.ExportAsync(file));
             await register.ClearRegisterAsync();
-            Assert.Equal(string.Empty, await importExport.ImportAsync(PersonRegisterImportTypes.LITE_CSV, file));
+            Assert.Equal(string.Empty, await importExport.ImportAsync(PersonRegisterImportTypes.EResultsLiteCsv, file));
 
             Assert.Equal(new[] { "Korhonen Liisa/Club B/23456/True", "Virtanen Matti/OK Test/12345/False" }, imported);
             Assert.Equal(imported, await SearchAsync(register, "Korhonen", "Virtanen", "Bad"));

@@ -152,7 +152,7 @@ namespace EResultsLite.Services.PersonRegister
         /// </summary>
         private void DoImport(PersonRegisterImportTypes type, string filePath)
         {
-            if (type == PersonRegisterImportTypes.IRMA)
+            if (type == PersonRegisterImportTypes.Irma)
             {
                 new IrmaImportHandler(_logger)
                     .Import(_token)
@@ -165,7 +165,7 @@ namespace EResultsLite.Services.PersonRegister
                         _token)
                     .Wait(_token);
             }
-            if (type == PersonRegisterImportTypes.LITE_CSV)
+            if (type == PersonRegisterImportTypes.EResultsLiteCsv)
             {
                 new LiteCsvImportHandler(_logger)
                     .Import(filePath, _token)

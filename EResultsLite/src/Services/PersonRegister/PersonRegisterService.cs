@@ -309,16 +309,16 @@ namespace EResultsLite.Services.PersonRegister
         {
             switch (type)
             {
-                case Common.Model.Competitor.Type.Normal:
-                    return RegisterPerson.PersonType.Normal;
-                case Common.Model.Competitor.Type.WrongPunch:
-                    return RegisterPerson.PersonType.WrongPunch;
-                case Common.Model.Competitor.Type.Punch:
-                    return RegisterPerson.PersonType.Punch;
-                case Common.Model.Competitor.Type.Rental:
-                    return RegisterPerson.PersonType.Rental;
-                case Common.Model.Competitor.Type.PreliminaryRank:
-                    return RegisterPerson.PersonType.PreliminaryRank;
+                case Common.Model.Competitor.Type.Unknown:
+                    return RegisterPerson.PersonType.Unknown;
+                case Common.Model.Competitor.Type.Boy:
+                    return RegisterPerson.PersonType.Boy;
+                case Common.Model.Competitor.Type.Girl:
+                    return RegisterPerson.PersonType.Girl;
+                case Common.Model.Competitor.Type.Man:
+                    return RegisterPerson.PersonType.Man;
+                case Common.Model.Competitor.Type.Woman:
+                    return RegisterPerson.PersonType.Woman;
             }
             throw new InvalidOperationException("unknown competitor type");
         }
@@ -331,16 +331,16 @@ namespace EResultsLite.Services.PersonRegister
         {
             switch (type)
             {
-                case RegisterPerson.PersonType.Normal:
-                    return Common.Model.Competitor.Type.Normal;
-                case RegisterPerson.PersonType.WrongPunch:
-                    return Common.Model.Competitor.Type.WrongPunch;
-                case RegisterPerson.PersonType.Punch:
-                    return Common.Model.Competitor.Type.Punch;
-                case RegisterPerson.PersonType.Rental:
-                    return Common.Model.Competitor.Type.Rental;
-                case RegisterPerson.PersonType.PreliminaryRank:
-                    return Common.Model.Competitor.Type.PreliminaryRank;
+                case RegisterPerson.PersonType.Unknown:
+                    return Common.Model.Competitor.Type.Unknown;
+                case RegisterPerson.PersonType.Boy:
+                    return Common.Model.Competitor.Type.Boy;
+                case RegisterPerson.PersonType.Girl:
+                    return Common.Model.Competitor.Type.Girl;
+                case RegisterPerson.PersonType.Man:
+                    return Common.Model.Competitor.Type.Man;
+                case RegisterPerson.PersonType.Woman:
+                    return Common.Model.Competitor.Type.Woman;
             }
             throw new InvalidOperationException("unknown competitor type");
         }
