@@ -43,7 +43,7 @@ namespace EResultsLite.Mobile
         public const string FileNameRegister = "register";
         /// <summary>
         /// DeleteBlobCompetition removes the companion by this name, while SendPersonRegister
-        /// writes it under the same text as a literal, so the two must stay equal.
+        /// writes it under this name.
         /// </summary>
         public const string FileNameRegisterSqlite = "register.sqlite.zip";
 
@@ -151,7 +151,7 @@ namespace EResultsLite.Mobile
                 {
                     return (null, BlobErrors.Cancelled);
                 }
-                catch (StorageException cc) when (cc.RequestInformation.HttpStatusCode == 403)
+                catch (StorageException e) when (e.RequestInformation.HttpStatusCode == 403)
                 {
                     return (null, BlobErrors.NotAuthorized);
                 }
@@ -203,7 +203,7 @@ namespace EResultsLite.Mobile
             {
                 return BlobErrors.Cancelled;
             }
-            catch (StorageException cc) when (cc.RequestInformation.HttpStatusCode == 403)
+            catch (StorageException e) when (e.RequestInformation.HttpStatusCode == 403)
             {
                 return BlobErrors.NotAuthorized;
             }
@@ -233,7 +233,7 @@ namespace EResultsLite.Mobile
 
                 // upload person register
                 var container = new CloudBlobContainer(new Uri(blobSas));
-                var blob = container.GetBlockBlobReference("register");
+                var blob = container.GetBlockBlobReference(BlobFileInfo.FileNameRegister);
                 await blob.UploadFromFileAsync(personRegisterFile, cancelToken);
                 // Clearing before SetMetadataAsync makes the blob's stored metadata exactly these
                 // two entries, since setting metadata replaces the whole set.
@@ -254,7 +254,7 @@ namespace EResultsLite.Mobile
                     SqliteExporter.ExportRegister(personRegisterFile, sqlitePath);
 
                     string sqliteZipPath = CreateZippedTempFile(sqlitePath);
-                    var blobSqlite = container.GetBlockBlobReference("register.sqlite.zip");
+                    var blobSqlite = container.GetBlockBlobReference(BlobFileInfo.FileNameRegisterSqlite);
                     await blobSqlite.UploadFromFileAsync(sqliteZipPath, cancelToken);
                     blobSqlite.Metadata.Clear();
                     blobSqlite.Metadata["fileType"] = BlobFileInfo.FileTypeRegisterSqlite;
@@ -275,7 +275,7 @@ namespace EResultsLite.Mobile
             {
                 return BlobErrors.Cancelled;
             }
-            catch (StorageException cc) when (cc.RequestInformation.HttpStatusCode == 403)
+            catch (StorageException e) when (e.RequestInformation.HttpStatusCode == 403)
             {
                 return BlobErrors.NotAuthorized;
             }
@@ -394,7 +394,7 @@ namespace EResultsLite.Mobile
             {
                 return BlobErrors.Cancelled;
             }
-            catch (StorageException cc) when (cc.RequestInformation.HttpStatusCode == 403)
+            catch (StorageException e) when (e.RequestInformation.HttpStatusCode == 403)
             {
                 return BlobErrors.NotAuthorized;
             }
@@ -431,7 +431,7 @@ namespace EResultsLite.Mobile
             {
                 return BlobErrors.Cancelled;
             }
-            catch (StorageException cc) when (cc.RequestInformation.HttpStatusCode == 403)
+            catch (StorageException e) when (e.RequestInformation.HttpStatusCode == 403)
             {
                 return BlobErrors.NotAuthorized;
             }
@@ -501,10 +501,10 @@ namespace EResultsLite.Mobile
         /// A missing key gives an empty string rather than an exception; the listing shows such a
         /// blob as corrupt.
         /// </summary>
-        private string GetMetadataValue(string value, IDictionary<string, string> metadata)
+        private string GetMetadataValue(string key, IDictionary<string, string> metadata)
         {
-            if (metadata.ContainsKey(value))
-                return metadata[value];
+            if (metadata.ContainsKey(key))
+                return metadata[key];
             return string.Empty;
         }
 
