@@ -69,14 +69,13 @@ namespace EResultsLite.Mobile
                         if (registration.IsRastilippuPerson)
                         {
                             bool addNewPerson = false;
-                            string row1 = registration.Name;
-                            // row1 and row2 become the name and the paid-amount text of a new
-                            // competitor; row2 fills the slot that an update takes from the
+                            // paidAmount becomes the paid-amount text of a new
+                            // competitor; it fills the slot that an update takes from the
                             // existing PaidAmount.
-                            string row2 = RastilippuUtils.FormatPaidAmount(registration.PriceInCents / 100.0, registration.PaymentState, registration.AdditionalDetails);
+                            string paidAmount = RastilippuUtils.FormatPaidAmount(registration.PriceInCents / 100.0, registration.PaymentState, registration.AdditionalDetails);
                             // A default DateTime is turned into null, so only a real value marks
                             // the person as started.
-                            DateTime? SetAsStarted = registration.SetAsStarted == default ? null : (DateTime?)registration.SetAsStarted;
+                            DateTime? setAsStarted = registration.SetAsStarted == default ? null : (DateTime?)registration.SetAsStarted;
 
                             // Matching first tries a non-blank SportId. Only when that finds
                             // nobody and the sign-up carries a registration time is the pair of
@@ -140,7 +139,7 @@ namespace EResultsLite.Mobile
                                         existing.StartTime,
                                         existing.AddTime,
                                         registration.GetCompetitorType() == Competitor.Type.NotSelected ? existing.CompetitorType : registration.GetCompetitorType(),
-                                        existing.SetAsStarted.HasValue && existing.SetAsStarted.Value != default ? existing.SetAsStarted : SetAsStarted,
+                                        existing.SetAsStarted.HasValue && existing.SetAsStarted.Value != default ? existing.SetAsStarted : setAsStarted,
                                         existing.Created,
                                         existing.SportId),
                                     courseName));
@@ -168,7 +167,7 @@ namespace EResultsLite.Mobile
                                 competitorsToAdd.Add(
                                     (new Competitor(
                                         Guid.NewGuid(),
-                                        row1,
+                                        registration.Name,
                                         registration.Club,
                                         Convert.ToInt32(registration.CardNo),
                                         registration.NoTime,
@@ -176,12 +175,12 @@ namespace EResultsLite.Mobile
                                         registration.NoNameToResults,
                                         string.Empty,
                                         string.Empty,
-                                        row2,
+                                        paidAmount,
                                         registration.RegistrationTime,
                                         null,
                                         null,
                                         registration.GetCompetitorType(),
-                                        SetAsStarted,
+                                        setAsStarted,
                                         DateTime.Now,
                                         registration.SportId),
                                     courseRegistered));

@@ -299,16 +299,16 @@ namespace EResultsLite.Mobile
                             // The stored card is set to 0 for no-time sign-ups, and for rental
                             // cards when the setting says loan cards are not saved. For example,
                             // rental card 12345 with that setting off is stored as 0.
-                            var c = p.Card;
+                            var card = p.Card;
                             if (msg.NoTime)
                             {
-                                c = 0;
+                                card = 0;
                             }
                             if (msg.RentalCard && !_settingsService.GetSaveLoanCardsToRegister())
                             {
-                                c = 0;
+                                card = 0;
                             }
-                            await _personRegisterService.AddPersonAsync(p, c);
+                            await _personRegisterService.AddPersonAsync(p, card);
                         }
                     }
 
