@@ -162,7 +162,7 @@ namespace EResultsLite.Rastilippu
 				// the item removed next is the same one, whether or not the send worked.
 				if (_results.TryPeek(out result))
 				{
-					var (isSuccesfullySent, response) = await SendResultWithRetry(result, cancelToken);
+					var (isSuccesfullySent, error) = await SendResultWithRetry(result, cancelToken);
 
 					_results.TryDequeue(out result);
 
@@ -170,11 +170,11 @@ namespace EResultsLite.Rastilippu
 					{
 						// Only an invalid key or an unknown event ends sending. Any other failure
 						// drops that one result after an error notice.
-						bool shouldStopSending = response == SPErrors.InvalidToken || response == SPErrors.NoEventFoundWithGivenKey;
+						bool shouldStopSending = error == SPErrors.InvalidToken || error == SPErrors.NoEventFoundWithGivenKey;
 
 						if (shouldStopSending)
 						{
-							if (response == SPErrors.InvalidToken)
+							if (error == SPErrors.InvalidToken)
 							{
 								_notifierService.Critical("Tuloksien lähettäminen Rastilippuun lopetettiin, koska Rastilippupalvelun avain ei kelpaa.");
 							}

@@ -43,14 +43,14 @@ namespace EResultsLite.Rastilippu
 
 		private async Task<(bool Success, SPErrors Error)> SendResult(Connection connection, NewCourseResultEventData result, CancellationToken cancelToken)
 		{
-			// Holds the course id, which becomes the path segment in event/{id}/results, the same
+			// The course id becomes the path segment in event/{id}/results, the same
 			// URL shape the batch uploader uses per course.
-			var eventId = result.Course.Id;
+			var courseId = result.Course.Id;
 			var courseResults = new List<SPResult>
 			{
 				RastilippuUtils.ToRastilippuResult(result.Result, result.Competition, result.Course)
 			};
-			var response = await GetClient(connection).SendAsync(GetRequest(courseResults, $"event/{eventId}/results"), cancelToken);
+			var response = await GetClient(connection).SendAsync(GetRequest(courseResults, $"event/{courseId}/results"), cancelToken);
 			var sentStatus = RastilippuUtils.CheckResponseStatus(response);
 
 			if (sentStatus == SPErrors.None)

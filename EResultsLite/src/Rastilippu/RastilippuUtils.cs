@@ -114,7 +114,7 @@ namespace EResultsLite.Rastilippu
         /// </summary>
         public static SPResult ToRastilippuResult(this CourseResult result, Competition competition, Course course)
         {
-            Utilities.DateTimeTryParse(competition.Date, out var dt);
+            Utilities.DateTimeTryParse(competition.Date, out var competitionDate);
 
             var courseResult = new SPResult
             {
@@ -126,7 +126,7 @@ namespace EResultsLite.Rastilippu
                 SportId = result.Competitor.SportId,
                 ResultId = result.Competitor.Id.ToString(),
                 ReadTime = result.Result.CardReadTime.ToString("yyyy-MM-dd HH:mm:ss"),
-                StartTime = result.Competitor.StartTime != null ? $"{dt.ToString("yyyy-MM-dd")} {result.Competitor.StartTime}" : "",
+                StartTime = result.Competitor.StartTime != null ? $"{competitionDate.ToString("yyyy-MM-dd")} {result.Competitor.StartTime}" : "",
                 Status = ConvertToRastilippuStatus(result.Result.Status),
                 ControlTimes = result.Competitor.NoTime ? new List<SPControlTime>() : result.ToRastilippuControlTimes(course)
             };
