@@ -33,7 +33,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using PluginInterfaces = EResultsLite.PluginInterfaces;
-using ResultsPrinterService = EResultsLite.Services.Interfaces.IResultsPrinterService;
 
 namespace EResultsLite.Views.MenuView
 {
@@ -49,7 +48,7 @@ namespace EResultsLite.Views.MenuView
 		private readonly IRecentFileService _recentFileService;
 		private readonly ICardReaderSettingsService _cardReaderSettingsService;
 		private readonly ICardReaderService _cardReaderService;
-		private readonly ResultsPrinterService _resultsPrinterService;
+		private readonly IResultsPrinterService _resultsPrinterService;
 		private readonly IResultsWriterService _resultsWriterService;
 		private readonly IResultsSettingsService _resultsSettingsService;
 		private readonly ISettingsService _settingsService;
@@ -331,7 +330,7 @@ namespace EResultsLite.Views.MenuView
 			IRecentFileService recentFileService,
 			ICardReaderSettingsService cardReaderSettingsService,
 			ICardReaderService cardReaderService,
-			ResultsPrinterService resultsPrinterService,
+			IResultsPrinterService resultsPrinterService,
 			IResultsWriterService resultsWriterService,
 			IResultsSettingsService resultsSettingsService,
 			ISettingsService settingsService,
