@@ -408,10 +408,10 @@ namespace EResultsLite.Views.NewResultWindow
             }
             else
             {
-                var finders = await _personRegisterService.FindAsync(newCompetitorCardNumber);
+                var searchResult = await _personRegisterService.FindAsync(newCompetitorCardNumber);
 
                 // A null reply is handled like an empty one.
-                if (finders == null || !finders.FoundPersons.Any())
+                if (searchResult == null || !searchResult.FoundPersons.Any())
                 {
                     FoundCompetitors.Add(new Person
                     {
@@ -422,16 +422,16 @@ namespace EResultsLite.Views.NewResultWindow
                 }
                 else
                 {
-                    foreach (var finder in finders.FoundPersons)
+                    foreach (var foundPerson in searchResult.FoundPersons)
                     {
                         FoundCompetitors.Add(new Person
                         {
-                            PersonRegisterGuid = finder.PersonRegisterGuid,
+                            PersonRegisterGuid = foundPerson.PersonRegisterGuid,
                             Card = newCompetitorCardNumber,
-                            Name = finder.Name,
-                            Club = finder.Club,
-                            Type = finder.Type,
-                            LoanCard = finder.LoanCard,
+                            Name = foundPerson.Name,
+                            Club = foundPerson.Club,
+                            Type = foundPerson.Type,
+                            LoanCard = foundPerson.LoanCard,
                             Course = courseName
                         });
                     }
@@ -509,9 +509,9 @@ namespace EResultsLite.Views.NewResultWindow
 
                 // Without card data the time is the one the operator typed, so it is copied onto
                 // the competitor before saving.
-                var isLoanCardWithoutNewResult = _cardData == null;
+                var useCompetitorResultTime = _cardData == null;
 
-                if (isLoanCardWithoutNewResult)
+                if (useCompetitorResultTime)
                 {
                     SelectedCompetitor.ResultTime = ResultTime;
                 }
@@ -524,7 +524,7 @@ namespace EResultsLite.Views.NewResultWindow
                     SelectedCourse,
                     SelectedStatus,
                     StartTime,
-                    isLoanCardWithoutNewResult,
+                    useCompetitorResultTime,
                     _copyPerson?.Id);
 
                 if (string.IsNullOrWhiteSpace(newResultResponse))
