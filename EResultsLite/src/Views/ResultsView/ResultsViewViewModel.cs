@@ -819,14 +819,14 @@ namespace EResultsLite.Views.ResultsView
                     if( personsCourse == null )
                     {
                         //Try to find matching course for result
-                        var orgCourse = _courseMatchingService.GetMatchingCourse(data);
-                        if( orgCourse == null )
+                        var matchingCourse = _courseMatchingService.GetMatchingCourse(data);
+                        if( matchingCourse == null )
                         {
                             ShowNewResultWindow(data);
                         }
                         else
                         {
-                            await AddNewResultAsync(data, person, orgCourse);
+                            await AddNewResultAsync(data, person, matchingCourse);
                         }
                     }
                     else
