@@ -130,7 +130,7 @@ namespace EResultsLite.Views.StartView.AddView
                 if (FoundPersonsList.HasItems)
                 {
                     FoundPersonsList.SelectedIndex = 0;
-                    ((ListBoxItem) FoundPersonsList.ItemContainerGenerator.ContainerFromItem((object)FoundPersonsList.SelectedItem))
+                    ((ListBoxItem) FoundPersonsList.ItemContainerGenerator.ContainerFromItem(FoundPersonsList.SelectedItem))
                         .Focus();
                 }
             }
@@ -143,7 +143,7 @@ namespace EResultsLite.Views.StartView.AddView
                 if (FoundPersonsByNameList.HasItems)
                 {
                     FoundPersonsByNameList.SelectedIndex = 0;
-                    ((ListBoxItem) FoundPersonsByNameList.ItemContainerGenerator.ContainerFromItem((object)FoundPersonsByNameList.SelectedItem))
+                    ((ListBoxItem) FoundPersonsByNameList.ItemContainerGenerator.ContainerFromItem(FoundPersonsByNameList.SelectedItem))
                         .Focus();
                 }
                 
@@ -175,7 +175,7 @@ namespace EResultsLite.Views.StartView.AddView
                 if (FoundPersonsByCardList.HasItems)
                 {
                     FoundPersonsByCardList.SelectedIndex = 0;
-                    ((ListBoxItem) FoundPersonsByCardList.ItemContainerGenerator.ContainerFromItem((object)FoundPersonsByCardList.SelectedItem))
+                    ((ListBoxItem) FoundPersonsByCardList.ItemContainerGenerator.ContainerFromItem(FoundPersonsByCardList.SelectedItem))
                         .Focus();
                 }
 

@@ -153,7 +153,7 @@ namespace EResultsLite.Views.StartView.StatusView
 		private void OnSPRegistrationsFetched(List<SPRegistration> obj)
 		{
             // Records local wall-clock time, which UpdateStatus shows with ToLongTimeString.
-            _lastFetchTime = new DateTime?(DateTime.Now);
+            _lastFetchTime = DateTime.Now;
             UpdateStatus();
             FetchOnGoing = false;
             ShowError = false;
