@@ -184,7 +184,7 @@ namespace EResultsLite.Views.CoursesView
                 var course = model.UpdatedObject as Course;
                 // This is the name UpdateCourse passes to the service along with the course, and
                 // the name put back if a rename is refused; on a rename it becomes the old name.
-                var updatedCourseName = course.Name;
+                var storedCourseName = course.Name;
                 // Only name and order edits set this and so publish CoursesModifiedEvent; codes
                 // and other properties are saved without it.
                 var sendUpdatedEvent = false;
@@ -192,10 +192,10 @@ namespace EResultsLite.Views.CoursesView
 
                 if (model.PropertyName == nameof(Course.Name)) // if name, validate before anything else
                 {
-                    updatedCourseName = model.OriginalValue.ToString();
+                    storedCourseName = model.OriginalValue.ToString();
 
                     var nameValidator = new ValidationRules.RowValidationRules();
-                    if (updatedCourseName == course.Name || !nameValidator.ValidCourseName(course.Name))
+                    if (storedCourseName == course.Name || !nameValidator.ValidCourseName(course.Name))
                         return; // this happens when user has selected name and cleared it
 
                     sendUpdatedEvent = true;
@@ -243,7 +243,7 @@ namespace EResultsLite.Views.CoursesView
                             // normalised form.
                             if (result.HasValue && result.Value)
                             {
-                                UpdateCourse(updatedCourseName, course, sendUpdatedEvent, nameEdited);
+                                UpdateCourse(storedCourseName, course, sendUpdatedEvent, nameEdited);
                             }
                             else
                             {
@@ -255,13 +255,13 @@ namespace EResultsLite.Views.CoursesView
                     }
                     else
                     {
-                        UpdateCourse(updatedCourseName, course, sendUpdatedEvent, nameEdited);
+                        UpdateCourse(storedCourseName, course, sendUpdatedEvent, nameEdited);
                     }
                 }
                 else
                 {
                     // Name, order and other property edits reach here once their checks pass.
-                    UpdateCourse(updatedCourseName, course, sendUpdatedEvent, nameEdited);
+                    UpdateCourse(storedCourseName, course, sendUpdatedEvent, nameEdited);
                 }
             }
             catch (Exception exception)
@@ -276,11 +276,11 @@ namespace EResultsLite.Views.CoursesView
         /// while B exists puts A back on the edited course and shows an error instead of saving.
         /// Other edits skip the lookup and always save.
         /// </summary>
-        private void UpdateCourse(string updatedCourseName, Course course, bool sendUpdatedEvent, bool nameEdited)
+        private void UpdateCourse(string storedCourseName, Course course, bool sendUpdatedEvent, bool nameEdited)
         {
             if (nameEdited ? _coursesService.GetCourse(course.Name) == null : true)
             {
-                _coursesService.UpdateCourse(updatedCourseName, course);
+                _coursesService.UpdateCourse(storedCourseName, course);
                 if (sendUpdatedEvent)
                     _eventAggregator.GetEvent<CoursesModifiedEvent>().Publish(string.Empty);
             }
@@ -289,7 +289,7 @@ namespace EResultsLite.Views.CoursesView
                 // The old name is put back on the edited course, with events off so the restore
                 // is not handled as a new rename.
                 course.EnableEvents(false);
-                course.Name = updatedCourseName;
+                course.Name = storedCourseName;
                 course.EnableEvents(true);
                 _notifierService.Error(Properties.Resources.CourseWithSameNameAlreadyExists);
             }
