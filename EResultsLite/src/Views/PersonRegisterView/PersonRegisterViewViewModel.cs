@@ -45,7 +45,7 @@ namespace EResultsLite.Views.PersonRegisterView
         public ObservableCollection<Person> Items { get; }
 
         /// <summary>
-        /// Display text for each competitor type; Unspecified shows as empty text.
+        /// Display text for each competitor type; Unknown shows as empty text.
         /// </summary>
         public Dictionary<Common.Model.Competitor.Type, string> PersonTypes { get; }
 
@@ -351,7 +351,7 @@ namespace EResultsLite.Views.PersonRegisterView
         {
             return new Dictionary<Common.Model.Competitor.Type, string>
             {
-                {Common.Model.Competitor.Type.Unspecified, string.Empty},
+                {Common.Model.Competitor.Type.Unknown, string.Empty},
                 {Common.Model.Competitor.Type.Man, Properties.Resources.CompetitorTypeMan},
                 {Common.Model.Competitor.Type.Woman, Properties.Resources.CompetitorTypeWoman},
                 {Common.Model.Competitor.Type.Boy, Properties.Resources.CompetitorTypeBoy},

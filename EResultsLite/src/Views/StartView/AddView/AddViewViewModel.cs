@@ -98,7 +98,7 @@ namespace EResultsLite.Views.StartView.AddView
 
         public ObservableCollection<Course> Courses { get; }
         /// <summary>
-        /// Maps each competitor type to its display label; Unset maps to an empty label so the form
+        /// Maps each competitor type to its display label; Unknown maps to an empty label so the form
         /// can show no type.
         /// </summary>
         public Dictionary<Competitor.Type, string> PersonTypes { get; }
@@ -916,7 +916,7 @@ namespace EResultsLite.Views.StartView.AddView
         {
             return new Dictionary<Competitor.Type, string>
             {
-                { Competitor.Type.Unset, "" },
+                { Competitor.Type.Unknown, "" },
                 { Competitor.Type.Man, Resources.CompetitorTypeMan },
                 { Competitor.Type.Woman, Resources.CompetitorTypeWoman },
                 { Competitor.Type.Boy, Resources.CompetitorTypeBoy },

@@ -807,13 +807,13 @@ namespace EResultsLite.Views.StartView.GridView
         }
 
         /// <summary>
-        /// Display labels for competitor types; Unidentified maps to an empty string.
+        /// Display labels for competitor types; Unknown maps to an empty string.
         /// </summary>
         private static Dictionary<Common.Model.Competitor.Type, string> GetPersonTypes()
         {
             return new Dictionary<Common.Model.Competitor.Type, string>()
             {
-                {Common.Model.Competitor.Type.Unidentified, "" },
+                {Common.Model.Competitor.Type.Unknown, "" },
                 {Common.Model.Competitor.Type.Man, Resources.CompetitorTypeMan },
                 {Common.Model.Competitor.Type.Woman, Resources.CompetitorTypeWoman },
                 {Common.Model.Competitor.Type.Boy, Resources.CompetitorTypeBoy },
