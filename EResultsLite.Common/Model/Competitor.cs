@@ -3,8 +3,7 @@
  * made: an edit builds a new Competitor with every field given, and Updated is stamped with the
  * local time at which that instance was made. SportId, the registration service's id of the
  * person, is the one optional constructor argument. The Type numbering matches the person register's
- * stored person type; its other names are other spellings of those five values, several of them
- * of the same "no type" value.
+ * stored person type.
  */
 using System;
 using System.Runtime.Serialization;
@@ -20,18 +19,7 @@ namespace EResultsLite.Common.Model
             Boy,
             Girl,
             Man,
-            Woman,
-            NotSelected = Unknown,
-            Unidentified = Unknown,
-            Unspecified = Unknown,
-            Unset = Unknown,
-            Normal = Unknown,
-            Competitor = Unknown,
-            InsertedBySPsarjat = Unknown,
-            WrongPunch = Boy,
-            Punch = Girl,
-            Rental = Man,
-            PreliminaryRank = Woman
+            Woman
         }
 
         [DataMember] public Guid Id { get; private set; }

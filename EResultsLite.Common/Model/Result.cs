@@ -1,7 +1,7 @@
 /*
  * The read result of a competitor: status, card read time, time in seconds, the punches, the raw
- * card content and the kind of reader it came from. Several status names are other names of the
- * same value, as different parts of the program spell them.
+ * card content and the kind of reader it came from. Disqualified is another name of
+ * MissingPunch.
  */
 using System;
 using System.Collections.Generic;
@@ -24,14 +24,7 @@ namespace EResultsLite.Common.Model
             NotCompeting,
             NoResult,
             Mispunch,
-            Ok = Valid,
-            OK = Valid,
-            Dnf = DidNotFinish,
-            DNF = DidNotFinish,
-            Dns = DidNotStart,
-            Disqualified = MissingPunch,
-            Disq = Disqualified,
-            NotStarted = NoTime
+            Disqualified = MissingPunch
         }
 
         public enum ResultType

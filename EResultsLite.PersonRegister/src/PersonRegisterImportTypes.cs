@@ -1,6 +1,5 @@
 /*
- * Names the two import sources a person register import can come from. The application spells
- * them in other ways too; those names are other names of the same two values.
+ * Names the two import sources a person register import can come from.
  */
 namespace EResultsLite.PersonRegister
 {
@@ -8,10 +7,6 @@ namespace EResultsLite.PersonRegister
     public enum PersonRegisterImportTypes
     {
         EResultsLiteCsv,
-        Irma,
-        LITE_CSV = EResultsLiteCsv,
-        Excel = EResultsLiteCsv,
-        IRMA = Irma,
-        SSLIrma = Irma
+        Irma
     }
 }

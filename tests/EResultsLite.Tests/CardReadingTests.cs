@@ -28,7 +28,7 @@ namespace EResultsLite.Tests
 
             simulator.PunchCommand.Execute();
 
-            Assert.Equal(CardReaderType.SportIdentAir, read.CardType);
+            Assert.Equal(CardReaderType.SportIdent, read.CardType);
             var person = Assert.Single(program.Get<IPersonService>().Find(read.CardNo));
             Assert.True(await program.Get<IResultsService>().NewResultAsync(read, person, program.Course));
             var result = program.Get<IResultsService>().GetPersonResult(person.Id).Result;
@@ -37,8 +37,8 @@ namespace EResultsLite.Tests
         }
 
         [Theory]
-        [InlineData(CardReaderTypeUi.Sport9600Com)]
-        [InlineData(CardReaderTypeUi.SI6EmitCom)]
+        [InlineData(CardReaderTypeUi.Emit250)]
+        [InlineData(CardReaderTypeUi.EmitMtr)]
         public async Task ReaderWithoutDeviceIsReportedAsNotStarted(CardReaderTypeUi type)
         {
             var program = await TestProgram.StartAsync();

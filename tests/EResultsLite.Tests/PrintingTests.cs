@@ -52,7 +52,7 @@ namespace EResultsLite.Tests
             var printer = new RecordingPrinter();
             var service = program.Get<IResultsPrinterService>();
             service.SelectPrinter(printer);
-            program.Get<ISettingsService>().SetPunchTrigger(trigger);
+            program.Get<ISettingsService>().SetPrintTrigger(trigger);
 
             Publish(program.Get<IEventAggregator>(), personId);
             await Task.Delay(500);

@@ -94,7 +94,7 @@ namespace EResultsLite.Tests
             await Task.Delay(1000);
             var competitor = NewCompetitor("Aino Virta");
             workplace.AddCompetitorToCourse(competitor, course.Name);
-            workplace.NewResult(competitor.Id, NewResult(competitor, ResultStatus.Ok, 300, ("31", 100), ("32", 200), ("100", 300)).Result);
+            workplace.NewResult(competitor.Id, NewResult(competitor, ResultStatus.Valid, 300, ("31", 100), ("32", 200), ("100", 300)).Result);
         }
 
         private static async Task Until(Func<bool> condition)
@@ -191,7 +191,7 @@ namespace EResultsLite.Tests
         {
             _server.Store.Courses[EventUuid] = new List<Stub.Course> { new Stub.Course { Id = "old", Name = "Vanha" } };
             _server.Store.Results.Add(new Stub.Result { EventUuid = EventUuid.ToString(), CourseId = "old", ResultId = "r1" });
-            var course = NewCourse("31").AddResult(NewResult(NewCompetitor("Aino Virta"), ResultStatus.Ok, 300, ("31", 100), ("100", 300)));
+            var course = NewCourse("31").AddResult(NewResult(NewCompetitor("Aino Virta"), ResultStatus.Valid, 300, ("31", 100), ("100", 300)));
             var (workplace, key) = await OpenCompetition(course);
             _server.Start(_url, key);
             var progress = new Progress();

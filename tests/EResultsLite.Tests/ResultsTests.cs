@@ -37,8 +37,8 @@ namespace EResultsLite.Tests
         [Fact]
         public void ResultsAreRankedWithSharedPlacesAndRejectedLast()
         {
-            var persons = new[] { ("D", ResultStatus.Dnf, 90), ("C", ResultStatus.Ok, 130), ("A", ResultStatus.Ok, 100),
-                                  ("B1", ResultStatus.Ok, 120), ("B2", ResultStatus.Ok, 120) }
+            var persons = new[] { ("D", ResultStatus.DidNotFinish, 90), ("C", ResultStatus.Valid, 130), ("A", ResultStatus.Valid, 100),
+                                  ("B1", ResultStatus.Valid, 120), ("B2", ResultStatus.Valid, 120) }
                 .Select(p => new Person(NewCompetitor(p.Item1), "A", p.Item2, p.Item3)).ToList();
 
             new ResultsCalculator().CalculateResults(persons);
@@ -69,8 +69,8 @@ namespace EResultsLite.Tests
             var fast = NewCompetitor("Fast");
             var slow = NewCompetitor("Slow");
             var course = NewCourse("31", "32")
-                .AddResult(NewResult(fast, ResultStatus.Ok, 300, ("31", 200), ("32", 250), ("250", 300)))
-                .AddResult(NewResult(slow, ResultStatus.Ok, 310, ("31", 100), ("32", 300), ("250", 310)));
+                .AddResult(NewResult(fast, ResultStatus.Valid, 300, ("31", 200), ("32", 250), ("250", 300)))
+                .AddResult(NewResult(slow, ResultStatus.Valid, 310, ("31", 100), ("32", 300), ("250", 310)));
 
             var lines = new SplitTimesCalculator(new ResultsCalculator()).CalculateSplitTimesForCourse(course).ToList();
 
@@ -85,8 +85,8 @@ namespace EResultsLite.Tests
         public void FinalResultsListPlacesNamesAndClubs()
         {
             var course = NewCourse("31")
-                .AddResult(NewResult(NewCompetitor("Second Runner", "Club B"), ResultStatus.Ok, 200, ("31", 100)))
-                .AddResult(NewResult(NewCompetitor("First Runner", "Club A"), ResultStatus.Ok, 150, ("31", 100)));
+                .AddResult(NewResult(NewCompetitor("Second Runner", "Club B"), ResultStatus.Valid, 200, ("31", 100)))
+                .AddResult(NewResult(NewCompetitor("First Runner", "Club A"), ResultStatus.Valid, 150, ("31", 100)));
             var settings = new ResultWriteSettings { Type = ResultWriteSettings.ResultType.Final, File = ResultWriteSettings.FileType.Text,
                 IncludeClubInformation = true, CsvDelimiter = ";" };
 
@@ -108,7 +108,7 @@ namespace EResultsLite.Tests
         {
             var path = Path.GetTempFileName();
             var course = NewCourse("31", "32").AddCompetitor(NewCompetitor("Waiting"))
-                .AddResult(NewResult(NewCompetitor("Done"), ResultStatus.Ok, 300, ("31", 100), ("32", 200)))
+                .AddResult(NewResult(NewCompetitor("Done"), ResultStatus.Valid, 300, ("31", 100), ("32", 200)))
                 .AddResult(NewResult(NewCompetitor("Out"), ResultStatus.Disqualified, 0));
             WorkplaceSerializerBase serializer = xml
                 ? new XmlWorkplaceSerializer(path, new NullLogger())

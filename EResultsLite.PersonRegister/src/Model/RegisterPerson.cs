@@ -56,8 +56,7 @@ namespace EResultsLite.PersonRegister.Model
 
         /// <summary>
         /// The order of these members fixes the stored int values of Type. Reordering them would
-        /// change the meaning of stored records. The last five are other names of the first five,
-        /// as the application spells them.
+        /// change the meaning of stored records.
         /// </summary>
         public enum PersonType
         {
@@ -65,12 +64,7 @@ namespace EResultsLite.PersonRegister.Model
             Boy,
             Girl,
             Man,
-            Woman,
-            Normal = Unknown,
-            WrongPunch = Boy,
-            Punch = Girl,
-            Rental = Man,
-            PreliminaryRank = Woman
+            Woman
         }
     }
 }

@@ -13,7 +13,7 @@ namespace EResultsLite.Comparers
         public int Compare(Person x, Person y)
         {
             var byStatus = Rank(x).CompareTo(Rank(y));
-            if (byStatus != 0 || x.ResultStatus != ResultStatus.OK)
+            if (byStatus != 0 || x.ResultStatus != ResultStatus.Valid)
             {
                 return byStatus;
             }
@@ -22,7 +22,7 @@ namespace EResultsLite.Comparers
 
         private static int Rank(Person person)
         {
-            return person.ResultStatus == ResultStatus.OK ? -1 : (int?)person.ResultStatus ?? int.MaxValue;
+            return person.ResultStatus == ResultStatus.Valid ? -1 : (int?)person.ResultStatus ?? int.MaxValue;
         }
     }
 }

@@ -233,7 +233,7 @@ namespace EResultsLite.Export
             // Any ResultStatus value not matched below is reported as Active.
             switch (status)
             {
-                case ResultStatus.OK:
+                case ResultStatus.Valid:
                     return "OK";
                 case ResultStatus.Disqualified:
                     return "Disqualified";

@@ -15,19 +15,19 @@ namespace EResultsLite.Mapping
         {
             switch (type)
             {
-                case CardReaderTypeUi.Dibicon:
-                    return CardReaderType.Dibicon;
+                case CardReaderTypeUi.Emit250:
+                    return CardReaderType.Emit250;
                 // Both EmiTag UI models share one reader type, so the UI choice cannot be
                 // recovered from the mapped value.
-                case CardReaderTypeUi.EmiTagProX:
-                case CardReaderTypeUi.EmiTagS:
-                    return CardReaderType.EmitTag;
-                case CardReaderTypeUi.Emiit:
-                    return CardReaderType.EmiIt;
-                // Any other UI value maps to Pcard rather than failing.
+                case CardReaderTypeUi.EmitEmitagEcu:
+                case CardReaderTypeUi.EmitEScan:
+                    return CardReaderType.EmitEmitag;
+                case CardReaderTypeUi.EmitMtr:
+                    return CardReaderType.EmitMtr;
+                // Any other UI value maps to SportIdent rather than failing.
                 default:
                     {
-                        return CardReaderType.Pcard;
+                        return CardReaderType.SportIdent;
                     }
             }
         }
@@ -37,13 +37,13 @@ namespace EResultsLite.Mapping
             switch (type)
             {
                 case Result.ResultType.Pcard:
-                    return CardReaderType.Dibicon;
+                    return CardReaderType.Emit250;
                 case Result.ResultType.ManualSport:
-                    return CardReaderType.EmiIt;
+                    return CardReaderType.EmitMtr;
                 case Result.ResultType.ManualEmit:
-                    return CardReaderType.EmitTag;
+                    return CardReaderType.EmitEmitag;
                 case Result.ResultType.Pcard64:
-                    return CardReaderType.Pcard;
+                    return CardReaderType.SportIdent;
                 // Result types outside these four pairs, such as None, throw.
                 default:
                     throw new Exception("Invalid result type");
@@ -61,13 +61,13 @@ namespace EResultsLite.Mapping
 
             switch (cardType)
             {
-                case CardReaderType.Dibicon:
+                case CardReaderType.Emit250:
                     return Result.ResultType.Pcard;
-                case CardReaderType.EmiIt:
+                case CardReaderType.EmitMtr:
                     return Result.ResultType.ManualSport;
-                case CardReaderType.EmitTag:
+                case CardReaderType.EmitEmitag:
                     return Result.ResultType.ManualEmit;
-                case CardReaderType.Pcard:
+                case CardReaderType.SportIdent:
                     return Result.ResultType.Pcard64;
             }
 

@@ -51,12 +51,12 @@ namespace EResultsLite.Mobile
         public Competitor.Type GetCompetitorType()
         {
             // Enum.TryParse is case-sensitive here, so a null, blank or differently cased name
-            // falls back to Competitor.
+            // falls back to Unknown.
             if (Enum.TryParse<Competitor.Type>(CompetitorType, out var result))
             {
                 return result;
             }
-            return Competitor.Type.Competitor;
+            return Competitor.Type.Unknown;
         }
 
         public Person ToPersonRegister()

@@ -138,7 +138,7 @@ namespace EResultsLite.Mobile
                                         existing.RegistrationTime,
                                         existing.StartTime,
                                         existing.AddTime,
-                                        registration.GetCompetitorType() == Competitor.Type.NotSelected ? existing.CompetitorType : registration.GetCompetitorType(),
+                                        registration.GetCompetitorType() == Competitor.Type.Unknown ? existing.CompetitorType : registration.GetCompetitorType(),
                                         existing.SetAsStarted.HasValue && existing.SetAsStarted.Value != default ? existing.SetAsStarted : setAsStarted,
                                         existing.Created,
                                         existing.SportId),

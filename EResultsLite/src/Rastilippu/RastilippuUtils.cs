@@ -96,7 +96,7 @@ namespace EResultsLite.Rastilippu
         {
             switch (liteStatus)
             {
-                case ResultStatus.Ok: return 0;
+                case ResultStatus.Valid: return 0;
                 case ResultStatus.Mispunch: return 1;
                 case ResultStatus.DidNotStart: return 2;
                 case ResultStatus.DidNotFinish: return 3;
@@ -144,7 +144,7 @@ namespace EResultsLite.Rastilippu
         {
             var controlTimes = new List<SPControlTime>();
 
-            if (!result.Result.Punches.Any() && result.Result.Status == ResultStatus.Ok && result.Result.Time > 0) // MeOS: Fake dirt
+            if (!result.Result.Punches.Any() && result.Result.Status == ResultStatus.Valid && result.Result.Time > 0) // MeOS: Fake dirt
             {
                 controlTimes = GetZeroCourseControlTimes(course);
 

@@ -80,7 +80,7 @@ namespace EResultsLite.ResultWriters
             {
                 switch (person.ResultStatus.Value)
                 {
-                    case Result.ResultStatus.Ok:
+                    case Result.ResultStatus.Valid:
                     case Result.ResultStatus.Disqualified:
                     case Result.ResultStatus.DidNotFinish:
                         return true;
@@ -145,7 +145,7 @@ namespace EResultsLite.ResultWriters
 
             switch (person.ResultStatus.Value)
             {
-                case Result.ResultStatus.Ok:
+                case Result.ResultStatus.Valid:
                     if (press)
                     {
                         return TimeHelper.TimeToString(person.Result, false, ".");
@@ -169,7 +169,7 @@ namespace EResultsLite.ResultWriters
 
         protected string ResolveDiff(Person person)
         {
-            if (person.ResultStatus.HasValue && person.ResultStatus.Value == Result.ResultStatus.Ok)
+            if (person.ResultStatus.HasValue && person.ResultStatus.Value == Result.ResultStatus.Valid)
             {
                 return person.TimeDiff;
             }

@@ -71,7 +71,7 @@ namespace EResultsLite.Services
 		}
 
 
-		public void SetPunchTrigger(PrintTrigger trigger)
+		public void SetPrintTrigger(PrintTrigger trigger)
 		{
 			// Skips the save when the value read back already matches. Because unparseable text
 			// reads as AfterResults, choosing AfterResults in that case saves nothing and leaves

@@ -75,14 +75,14 @@ namespace EResultsLite.ResultWriters.PressResults
 		{
 			// Only OK results get a position and a time, and each entry ends with ", ". For
 			// example "1) Name Club, 25:10, " or, without club information, "1) Name 25:10, ".
-			foreach (var result in courseResults.Where(r => r.ResultStatus.Value == ResultStatus.OK))
+			foreach (var result in courseResults.Where(r => r.ResultStatus.Value == ResultStatus.Valid))
 			{
 				resultText.Append($"{result.Position}) ").Append(GetName(result, settings) + " ").AppendIf(settings.IncludeClubInformation, ResolveClub(result) + ", ").Append(ResolveTime(result, true) + ", ");
 			}
 
-			AppendNoResult(resultText, courseResults, ResultStatus.NotStarted, Resources.ResultStatusNoTime + ":", settings);
+			AppendNoResult(resultText, courseResults, ResultStatus.NoTime, Resources.ResultStatusNoTime + ":", settings);
 			AppendNoResult(resultText, courseResults, ResultStatus.Disqualified, Resources.ResultStatusDisqualified + ":", settings);
-			AppendNoResult(resultText, courseResults, ResultStatus.DNF, Resources.ResultStatusDnf + ":", settings);
+			AppendNoResult(resultText, courseResults, ResultStatus.DidNotFinish, Resources.ResultStatusDnf + ":", settings);
 		}
 
 		private void AppendNoResult(StringBuilder resultText, List<Person> courseResults, ResultStatus status, string statusText, ResultWriteSettings settings)

@@ -99,7 +99,7 @@ namespace EResultsLite.ResultWriters.SplitResults
             {
                 switch (result.Person.ResultStatus.Value)
                 {
-                    case Result.ResultStatus.Ok:
+                    case Result.ResultStatus.Valid:
                     case Result.ResultStatus.Disqualified:
                     case Result.ResultStatus.DidNotFinish:
                         return true;
@@ -121,7 +121,7 @@ namespace EResultsLite.ResultWriters.SplitResults
                 {
                     switch (p.Person.ResultStatus.Value)
                     {
-                        case Result.ResultStatus.Ok:
+                        case Result.ResultStatus.Valid:
                         case Result.ResultStatus.Disqualified:
                         case Result.ResultStatus.DidNotFinish:
                             return true;
@@ -154,7 +154,7 @@ namespace EResultsLite.ResultWriters.SplitResults
 
             switch (person.ResultStatus.Value)
             {
-                case Result.ResultStatus.Ok:
+                case Result.ResultStatus.Valid:
                     return person.ResultTime;
                 case Result.ResultStatus.Disqualified:
                     return Resources.ResultStatusDisqualifiedShort;

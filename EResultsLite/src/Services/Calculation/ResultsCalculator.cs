@@ -28,7 +28,7 @@ namespace EResultsLite.Services.Calculation
 
 			foreach (Person person in persons)
 			{
-				if (person.ResultStatus == Common.Model.Result.ResultStatus.OK)
+				if (person.ResultStatus == Common.Model.Result.ResultStatus.Valid)
 				{
 					if (previousPerson == null)
 					{

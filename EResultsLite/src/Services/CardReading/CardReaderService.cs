@@ -163,41 +163,41 @@ namespace EResultsLite.Services.CardReading
             var cardReader = _settingsService.GetSelectedCardReaderType();
             switch (cardReader)
             {
-                case CardReaderTypeUi.SportIdent38kCom:
-                    _cardDataParser = CardDataParserFactory.CreateParser(CardReaderType.SportIdCard);
+                case CardReaderTypeUi.SportIdent38400:
+                    _cardDataParser = CardDataParserFactory.CreateParser(CardReaderType.SportIdent);
                     // The two SportIdent types share a parser and differ only in the baud rate
                     // string passed to the handler.
                     StartSportIdentReader("38400");
                     break;
-                case CardReaderTypeUi.SportIdent4kCom:
-                    _cardDataParser = CardDataParserFactory.CreateParser(CardReaderType.SportIdCard);
+                case CardReaderTypeUi.SportIdent4800:
+                    _cardDataParser = CardDataParserFactory.CreateParser(CardReaderType.SportIdent);
                     StartSportIdentReader("4800");
                     break;
-                case CardReaderTypeUi.SI6EmitCom:
+                case CardReaderTypeUi.EmitMtr:
                     // The parser factory has no parser for this reader's cards, so no reader is
                     // started and the start is reported as failed.
                     try
                     {
-                        _cardDataParser = CardDataParserFactory.CreateParser(CardReaderType.Si6);
+                        _cardDataParser = CardDataParserFactory.CreateParser(CardReaderType.EmitMtr);
                     }
                     catch (NotImplementedException)
                     {
-                        PublishReaderStartStatus(CardReaderType.Si6, _settingsService.GetSelectedComPort(), false);
+                        PublishReaderStartStatus(CardReaderType.EmitMtr, _settingsService.GetSelectedComPort(), false);
                     }
                     break;
-                case CardReaderTypeUi.Sport9600Com:
+                case CardReaderTypeUi.Emit250:
                     {
-                        _cardDataParser = CardDataParserFactory.CreateParser(CardReaderType.EmitFinish);
-                        StartEmitReader(CardReaderType.EmitFinish, EmitControl.BadgeTypes.Finish);
+                        _cardDataParser = CardDataParserFactory.CreateParser(CardReaderType.Emit250);
+                        StartEmitReader(CardReaderType.Emit250, EmitControl.BadgeTypes.Finish);
                     }
                     break;
-                // Both of these speeds use the SportStart parser and the Start badge type; the
-                // 9600 type uses Finish for both.
-                case CardReaderTypeUi.Sport19200Com:
-                case CardReaderTypeUi.Sport38400Com:
+                // Both of these readers use the Emitag parser and the Start badge type; the
+                // Emit250 reader uses the Finish badge type.
+                case CardReaderTypeUi.EmitEScan:
+                case CardReaderTypeUi.EmitEmitagEcu:
                     {
-                        _cardDataParser = CardDataParserFactory.CreateParser(CardReaderType.SportStart);
-                        StartEmitReader(CardReaderType.SportStart, EmitControl.BadgeTypes.Start);
+                        _cardDataParser = CardDataParserFactory.CreateParser(CardReaderType.EmitEmitag);
+                        StartEmitReader(CardReaderType.EmitEmitag, EmitControl.BadgeTypes.Start);
                     }
                     break;
                 default:
@@ -299,7 +299,7 @@ namespace EResultsLite.Services.CardReading
                 // The port is kept as a short in settings and widened to int for the handler.
                 _siHandler.SetComport(port);
                 var started = _siHandler.Start();
-                PublishReaderStartStatus(CardReaderType.SportIdCard, port, started);
+                PublishReaderStartStatus(CardReaderType.SportIdent, port, started);
                 _started = started;
 
             });

@@ -73,10 +73,10 @@ namespace EResultsLite.Services.CardReading
         public CardReaderTypeUi GetSelectedCardReaderType()
         {
             // The stored int is turned back into the enum through its string; if parsing fails,
-            // Sport9600Com is returned.
+            // Emit250 is returned.
             if (Enum.TryParse(Settings.Default.CardReaderType.ToString(), out CardReaderTypeUi type))
                 return type;
-            return CardReaderTypeUi.Sport9600Com;
+            return CardReaderTypeUi.Emit250;
         }
 
         public short GetSelectedComPort()

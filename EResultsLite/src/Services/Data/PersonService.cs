@@ -290,7 +290,7 @@ namespace EResultsLite.Services.Data
 
                             // The new competitor has an empty club, phone number and identifier,
                             // both flags false, no start or add time and no SetAsStarted value. It
-                            // is marked Competitor.Type.InsertedBySPsarjat, with Created set to
+                            // is marked Competitor.Type.Unknown, with Created set to
                             // the local current time.
                             var newCompetitor = new Competitor(
                                                     Guid.NewGuid(),
@@ -306,7 +306,7 @@ namespace EResultsLite.Services.Data
                                                     registrationTime,
                                                     null,
                                                     null,
-                                                    Competitor.Type.InsertedBySPsarjat,
+                                                    Competitor.Type.Unknown,
                                                     null,
                                                     DateTime.Now);
 

@@ -15,7 +15,7 @@ public interface ISettingsService : IReadonlySettingsService
     /// <summary>
     /// Sets the PrintTrigger value that GetPrintTrigger reads.
     /// </summary>
-    void SetPunchTrigger(Services.SettingsService.PrintTrigger trigger);
+    void SetPrintTrigger(Services.SettingsService.PrintTrigger trigger);
     Services.SettingsService.PrintTrigger GetPrintTrigger();
     string GetApplicationLanguage();
     void SetApplicationLanguage(string language);

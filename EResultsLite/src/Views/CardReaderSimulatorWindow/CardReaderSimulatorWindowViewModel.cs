@@ -82,14 +82,14 @@ namespace EResultsLite.Views.CardReaderSimulatorWindow
         }
 
         /// <summary>
-        /// The card type is always SportIdentAir and the read time is the current local time;
+        /// The card type is always SportIdent and the read time is the current local time;
         /// Punches and ControlInfo are turned into lists here.
         /// </summary>
         private CardData ResolveCardData()
         {
             return new CardData
             {
-                CardType = CardReaderType.SportIdentAir,
+                CardType = CardReaderType.SportIdent,
                 CardReadTime = DateTime.Now,
                 CardNo = CardNo,
                 Punches = ResolvePunches().ToList(),

@@ -627,15 +627,15 @@ namespace EResultsLite.Views.MenuView
 			// Punches false and Results false store Manual even if the Manual flag is also false.
 			if (Punches)
 			{
-				_settingsService.SetPunchTrigger(SettingsService.PrintTrigger.AtPunch);
+				_settingsService.SetPrintTrigger(SettingsService.PrintTrigger.AtPunch);
 			}
 			else if (Results)
 			{
-				_settingsService.SetPunchTrigger(SettingsService.PrintTrigger.AfterResults);
+				_settingsService.SetPrintTrigger(SettingsService.PrintTrigger.AfterResults);
 			}
 			else
 			{
-				_settingsService.SetPunchTrigger(SettingsService.PrintTrigger.Manual);
+				_settingsService.SetPrintTrigger(SettingsService.PrintTrigger.Manual);
 			}
 		}
 

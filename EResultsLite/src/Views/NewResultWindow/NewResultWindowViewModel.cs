@@ -609,7 +609,7 @@ namespace EResultsLite.Views.NewResultWindow
             }
             else if (SelectedCourse.NewCourse || PunchesMatchToSelectedCourse())
             {
-                SelectedStatus = ResultStatus.Ok;
+                SelectedStatus = ResultStatus.Valid;
             }
             else
             {
@@ -728,10 +728,10 @@ namespace EResultsLite.Views.NewResultWindow
         {
             return new Dictionary<ResultStatus, string>
             {
-                {ResultStatus.Ok, Resources.ResultStatusOk},
+                {ResultStatus.Valid, Resources.ResultStatusOk},
                 {ResultStatus.Disqualified, Resources.ResultStatusDisqualified},
-                {ResultStatus.Dnf, Resources.ResultStatusDnf},
-                {ResultStatus.Dns, Resources.ResultStatusDns},
+                {ResultStatus.DidNotFinish, Resources.ResultStatusDnf},
+                {ResultStatus.DidNotStart, Resources.ResultStatusDns},
                 {ResultStatus.NoTime, Resources.ResultStatusNoTime}
             };
         }

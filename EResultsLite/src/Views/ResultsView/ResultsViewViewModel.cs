@@ -690,7 +690,7 @@ namespace EResultsLite.Views.ResultsView
                 {
                     return;
                 }
-                if( SelectedResult.ResultStatus == Result.ResultStatus.Ok || SelectedResult.ResultStatus == Result.ResultStatus.Disqualified )
+                if( SelectedResult.ResultStatus == Result.ResultStatus.Valid || SelectedResult.ResultStatus == Result.ResultStatus.Disqualified )
                 {
                     _queryDialogService.YesNoConfirm(Resources.ConfirmRecalculateResults, ( result ) => { DoMoveResultToCourse(course, result.Value); });
                 }
@@ -768,10 +768,10 @@ namespace EResultsLite.Views.ResultsView
         {
             return new Dictionary<Result.ResultStatus, string>
             {
-                { Result.ResultStatus.Ok,           Resources.ResultStatusOk },
+                { Result.ResultStatus.Valid,           Resources.ResultStatusOk },
                 { Result.ResultStatus.Disqualified, Resources.ResultStatusDisqualified },
-                { Result.ResultStatus.Dnf,          Resources.ResultStatusDnf },
-                { Result.ResultStatus.Dns,          Resources.ResultStatusDns },
+                { Result.ResultStatus.DidNotFinish,          Resources.ResultStatusDnf },
+                { Result.ResultStatus.DidNotStart,          Resources.ResultStatusDns },
                 { Result.ResultStatus.NoTime,       Resources.ResultStatusNoTime },
             };
         }
@@ -783,7 +783,7 @@ namespace EResultsLite.Views.ResultsView
         {
             return new Dictionary<Competitor.Type, string>
             {
-                { Competitor.Type.Normal,    string.Empty },
+                { Competitor.Type.Unknown,    string.Empty },
                 { Competitor.Type.Man,       Resources.CompetitorTypeMan },
                 { Competitor.Type.Woman,     Resources.CompetitorTypeWoman },
                 { Competitor.Type.Boy,       Resources.CompetitorTypeBoy },

@@ -118,7 +118,7 @@ public class PersonRegisterManagementViewViewModel : BindableBase
     {
         // Only the CSV source needs a file, whose chosen path the dialog passes to DoImport as its
         // callback; the online source goes straight to DoImport with an empty path.
-        if (SelectedImportType == PersonRegisterImportTypes.Excel)
+        if (SelectedImportType == PersonRegisterImportTypes.EResultsLiteCsv)
             _fileService.OpenFileDialog("EResults Lite CSV (*.csv)|*.csv", DoImport);
         else
             DoImport(string.Empty);
@@ -178,8 +178,8 @@ public class PersonRegisterManagementViewViewModel : BindableBase
 
     private static Dictionary<PersonRegisterImportTypes, string> GetImportTypes() => new Dictionary<PersonRegisterImportTypes, string>
     {
-        {PersonRegisterImportTypes.SSLIrma, "SSL Irma henkilörekisteri (online)"},
-        {PersonRegisterImportTypes.Excel, $"EResults Lite ({Resources.CsvFile})"}
+        {PersonRegisterImportTypes.Irma, "SSL Irma henkilörekisteri (online)"},
+        {PersonRegisterImportTypes.EResultsLiteCsv, $"EResults Lite ({Resources.CsvFile})"}
     };
 }
 }

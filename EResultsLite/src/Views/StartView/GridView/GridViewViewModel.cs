@@ -289,11 +289,11 @@ namespace EResultsLite.Views.StartView.GridView
 
         private async void OnMoveToFinishAsDisq()
         {
-            await MoveToFinish(ResultStatus.Disq);
+            await MoveToFinish(ResultStatus.Disqualified);
         }
         private async void OnMoveToFinishAsDnf()
         {
-            await MoveToFinish(ResultStatus.Dnf);
+            await MoveToFinish(ResultStatus.DidNotFinish);
         }
         private async void OnMoveToFinishAsNoTime()
         {
