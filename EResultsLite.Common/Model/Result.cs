@@ -34,8 +34,7 @@ namespace EResultsLite.Common.Model
             Pcard,
             Pcard64,
             ManualSport,
-            ManualEmit,
-            SportIdent = Pcard64
+            ManualEmit
         }
 
         [DataMember] public ResultStatus Status { get; private set; }

@@ -208,7 +208,7 @@ namespace EResultsLite.Views.SplitTimesWindow
                 _competitorId = competitorId;
                 SplitTimeData data = _resultsService.GetSplitTimeData(competitorId);
                 RawData = data.RawCardData;
-                IsSportIdent = data.ResultType == Common.Model.Result.ResultType.SportIdent;
+                IsSportIdent = data.ResultType == Common.Model.Result.ResultType.Pcard64;
                 // Punches is added to here, not cleared first, so the loaded punches join whatever
                 // the collection already holds.
                 data.Punches.ToList().ForEach(p => Punches.Add(p));
