@@ -768,10 +768,10 @@ namespace EResultsLite.Views.ResultsView
         {
             return new Dictionary<Result.ResultStatus, string>
             {
-                { Result.ResultStatus.Valid,           Resources.ResultStatusOk },
+                { Result.ResultStatus.Valid,        Resources.ResultStatusOk },
                 { Result.ResultStatus.Disqualified, Resources.ResultStatusDisqualified },
-                { Result.ResultStatus.DidNotFinish,          Resources.ResultStatusDnf },
-                { Result.ResultStatus.DidNotStart,          Resources.ResultStatusDns },
+                { Result.ResultStatus.DidNotFinish, Resources.ResultStatusDnf },
+                { Result.ResultStatus.DidNotStart,  Resources.ResultStatusDns },
                 { Result.ResultStatus.NoTime,       Resources.ResultStatusNoTime },
             };
         }
@@ -783,7 +783,7 @@ namespace EResultsLite.Views.ResultsView
         {
             return new Dictionary<Competitor.Type, string>
             {
-                { Competitor.Type.Unknown,    string.Empty },
+                { Competitor.Type.Unknown,   string.Empty },
                 { Competitor.Type.Man,       Resources.CompetitorTypeMan },
                 { Competitor.Type.Woman,     Resources.CompetitorTypeWoman },
                 { Competitor.Type.Boy,       Resources.CompetitorTypeBoy },
